@@ -5,6 +5,7 @@ using TalviMex.Manager;
 using TalviMex.Math;
 using TalviMex.Math.Numeric;
 using TalviMex.Math.Symbolic;
+using Expression = TalviMex.Manager.Expression;
 
 namespace TalviMex.Controls
 {

@@ -49,7 +49,7 @@ namespace TalviMex.Controls
 
 		public override float MiddleLine { get { return this.middleLine + 4; } }
 
-		public bool Rename { get { return this.f; } }
+		public bool Rename { get { return this.Painter.CurrentTerms != null; } }
 		public bool IsSpecCharsMode {
 			get { return this.Painter.IsSpecCharsMode; }
 			private set {

@@ -1,0 +1,200 @@
+using System;
+using System.Collections.Generic;
+using TalviMex.Manager;
+
+namespace TalviMex.Controls
+{
+	/// <summary>
+	/// Keeps the merged term list of a math region (input, then answer, units, "@" and "=") and
+	/// answers the editor's questions about its postfix tree. The layout, painting and mouse part
+	/// is in MathPainter.Layout.cs.
+	/// </summary>
+	internal partial class MathPainter
+	{
+		/// <summary>Merged list in standard form; shares its Term instances with the region's input.</summary>
+		private Term[] standard = new Term[0];
+		/// <summary>Merged list in user form, index-aligned with standard.</summary>
+		private Term[] user = new Term[0];
+		/// <summary>One entry per merged term; mem[i].pm holds the root indexes of its arguments, left to right.</summary>
+		internal DrawMemory[] mem = new DrawMemory[0];
+		/// <summary>Parent index of each merged term; a root holds its own index.</summary>
+		private int[] parent = new int[0];
+		/// <summary>The input is [0, InputLength); an answer, when there is one, is [AnswerStart, AnswerStart + AnswerLength),
+		/// the units [UnitsStart, UnitsStart + UnitsLength), then "@" and "=" close the list.</summary>
+		internal int InputLength, AnswerStart, AnswerLength, UnitsStart, UnitsLength;
+		/// <summary>Caret term index handed to the last merge, or -1.</summary>
+		internal int WatchHint = -1;
+		private SessionProfile sessionProfile;
+
+		public bool IsReady { get; private set; }
+		public bool IsEdited { get; set; }
+		public List<int> BreakIndex { get; set; } = new List<int>();
+		public List<int> CurrentTerms { get; set; }
+		public Term ActiveTerm { get; set; } = Term.Empty;
+		public bool IsSpecCharsMode { get; set; }
+
+		/// <summary>
+		/// Merges input, answer and units into one postfix list ("input answer units @ =" when
+		/// there is an answer, else the input alone) and rebuilds the tree. The list is built in
+		/// locals first, so a reader never sees half of a merge.
+		/// </summary>
+		public void MergeEquation(SessionProfile sp, Term[] input, MathAnswer answer, Term[] units, int watch) {
+			if (input == null) input = new Term[0];
+			Term[] answerTerms = answer != null && !answer.IsEmpty ? answer.Terms : null;
+			var list = new List<Term>(input);
+			int answerLength = 0, unitsLength = 0;
+			if (answerTerms != null && answerTerms.Length > 0) {
+				// Without units the "@" node would miss its second argument, so a placeholder
+				// stands in for them.
+				if (units == null || units.Length == 0) units = new Term[] { new Term("#", TermType.String, 0) };
+				answerLength = answerTerms.Length;
+				unitsLength = units.Length;
+				list.AddRange(answerTerms);
+				list.AddRange(units);
+				list.Add(new Term("@", TermType.Operator, 2));
+				list.Add(new Term("=", TermType.Operator, 2));
+			}
+			Term[] std = list.ToArray();
+			Term[] usr = TermsConverter.ToUser(sp, std);
+			if (usr == null || usr.Length != std.Length) usr = Copy(std);
+
+			var m = new DrawMemory[usr.Length];
+			var par = new int[usr.Length];
+			var stack = new Stack<int>();
+			for (int i = 0; i < usr.Length; i++) {
+				// A term short of arguments takes what the stack holds, so a malformed list
+				// still gives contiguous subtrees.
+				int n = System.Math.Min(System.Math.Max(usr[i].ArgsCount, 0), stack.Count);
+				int[] pm = new int[n];
+				for (int k = n - 1; k >= 0; k--) {
+					pm[k] = stack.Pop();
+					par[pm[k]] = i;
+				}
+				par[i] = i;
+				stack.Push(i);
+				m[i] = new DrawMemory(usr[i].Text, usr[i].Type) { pm = pm };
+				m[i].IsCommonFunction = IsCommonFunctionTerm(usr[i]);
+			}
+
+			sessionProfile = sp;
+			InputLength = input.Length;
+			AnswerStart = input.Length;
+			AnswerLength = answerLength;
+			UnitsStart = input.Length + answerLength;
+			UnitsLength = unitsLength;
+			WatchHint = watch;
+			standard = std;
+			user = usr;
+			parent = par;
+			mem = m;
+			IsReady = true;
+		}
+		public Term[] GetTerms() {
+			return standard;
+		}
+		/// <summary>
+		/// A fresh copy on every call: the editor changes the terms it gets.
+		/// </summary>
+		public Term[] GetTermsUser() {
+			return Copy(user);
+		}
+		/// <summary>
+		/// The smallest index of the subtree rooted at index; an index outside the list is
+		/// returned unchanged.
+		/// </summary>
+		public int FirstElement(int index) {
+			DrawMemory[] m = mem;
+			if (index < 0 || index >= m.Length) return index;
+			while (m[index].ArgsCount > 0) index = m[index].pm[0];
+			return index;
+		}
+		/// <summary>
+		/// The term that takes index as an argument. A root, or an index outside the list, is
+		/// returned unchanged.
+		/// </summary>
+		public int FindParent(int index) {
+			int[] p = parent;
+			if (index < 0 || index >= p.Length) return index;
+			return p[index];
+		}
+		/// <summary>
+		/// The root of argument child of parent, counted from the left; -1 when there is none.
+		/// </summary>
+		public int GetMemChild(int parent, int child) {
+			DrawMemory[] m = mem;
+			if (parent < 0 || parent >= m.Length || child < 0 || child >= m[parent].ArgsCount) return -1;
+			return m[parent].pm[child];
+		}
+		/// <summary>
+		/// The node a binary operator typed at the caret would replace or join. With the caret
+		/// at the right edge of a left operand, the walk goes up while the new operator binds no
+		/// tighter than the operators passed, and returns the operator whose left side was left
+		/// (where a "$" gap lives). Otherwise it returns index.
+		/// </summary>
+		public int FindParent2(SessionProfile sp, int index, Term ins, int[] watch) {
+			Term[] u = user;
+			if (index < 0 || index >= u.Length || ins == null || watch == null || watch.Length < 2) return index;
+			Term t = u[index];
+			int edge;
+			if (t.Type == TermType.Operator || t.Type == TermType.Bracket) {
+				edge = 0;
+			} else {
+				int count = TermsConverter.GetManager(sp, true).GetFor(t, -1).Count;
+				edge = t.Type == TermType.Function ? count : count - 1;
+			}
+			if (watch[1] < edge) return index;
+			int pIns = MathMethods.Priority(ins.Text, sp.ArgumentsSeparator);
+			int child = index, par = FindParent(index);
+			while (par != child) {
+				if (child != GetMemChild(par, mem[par].ArgsCount - 1)) return par;
+				if (u[par].Type != TermType.Operator || MathMethods.Priority(u[par].Text, sp.ArgumentsSeparator) < pIns) return index;
+				child = par;
+				par = FindParent(par);
+			}
+			return index;
+		}
+		public bool IsCommonFunction(int index) {
+			DrawMemory[] m = mem;
+			return index >= 0 && index < m.Length && m[index].IsCommonFunction;
+		}
+		/// <summary>
+		/// Widens sel in place to the smallest whole subtree that covers both ends. A -1 end
+		/// takes the other end. In a list with several roots, ends under different roots give
+		/// the range from the first root's subtree to the second root.
+		/// </summary>
+		public void Selector(int[] sel) {
+			int length = mem.Length;
+			if (sel == null || sel.Length < 2) return;
+			int a = sel[0], b = sel[1];
+			if (a < 0 || a >= length) a = b;
+			if (b < 0 || b >= length) b = a;
+			if (a < 0 || a >= length) return;
+			if (a > b) {
+				int t = a;
+				a = b;
+				b = t;
+			}
+			int r = b;
+			while (FirstElement(r) > a && FindParent(r) != r) r = FindParent(r);
+			int first = FirstElement(r);
+			if (first > a) {
+				while (FindParent(a) != a) a = FindParent(a);
+				first = FirstElement(a);
+			}
+			sel[0] = first;
+			sel[1] = r;
+		}
+
+		private static bool IsCommonFunctionTerm(Term term) {
+			if (term.Type != TermType.Function) return false;
+			string name = term.Text;
+			return name != Functions.Sqrt && name != Functions.El && name != Functions.Line
+				&& !GlobalProfile.IsResizableFunction(name);
+		}
+		private static Term[] Copy(Term[] terms) {
+			var copy = new Term[terms.Length];
+			for (int i = 0; i < terms.Length; i++) copy[i] = new Term(terms[i]);
+			return copy;
+		}
+	}
+}

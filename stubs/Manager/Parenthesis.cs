@@ -1,0 +1,83 @@
+// Stand-in for the host program's API (not the real host): the parenthesis check of RegionEvaluable.
+// Only this static method lives in this part; the rest of the class is in another file. Written from the plug-in's calls only.
+using System.Collections.Generic;
+
+namespace TalviMex.Manager
+{
+	public partial class RegionEvaluable
+	{
+		private sealed class ParenNode
+		{
+			public Term Term;
+			public ParenNode[] Items;
+		}
+
+		/// <summary>
+		/// Inserts ("(", Bracket, 1) after every operand subtree that infix text needs to put in parentheses
+		/// (see NeedsParenthesis). The existing Term instances are kept. Returns true iff something was inserted.
+		/// A list that is not well-formed postfix is left as it is.
+		/// </summary>
+		public static bool CheckForMissingParenthesis(ref Term[] terms)
+		{
+			if (terms == null || terms.Length == 0) return false;
+			var stack = new List<ParenNode>();
+			foreach (Term t in terms)
+			{
+				if (t == null) return false;
+				int n = t.ArgsCount;
+				if (n < 0 || n > stack.Count) return false;
+				var items = stack.GetRange(stack.Count - n, n).ToArray();
+				stack.RemoveRange(stack.Count - n, n);
+				stack.Add(new ParenNode { Term = t, Items = items });
+			}
+			var output = new List<Term>(terms.Length);
+			bool changed = false;
+			foreach (ParenNode root in stack) changed |= Emit(root, output);
+			if (changed) terms = output.ToArray();
+			return changed;
+		}
+
+		private static bool Emit(ParenNode node, List<Term> output)
+		{
+			bool changed = false;
+			for (int i = 0; i < node.Items.Length; i++)
+			{
+				changed |= Emit(node.Items[i], output);
+				if (NeedsParenthesis(node.Term, i, node.Items[i].Term))
+				{
+					output.Add(new Term("(", TermType.Bracket, 1));
+					changed = true;
+				}
+			}
+			output.Add(node.Term);
+			return changed;
+		}
+
+		// Right operands of these keep their meaning without parentheses at equal priority.
+		private static bool IsAssociative(string op)
+		{
+			return op == "+" || op == "*" || op == "&" || op == "|" || op == "¤";
+		}
+
+		private static bool NeedsParenthesis(Term parent, int index, Term child)
+		{
+			if (parent.Type != TermType.Operator) return false;
+			bool isPower = parent.Text == "^" && parent.ArgsCount == 2;
+			if (child.Type != TermType.Operator)
+				// A negative literal as the base of a power.
+				return isPower && index == 0 && child.ArgsCount == 0 && child.Text != null && child.Text.StartsWith("-");
+			int pp = MathMethods.Priority(parent.Text, ';');
+			int cp = MathMethods.Priority(child.Text, ';');
+			if (parent.ArgsCount == 1)
+			{
+				// Postfix "!" wraps any looser operator; a prefix operator wraps any binary operand.
+				if (parent.Text == "!") return cp < pp;
+				return child.ArgsCount >= 2;
+			}
+			if (cp < pp) return true;
+			if (isPower && index == 0) return true;
+			if (index > 0 && cp == pp && !IsAssociative(parent.Text)) return true;
+			return false;
+		}
+	}
+}

@@ -46,15 +46,15 @@ namespace TalviMex.Drawing
 			g.TextRenderingHint = SD.Text.TextRenderingHint.AntiAlias;
 		}
 		public SizeF MeasureString(string text, FontInfo font) {
-			return g.MeasureString(text, font.ToFont());
+			return g.MeasureString(font.Glyphs(text), font.ToFont());
 		}
 		public SizeF MeasureString(string text, FontInfo font, float maxWidth, StringOptions format) {
 			// A zero width means no wrapping limit.
 			SizeF area = maxWidth >= 1e6f ? SizeF.Empty : new SizeF(maxWidth, 0f);
-			return g.MeasureString(text, font.ToFont(), area, format.ToStringFormat());
+			return g.MeasureString(font.Glyphs(text), font.ToFont(), area, format.ToStringFormat());
 		}
 		public void DrawString(string text, FontInfo font, ColorBrush brush, float x, float y, StringOptions format) {
-			g.DrawString(text, font.ToFont(), brush.ToBrush(), x, y, format.ToStringFormat());
+			g.DrawString(font.Glyphs(text), font.ToFont(), brush.ToBrush(), x, y, format.ToStringFormat());
 		}
 		public void DrawPolyline(ColorPen pen, PointF[] points) {
 			if (points.Length >= 2) g.DrawLines(pen.ToPen(), points);

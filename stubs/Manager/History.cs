@@ -9,15 +9,21 @@ namespace TalviMex.Manager
 		public virtual void Apply(RegionBase region) { }
 	}
 
-	/// <summary>Snapshot of an evaluable region: a deep copy of its formula and its optimization.</summary>
+	/// <summary>
+	/// Snapshot of an evaluable region: a deep copy of its formula, its optimization, and the caret
+	/// and selection that go with that formula. Steps are equal when formula and optimization are.
+	/// </summary>
 	public class HistoryStepEvaluable : HistoryStepBase
 	{
 		private readonly Term[] terms;
 		private readonly OptimizationType optimization;
+		private readonly int[] caret, selection;
 
 		public HistoryStepEvaluable(RegionEvaluable region) {
 			terms = Copy(region.Terms);
 			optimization = region.Optimization;
+			caret = Copy(region.CurrentTermIndexes);
+			selection = Copy(region.SelectedTermsIndexes);
 		}
 
 		public override void Apply(RegionBase region) {
@@ -25,6 +31,8 @@ namespace TalviMex.Manager
 			if (evaluable == null) return;
 			evaluable.Optimization = optimization;
 			if (terms != null) evaluable.Terms = Copy(terms);
+			if (caret != null) evaluable.CurrentTermIndexes = Copy(caret);
+			if (selection != null) evaluable.SelectedTermsIndexes = Copy(selection);
 		}
 		public override bool Equals(object obj) {
 			HistoryStepEvaluable step = obj as HistoryStepEvaluable;
@@ -37,6 +45,7 @@ namespace TalviMex.Manager
 		}
 		public override int GetHashCode() { return (terms == null ? 0 : terms.Length) * 31 + (int)optimization; }
 
+		private static int[] Copy(int[] source) { return source == null ? null : (int[])source.Clone(); }
 		private static Term[] Copy(Term[] source) {
 			if (source == null) return null;
 			var copy = new Term[source.Length];

@@ -43,7 +43,7 @@ namespace TalviMex.Manager
 			for (int i = 0; i < node.Items.Length; i++)
 			{
 				changed |= Emit(node.Items[i], output);
-				if (NeedsParenthesis(node.Term, i, node.Items[i].Term))
+				if (!IsDrawnGrouped(node.Term, i) && NeedsParenthesis(node.Term, i, node.Items[i].Term))
 				{
 					output.Add(new Term("(", TermType.Bracket, 1));
 					changed = true;
@@ -59,7 +59,16 @@ namespace TalviMex.Manager
 			return op == "+" || op == "*" || op == "&" || op == "|" || op == "¤";
 		}
 
-		private static bool NeedsParenthesis(Term parent, int index, Term child)
+		/// <summary>
+		/// Operands the region draws as a group of their own (both sides of a fraction bar, a raised
+		/// exponent) need no bracket term; only their text form puts them in parentheses.
+		/// </summary>
+		internal static bool IsDrawnGrouped(Term parent, int index)
+		{
+			return parent.Type == TermType.Operator && parent.ArgsCount == 2 && (parent.Text == "/" || (parent.Text == "^" && index == 1));
+		}
+
+		internal static bool NeedsParenthesis(Term parent, int index, Term child)
 		{
 			if (parent.Type != TermType.Operator) return false;
 			bool isPower = parent.Text == "^" && parent.ArgsCount == 2;

@@ -69,7 +69,7 @@ namespace TalviMex.Manager
 		public TermStyle BuiltInVariableIndex { get; } = new TermStyle(Serif, FontfaceStyle.Italic, Color.Black, Index);
 		public TermStyle UserDefinedVariable { get; } = new TermStyle(Serif, FontfaceStyle.Italic, Color.Black, 1f);
 		public TermStyle UserDefinedVariableIndex { get; } = new TermStyle(Serif, FontfaceStyle.Italic, Color.Black, Index);
-		public TermStyle Operator { get; } = new TermStyle(Sans, FontfaceStyle.Regular, Color.Black, 1f);
+		public TermStyle Operator { get; } = new TermStyle(FontInfo.SymbolFamily, FontfaceStyle.Regular, Color.Black, 1f);
 	}
 
 	public class TermStyle

@@ -14,19 +14,26 @@ namespace TalviMex.Manager
 		#region postfix -> infix
 
 		/// <summary>
-		/// Infix text of a postfix list. Parentheses only for Bracket tokens; functions as name(a;b);
+		/// Infix text of a postfix list. Parentheses for Bracket tokens, and around the operands of a
+		/// fraction or an exponent that need them as text; functions as name(a;b);
 		/// unary operators prefix (-x), except "!" which is postfix; operands as their text.
 		/// </summary>
 		public static string ToString(Term[] postfix)
 		{
 			if (postfix == null || postfix.Length == 0) return string.Empty;
 			var stack = new List<string>();
+			var roots = new List<Term>();
 			foreach (Term t in postfix)
 			{
 				int n = System.Math.Max(t.ArgsCount, 0);
 				if (n > stack.Count) throw new ArgumentException("The term list is not a well-formed postfix expression.", nameof(postfix));
 				var args = stack.GetRange(stack.Count - n, n);
 				stack.RemoveRange(stack.Count - n, n);
+				for (int i = 0; i < n; i++)
+					if (RegionEvaluable.IsDrawnGrouped(t, i) && RegionEvaluable.NeedsParenthesis(t, i, roots[roots.Count - n + i]))
+						args[i] = "(" + args[i] + ")";
+				roots.RemoveRange(roots.Count - n, n);
+				roots.Add(t);
 				string s;
 				if (t.Type == TermType.Bracket && n == 1)
 					s = "(" + args[0] + ")";

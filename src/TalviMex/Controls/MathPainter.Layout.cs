@@ -298,8 +298,8 @@ namespace TalviMex.Controls
 		}
 
 		private void LayPower(int i, int a, int b) {
-			// The exponent's bottom sits a little below the base's axis.
-			float lift = this.lh[b] * 0.7f;
+			// The exponent's bottom sits a quarter font size below the base's axis.
+			float lift = System.Math.Max(this.lh[b] - this.fs / 4f, this.lh[b] / 2f);
 			float top = System.Math.Max(0, lift - this.la[a]);
 			this.rel[a] = new PointF(0, top);
 			this.rel[b] = new PointF(this.lw[a] + 1f, top + this.la[a] - lift);

@@ -43,8 +43,9 @@ namespace TalviMex.Manager
 
 		/// <summary>
 		/// One pass: a new store, then OnEvaluation on every evaluable region, in order. A request
-		/// made during a pass runs one more pass after it (at most 10 passes). An exception from a
-		/// region is shown as that region's error.
+		/// made during a pass runs one more pass after it (at most 10 passes). A region's error is
+		/// cleared before it is evaluated; an exception from a region is shown as its error. An
+		/// evaluated region is marked in date, so that its later edits ask for a new pass.
 		/// </summary>
 		public void Evaluate() {
 			if (evaluating) { requested = true; return; }
@@ -57,7 +58,8 @@ namespace TalviMex.Manager
 					foreach (RegionBase region in Regions.ToArray()) {
 						RegionEvaluable evaluable = region as RegionEvaluable;
 						if (evaluable == null || !evaluable.CheckEvaluability()) continue;
-						try { evaluable.OnEvaluation(store); }
+						evaluable.ErrorText = string.Empty;
+						try { evaluable.OnEvaluation(store); evaluable.InDate = true; }
 						catch (Exception e) { evaluable.ShowError(e, null); }
 					}
 				} while (requested && ++passes < 10);

@@ -619,12 +619,11 @@ namespace TalviMex.Controls
 				        // the list by exactly two terms.
 				        Term[] newTerms = new Term[terms.Length-2];
 				        int j;
-				        for (j = 0;j<GetMemChild(i, 0);j++) newTerms[j] = terms[j];
+				        for (j = 0;j<GetMemChild(i, l2rInc);j++) newTerms[j] = terms[j];
 				        for (;j<GetMemChild(i, 1);j++) newTerms[j] = terms[j+1];
 				        for (;j<newTerms.Length;j++) newTerms[j] = terms[j+2];
 				        terms = newTerms;
-				        if (!l2r) watch[0]--;
-				        watch[1] = -1;
+				        if (!l2r) { watch[0]--; watch[1] = -1; }
 			          } else {
 				        // "$" is a marker that InsManPart3 later replaces with the next operator
 				        // the user types.

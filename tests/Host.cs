@@ -2,6 +2,9 @@ using System.Collections.Generic;
 using TalviMex.Controls;
 using TalviMex.Manager;
 
+// System.Drawing under Mono is not safe to use from tests running side by side.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace TalviMex.Tests
 {
 	/// <summary>Does the host's part for the tests, the way the example program does it.</summary>

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Reflection;
 using TalviMex.Controls;
 using TalviMex.Manager;
 using Xunit;
@@ -73,13 +72,13 @@ namespace TalviMex.Tests
 		public void Job04_ResultDisplayOptions() {
 			Worksheet ws = Host.NewWorksheet();
 			MathRegion r = Host.NewRegion(ws).Type("1/3=");
-			MathAnswer a = Answer(r);
+			MathAnswer a = r.Answer;
 			a.DecimalPlaces = 5; ws.Evaluate();
 			Assert.Equal("1/3=0.33333@#", r.ToString());
 			a.FractionType = FractionsType.AsIs; ws.Evaluate();
 			Assert.Equal("1/3=1/3@#", r.ToString());
 			r = Host.NewRegion(ws).Type("1234.5=");
-			a = Answer(r);
+			a = r.Answer;
 			a.TrailingZeros = true; ws.Evaluate();
 			Assert.Equal("1234.5=1234.500@#", r.ToString());
 			a.DecimalPlaces = 0; ws.Evaluate();
@@ -141,7 +140,7 @@ namespace TalviMex.Tests
 			Worksheet ws = Host.NewWorksheet();
 			MathRegion r = Host.NewRegion(ws).Type("{mat(2;2)}1{RIGHT}2{RIGHT}3{RIGHT}4 =");
 			Assert.Equal("mat(1;2;3;4;2;2)=mat(1;2;3;4;2;2)@#", r.ToString());
-			Assert.Equal(new Size(2, 2), Answer(r).MatrixSizeOriginal);
+			Assert.Equal(new Size(2, 2), r.Answer.MatrixSizeOriginal);
 			Assert.True(r.Size.Height > Host.NewRegion(ws).Type("1=").Size.Height); // a grid, not a row
 			// a 30x30 result (cell = its column) shows the top-left 25x25 block, then the clip's 3x2
 			var cells = new List<Term>();
@@ -150,15 +149,15 @@ namespace TalviMex.Tests
 			r = Host.NewRegion(ws);
 			r.OnCommandSend(cells.ToArray());
 			r.Type("=");
-			string[] shown = Array.ConvertAll(Answer(r).Terms, t => t.Text);
+			string[] shown = Array.ConvertAll(r.Answer.Terms, t => t.Text);
 			Assert.Equal(25 * 25 + 3, shown.Length);
 			Assert.Equal(new[] { "24", "0" }, new[] { shown[24], shown[25] }); // rows are cut after column 25
 			Assert.EndsWith(";24;25;25)@#", r.ToString());
-			Assert.Equal(new Size(30, 30), Answer(r).MatrixSizeOriginal);
-			Answer(r).ClipMatrix = new Rectangle(0, 0, 3, 2);
+			Assert.Equal(new Size(30, 30), r.Answer.MatrixSizeOriginal);
+			r.Answer.ClipMatrix = new Rectangle(0, 0, 3, 2);
 			r.PrePainter();
 			Assert.EndsWith("=mat(0;1;2;0;1;2;2;3)@#", r.ToString());
-			Assert.Equal(new Size(30, 30), Answer(r).MatrixSizeOriginal);
+			Assert.Equal(new Size(30, 30), r.Answer.MatrixSizeOriginal);
 		}
 
 		[Fact]
@@ -185,11 +184,6 @@ namespace TalviMex.Tests
 			int width = r.Size.Width;
 			((IRegionWithInputData)r).InputDataVisibility = false;
 			Assert.True(r.Size.Width < width / 2);
-		}
-
-		private static MathAnswer Answer(MathRegion region) {
-			// MathRegion.Answer is internal and TalviMex's InternalsVisibleTo is not emitted (GenerateAssemblyInfo is false).
-			return (MathAnswer)typeof(MathRegion).GetField("Answer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(region);
 		}
 	}
 }

@@ -151,10 +151,12 @@ namespace TalviMex.Tests
 			HistoryStepBase before = r.GetHistoryStep();
 			int height = r.Size.Height;
 			r.Type("2{HOME}\n");
+			r.TrailingZeros = true;
 			HistoryStepBase after = r.GetHistoryStep();
 			Assert.NotEqual(before, after);
 			before.Apply(r);
 			Assert.Equal("x+1", r.ToString());
+			Assert.False(r.TrailingZeros);
 			Assert.Equal(before, r.GetHistoryStep());
 			r.PrePainter();
 			Assert.Equal(height, r.Size.Height);
@@ -174,6 +176,8 @@ namespace TalviMex.Tests
 			Assert.Equal("xy+xy*2", r.ToString());
 			r.StopRename();
 			Assert.False(r.Rename);
+			r.StartRename();
+			Assert.False(r.Type("{END}").Rename); // the caret left the term
 		}
 
 		[Fact]

@@ -39,14 +39,10 @@ namespace TalviMex.Controls
 		/// locals first, so a reader never sees half of a merge.
 		/// </summary>
 		public void MergeEquation(SessionProfile sp, Term[] input, MathAnswer answer, Term[] units, int watch) {
-			if (input == null) input = new Term[0];
-			Term[] answerTerms = answer != null && !answer.IsEmpty ? answer.Terms : null;
+			Term[] answerTerms = !answer.IsEmpty ? answer.Terms : null;
 			var list = new List<Term>(input);
 			int answerLength = 0, unitsLength = 0;
 			if (answerTerms != null && answerTerms.Length > 0) {
-				// Without units the "@" node would miss its second argument, so a placeholder
-				// stands in for them.
-				if (units == null || units.Length == 0) units = new Term[] { new Term("#", TermType.String, 0) };
 				answerLength = answerTerms.Length;
 				unitsLength = units.Length;
 				list.AddRange(answerTerms);
@@ -56,7 +52,6 @@ namespace TalviMex.Controls
 			}
 			Term[] std = list.ToArray();
 			Term[] usr = TermsConverter.ToUser(sp, std);
-			if (usr == null || usr.Length != std.Length) usr = Copy(std);
 
 			var m = new DrawMemory[usr.Length];
 			var par = new int[usr.Length];
@@ -133,7 +128,7 @@ namespace TalviMex.Controls
 		/// </summary>
 		public int FindParent2(SessionProfile sp, int index, Term ins, int[] watch) {
 			Term[] u = user;
-			if (index < 0 || index >= u.Length || ins == null || watch == null || watch.Length < 2) return index;
+			if (index < 0 || index >= u.Length) return index;
 			Term t = u[index];
 			int edge;
 			if (t.Type == TermType.Operator || t.Type == TermType.Bracket) {
@@ -164,7 +159,6 @@ namespace TalviMex.Controls
 		/// </summary>
 		public void Selector(int[] sel) {
 			int length = mem.Length;
-			if (sel == null || sel.Length < 2) return;
 			int a = sel[0], b = sel[1];
 			if (a < 0 || a >= length) a = b;
 			if (b < 0 || b >= length) b = a;

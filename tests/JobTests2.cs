@@ -98,6 +98,11 @@ namespace TalviMex.Tests
 			Assert.Equal(new[] { 1, 3 }, r.SelectedTermsIndexes);
 			r.OnMouseDown(Mouse(d.X, d.Y + 2, MouseButton.Right));
 			Assert.Equal(new[] { 1, 3 }, r.SelectedTermsIndexes);
+			// a double click on the units placeholder asks the host for units, starting from the result's
+			MathRegion u = Host.NewRegion(Host.NewWorksheet()).Type("2*'m=");
+			Rectangle units = At(u, u.Terms.Length - 3, 0);
+			for (int i = 0; i < 2; i++) u.OnMouseDown(Mouse(units.X, units.Y + 2));
+			Assert.Equal("'m", Assert.Single(u.LastEntryInfoRequest).Text);
 		}
 
 		[Fact]

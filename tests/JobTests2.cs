@@ -79,6 +79,9 @@ namespace TalviMex.Tests
 			Assert.True(CountPixels(fraction, c => c.A > 0) > 20);
 			Assert.Equal(0, CountPixels(sum, c => c.A > 0 && c.R > 150 && c.G < 80));
 			Assert.True(CountPixels(error, c => c.A > 0 && c.R > 150 && c.G < 80) > 5);
+			// after a line break the rest of the formula, its answer too, follows on the new line
+			MathRegion broken = Host.NewRegion(Host.NewWorksheet()).Type("a+b*c{LEFT}{LEFT}{LEFT}\n=");
+			Assert.True(At(broken, broken.Terms.Length - 4, 0).Y > At(broken, 0, 0).Bottom);
 		}
 
 		[Fact]

@@ -45,6 +45,8 @@ namespace TalviMex.Tests
 		// A placeholder operand goes with its operator, from either side.
 		[InlineData("x+{BACK}{BACK}", "x")]
 		[InlineData("x+{LEFT}{LEFT}{DELETE}", "x")]
+		// DELETE takes the operator after the caret's left operand; at the end it only selects.
+		[InlineData("a+b*c{DELETE}", "a b c * + [1,3]")]
 		// A placeholder argument or one-column matrix cell is dropped; otherwise the matrix is selected.
 		[InlineData("f(a;{BACK}{BACK}", "a f")]
 		[InlineData("{mat(3;1)}1{RIGHT}{RIGHT}{BACK}{BACK}", "1 # 2 1 mat")]

@@ -608,7 +608,7 @@ namespace TalviMex.Controls
 			// caret one term to the right when deleting forward.
 			int l2rTest = l2r ? 0 : 1, l2rInc = l2r ? 1 : 0;
             for (int i = watch[0]+1; i < terms.Length; i++) {
-				if (terms[i].Type == TermType.Operator && terms[i].ArgsCount == 2 && watch[0]<=i && watch[0]>=painter.FirstElement(GetMemChild(i, l2rTest))) {
+				if (terms[i].Type == TermType.Operator && terms[i].ArgsCount == 2 && watch[0]<=i && watch[0]>=painter.FirstElement(GetMemChild(i, l2rTest)) && watch[0]<=GetMemChild(i, l2rTest)) {
 			        // When the operand at the caret is not a placeholder, the operator itself is
 			        // removed if the left operand is a single term and the opposite operand is
 			        // "#". Otherwise the operator is marked "$" so the next typed operator

@@ -44,6 +44,9 @@ namespace TalviMex.Controls
 		// Subtree size and axis as measured, and each child's origin relative to its parent's.
 		private float[] lw = new float[0], lh = new float[0], la = new float[0];
 		private PointF[] rel = new PointF[0];
+		// Where a subtree laid over several lines (a manual break) ends: x after its last line and
+		// that line's axis, both from the subtree's top left; tx is -1 for a one-line subtree.
+		private float[] tx = new float[0], ty = new float[0];
 		// Placed subtree boxes and main axes.
 		private RectangleF[] box = new RectangleF[0];
 		private float[] axis = new float[0];
@@ -92,7 +95,7 @@ namespace TalviMex.Controls
 			this.lctx = ctx;
 			this.cf = false;
 			this.lw = new float[n]; this.lh = new float[n]; this.la = new float[n];
-			this.rel = new PointF[n]; this.box = new RectangleF[n]; this.axis = new float[n];
+			this.rel = new PointF[n]; this.tx = new float[n]; this.ty = new float[n]; this.box = new RectangleF[n]; this.axis = new float[n];
 			this.charX = new float[n][]; this.glyph = new string[n]; this.marks = new List<Mark>[n];
 			this.handles.Clear();
 			for (int i = 0; i < n; i++) { this.mem[i].IsHidden = false; this.mem[i].HiddenRows = this.mem[i].HiddenCols = 0; }
@@ -155,6 +158,7 @@ namespace TalviMex.Controls
 			int[] pm = this.Kids(i);
 			m.Location = PointF.Empty; m.Size = SizeF.Empty; m.AltLoc = PointF.Empty;
 			m.Duplicate = false; m.BreakIndex = false; m.FunctionTextBounds = RectangleF.Empty;
+			this.tx[i] = -1;
 			int r, c;
 			bool mat = this.TryMatShape(i, out r, out c);
 			if (mat) { this.HideSubtree(pm[pm.Length - 2]); this.HideSubtree(pm[pm.Length - 1]); }
@@ -273,10 +277,31 @@ namespace TalviMex.Controls
 				float top = s1.Height + this.fs * 0.3f, ax2;
 				SizeF s2 = this.Arrange(i, new List<Item> { Own(2, gs), Gap(pad), this.Child(b) }, 0, top, out ax2);
 				this.SetSize(i, new SizeF(System.Math.Max(s1.Width, s2.Width), top + s2.Height), ax);
+				this.SetTail(i, b, s2.Width, ax2);
+				return;
+			}
+			if (this.tx[a] >= 0) {
+				// The left operand ends on a lower line: the operator and the right operand follow
+				// that last line, not the first one.
+				List<Item> rest = new List<Item> { Gap(pad), Own(1, gs), Gap(pad), this.Child(b) };
+				float restAx, shift;
+				this.Arrange(-1, rest, 0, 0, out restAx);
+				shift = System.Math.Max(0, restAx - this.ty[a]);
+				this.rel[a] = new PointF(0, shift);
+				SizeF s3 = this.Arrange(i, rest, this.tx[a], shift + this.ty[a] - restAx, out ax);
+				this.SetSize(i, new SizeF(System.Math.Max(this.lw[a], this.tx[a] + s3.Width), System.Math.Max(shift + this.lh[a], shift + this.ty[a] - restAx + s3.Height)), shift + this.la[a]);
+				this.SetTail(i, b, this.tx[a] + s3.Width, ax);
 				return;
 			}
 			row.Add(this.Child(b));
 			this.SetSize(i, this.Arrange(i, row, 0, 0, out ax), ax);
+			if (this.tx[b] >= 0) this.SetTail(i, b, 0, 0);
+		}
+
+		/// <summary>Records where i's last line ends: at (x, axisY) or, when b itself ends on a lower line, where b does.</summary>
+		private void SetTail(int i, int b, float x, float axisY) {
+			if (this.tx[b] >= 0) { this.tx[i] = this.rel[b].X + this.tx[b]; this.ty[i] = this.rel[b].Y + this.ty[b]; }
+			else { this.tx[i] = x; this.ty[i] = axisY; }
 		}
 
 		private void LayUnary(int i, int a) {

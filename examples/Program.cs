@@ -36,13 +36,11 @@ internal static class Program
 			worksheet.Evaluate();
 		}
 
-		var sizes = new List<Size>();
 		int width = 1, height = 0;
 		foreach (RegionBase region in worksheet.Regions) {
-			string error = (region as RegionEvaluable).ErrorText;
+			string error = ((RegionEvaluable)region).ErrorText;
 			Console.WriteLine(region + (string.IsNullOrEmpty(error) ? "" : "    error: " + error));
 			region.PrePainter();
-			sizes.Add(region.Size);
 			width = System.Math.Max(width, region.Size.Width + 20);
 			height += region.Size.Height + 10;
 		}
@@ -50,9 +48,9 @@ internal static class Program
 		using (IGraphics g = TalviMex.Drawing.Graphics.Specifics.GraphicsFromBitmap(bitmap)) {
 			g.FillRectangle(new ColorBrush(Color.White), 0, 0, width, height + 10);
 			float y = 10;
-			for (int i = 0; i < worksheet.Regions.Count; i++) {
-				worksheet.Regions[i].OnPaint(new PaintEventOptions(g, new RectangleF(10, y, sizes[i].Width, sizes[i].Height)));
-				y += sizes[i].Height + 10;
+			foreach (RegionBase region in worksheet.Regions) {
+				region.OnPaint(new PaintEventOptions(g, new RectangleF(10, y, region.Size.Width, region.Size.Height)));
+				y += region.Size.Height + 10;
 			}
 		}
 		bitmap.Save(png, ImageFormat.Png);

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Drawing;
 using TalviMex.Controls;
 using TalviMex.Manager;
 
@@ -44,6 +45,25 @@ namespace TalviMex.Tests
 				worksheet.Evaluate();
 			}
 			return regions;
+		}
+
+		internal static MouseEventOptions Mouse(float x, float y, MouseEventOptions.ButtonsType button = MouseEventOptions.ButtonsType.Left) {
+			return new MouseEventOptions(x, y, button);
+		}
+
+		/// <summary>Where the caret stands at {term, offset}, after layout.</summary>
+		internal static Rectangle At(MathRegion region, int term, int offset) {
+			region.PrePainter();
+			region.CurrentTermIndexes = new[] { term, offset };
+			return region.CurrentCursorLocation;
+		}
+
+		/// <summary>Drags the resize handle at the bottom right of the matrix term (where the caret after it ends) by (dx, dy).</summary>
+		internal static void DragHandle(this MathRegion region, int term, float dx, float dy) {
+			Rectangle c = At(region, term, 0);
+			region.OnMouseDown(Mouse(c.Right, c.Bottom));
+			region.OnMouseMove(Mouse(c.Right + dx, c.Bottom + dy));
+			region.OnMouseUp(Mouse(c.Right + dx, c.Bottom + dy));
 		}
 
 		/// <summary>The region's terms as "text" items, e.g. "x 2 +".</summary>

@@ -5,6 +5,7 @@ using System.Xml;
 using TalviMex.Controls;
 using TalviMex.Manager;
 using Xunit;
+using static TalviMex.Tests.Host;
 using MouseButton = TalviMex.Manager.MouseEventOptions.ButtonsType;
 
 namespace TalviMex.Tests
@@ -12,23 +13,6 @@ namespace TalviMex.Tests
 	/// <summary>One short test a job (shared/JOBS.md), jobs 10 to 20.</summary>
 	public class JobTests2
 	{
-		/// <summary>Where the caret stands at {term, offset}, after layout.</summary>
-		private static Rectangle At(MathRegion r, int term, int offset) {
-			r.PrePainter();
-			r.CurrentTermIndexes = new[] { term, offset };
-			return r.CurrentCursorLocation;
-		}
-
-		private static MouseEventOptions Mouse(float x, float y, MouseButton b = MouseButton.Left) { return new MouseEventOptions(x, y, b); }
-
-		/// <summary>Drags the resize handle at the bottom right of the matrix term by d pixels both ways.</summary>
-		private static void DragHandle(MathRegion r, int term, int d) {
-			Rectangle c = At(r, term, 0);
-			r.OnMouseDown(Mouse(c.Right, c.Bottom));
-			r.OnMouseMove(Mouse(c.Right + d, c.Bottom + d));
-			r.OnMouseUp(Mouse(c.Right + d, c.Bottom + d));
-		}
-
 		private static XmlElement Save(MathRegion r) {
 			XmlElement e = new XmlDocument().CreateElement("math");
 			r.ToXml(new StorageWriter(e), new FileParsingContext());
@@ -55,18 +39,18 @@ namespace TalviMex.Tests
 		public void Job10_ResizeMatricesWithTheMouse() {
 			MathRegion r = Host.NewRegion(Host.NewWorksheet()).Type("{mat(2;2)}1{RIGHT}2{RIGHT}3{RIGHT}4=");
 			int steps = r.HistorySteps.Count;
-			DragHandle(r, 6, 40);
+			r.DragHandle(6, 40, 40);
 			Assert.StartsWith("1 2 #", r.Postfix());
 			Assert.Contains(" 3 4 #", r.Postfix());
 			Assert.NotEmpty(r.ErrorText);
 			Assert.Equal(steps + 1, r.HistorySteps.Count);
-			DragHandle(r, Array.FindIndex(r.Terms, t => t.Text == "mat"), -40);
+			r.DragHandle(Array.FindIndex(r.Terms, t => t.Text == "mat"), -40, -40);
 			Assert.Equal("mat(1;2;3;4;2;2)=mat(1;2;3;4;2;2)@#", r.ToString());
 			Assert.Empty(r.ErrorText);
-			DragHandle(r, 13, -60);
+			r.DragHandle(13, -60, -60);
 			Assert.Equal("mat(1;2;3;4;2;2)=mat(1;1;1)@#", r.ToString());
 			Assert.Equal("0,0,1,1", Save(r).GetAttribute("matrixOptions"));
-			DragHandle(r, 10, 60);
+			r.DragHandle(10, 60, 60);
 			Assert.Equal("mat(1;2;3;4;2;2)=mat(1;2;3;4;2;2)@#", r.ToString());
 			Assert.Equal(steps + 4, r.HistorySteps.Count);
 		}

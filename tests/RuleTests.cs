@@ -136,28 +136,27 @@ namespace TalviMex.Tests
 		public void MatrixHandle_KeepsCellsInPlace() {
 			MathRegion r = Host.NewRegion(Host.NewWorksheet()).Type("{mat(2;2)}a+b{RIGHT}{RIGHT}2{RIGHT}3{RIGHT}4");
 			Assert.Equal("a b + 2 3 4 2 2 mat", r.Postfix());
-			DragHandle(r, 40, 0);
+			r.DragHandle(r.Terms.Length - 1, 40, 0);
 			int cols = int.Parse(r.Terms[r.Terms.Length - 2].Text);
 			Assert.True(cols > 2);
 			string pad = Pad(cols - 2);
 			Assert.Equal("a b + 2 " + pad + "3 4 " + pad + "2 " + cols + " mat", r.Postfix());
-			DragHandle(r, -400, 0); // never below one column: the first column stays
+			r.DragHandle(r.Terms.Length - 1, -400, 0); // never below one column: the first column stays
 			Assert.Equal("a b + 3 2 1 mat", r.Postfix());
-			DragHandle(r, 0, -400);
+			r.DragHandle(r.Terms.Length - 1, 0, -400);
 			Assert.Equal("a b + 1 1 mat", r.Postfix());
-			DragHandle(r, 0, 40);
+			r.DragHandle(r.Terms.Length - 1, 0, 40);
 			int rows = int.Parse(r.Terms[r.Terms.Length - 3].Text);
 			Assert.Equal("a b + " + Pad(rows - 1) + rows + " 1 mat", r.Postfix());
 		}
 
 		[Fact]
 		public void FromXml_ReadsLegacyKeysAndVersions() {
-			Assert.Equal("fraction", Reload("0.0", "fraction-type", "fraction").GetAttribute("fractionType"));
+			// The old key alone and an unset version are read in Job14; here the new key wins over the old one,
+			// and significant digits force trailing zeros up to 0.99.6622 only.
 			Assert.Equal("none", Reload("0.0", "fractionType", "none", "fraction-type", "fraction").GetAttribute("fractionType"));
-			// Before 0.99.6623 significant digits force trailing zeros; an unset version (0.0) does not.
 			Assert.Equal("true", Reload("0.99.6622").GetAttribute("trailingZeros"));
 			Assert.False(Reload("0.99.6623").HasAttribute("trailingZeros"));
-			Assert.False(Reload("0.0").HasAttribute("trailingZeros"));
 		}
 
 		private static string Edited(string keys) {
@@ -172,7 +171,7 @@ namespace TalviMex.Tests
 		private static string Pad(int n) { return string.Concat(Enumerable.Repeat("# ", n)); }
 		private static MItem Name(string text) { return new MItem(new MItem[0], text, null, TermType.Variable, false, false); }
 
-		private static MouseEventOptions Mouse(PointF p) { return new MouseEventOptions(p.X, p.Y, MouseEventOptions.ButtonsType.Left); }
+		private static MouseEventOptions Mouse(PointF p) { return Host.Mouse(p.X, p.Y); }
 		/// <summary>The middle of a one-character term, from the caret before and after it.</summary>
 		private static PointF At(MathRegion r, int term) {
 			r.CurrentTermIndexes = new[] { term, -1 };
@@ -193,15 +192,6 @@ namespace TalviMex.Tests
 				r.OnMouseUp(Mouse(p));
 			}
 			return string.Join(",", r.SelectedTermsIndexes);
-		}
-		/// <summary>Drags the input matrix's corner handle, at the bottom-right of its box (the caret after it).</summary>
-		private static void DragHandle(MathRegion r, float dx, float dy) {
-			r.CurrentTermIndexes = new[] { r.Terms.Length - 1, 0 };
-			Rectangle c = r.CurrentCursorLocation;
-			var p = new PointF(c.Right - 1, c.Bottom);
-			r.OnMouseDown(Mouse(p));
-			r.OnMouseMove(Mouse(new PointF(p.X + dx, p.Y + dy)));
-			r.OnMouseUp(Mouse(new PointF(p.X + dx, p.Y + dy)));
 		}
 		private static XmlElement Reload(string version, params string[] attributes) {
 			var doc = new XmlDocument();

@@ -62,10 +62,6 @@ namespace TalviMex.Manager
 
 		private static bool IsOperand(Entry e) { return e.Type != TermType.Operator && e.Type != TermType.Function && e.Type != TermType.Bracket; }
 
-		private static Entry[] ItemsOf(Entry e) { return e.Items ?? new Entry[0]; }
-
-		internal static Term TermOf(Entry e) { return e.Term ?? new Term(e.Text, e.Type, e.ArgsCount); }
-
 		/// <summary>Built-in function (name and arity) or built-in constant.</summary>
 		internal static bool IsBuiltIn(Term term)
 		{
@@ -77,20 +73,20 @@ namespace TalviMex.Manager
 		#region preprocessing
 		private static void Resolve(Entry e, Store store, HashSet<string> bound, List<Term> output)
 		{
-			Entry[] items = ItemsOf(e);
+			Entry[] items = e.Items;
 			if (e.Type == TermType.Operator && e.Text == ":" && items.Length == 2)
 			{
 				Definition d = Define(e, store);
-				Flatten(items[0], output);
+				output.AddRange(items[0].ToTermsList());
 				foreach (Term t in d.Body) output.Add(new Term(t));
-				output.Add(TermOf(e));
+				output.Add(e.Term);
 				return;
 			}
 			if (IsOperand(e))
 			{
 				Definition v = bound != null && bound.Contains(e.Text) ? null : store.GetVariable(e.Text);
 				if (v != null) foreach (Term t in v.Body) output.Add(new Term(t));
-				else output.Add(TermOf(e));
+				else output.Add(e.Term);
 				return;
 			}
 			Definition f = e.Type == TermType.Function ? store.GetFunction(e.Text, items.Length) : null;
@@ -107,7 +103,7 @@ namespace TalviMex.Manager
 				return;
 			}
 			foreach (Entry i in items) Resolve(i, store, bound, output);
-			output.Add(TermOf(e));
+			output.Add(e.Term);
 		}
 
 		// Copies a definition body, replacing parameter names by the argument terms.
@@ -119,14 +115,8 @@ namespace TalviMex.Manager
 				foreach (Term t in a) output.Add(new Term(t));
 				return;
 			}
-			foreach (Entry i in ItemsOf(body)) Substitute(i, args, output);
-			output.Add(new Term(TermOf(body)));
-		}
-
-		private static void Flatten(Entry e, List<Term> output)
-		{
-			foreach (Entry i in ItemsOf(e)) Flatten(i, output);
-			output.Add(TermOf(e));
+			foreach (Entry i in body.Items) Substitute(i, args, output);
+			output.Add(new Term(body.Term));
 		}
 
 		/// <summary>Registers the definition "left right :" (a variable name, or a function whose arguments are names).</summary>
@@ -137,20 +127,20 @@ namespace TalviMex.Manager
 			if (IsOperand(left))
 			{
 				if (!IsNameText(left.Text) || IsUnitText(left.Text))
-					throw new MathException("Only a name can be defined", TermOf(left), new List<IPrimitive> { TermOf(left), TermOf(colon) });
+					throw new MathException("Only a name can be defined", left.Term, new List<IPrimitive> { left.Term, colon.Term });
 			}
 			else if (left.Type == TermType.Function)
 			{
-				Entry[] ps = ItemsOf(left);
+				Entry[] ps = left.Items;
 				parameters = new string[ps.Length];
 				for (int i = 0; i < ps.Length; i++)
 				{
 					if (!IsOperand(ps[i]) || !IsNameText(ps[i].Text) || IsUnitText(ps[i].Text))
-						throw new MathException("A function parameter must be a name", TermOf(ps[i]), new List<IPrimitive> { TermOf(ps[i]), TermOf(left), TermOf(colon) });
+						throw new MathException("A function parameter must be a name", ps[i].Term, new List<IPrimitive> { ps[i].Term, left.Term, colon.Term });
 					parameters[i] = ps[i].Text;
 				}
 			}
-			else throw new MathException("Only a name or a function can be defined", TermOf(left), new List<IPrimitive> { TermOf(left), TermOf(colon) });
+			else throw new MathException("Only a name or a function can be defined", left.Term, new List<IPrimitive> { left.Term, colon.Term });
 
 			var body = new List<Term>();
 			Resolve(right, store, parameters == null ? null : new HashSet<string>(parameters), body);
@@ -171,14 +161,12 @@ namespace TalviMex.Manager
 
 		private static MItem ToMItem(Entry e, Store store, Dictionary<string, MItem> locals, HashSet<string> active)
 		{
-			Entry[] items = ItemsOf(e);
+			Entry[] items = e.Items;
 			if (e.Type == TermType.Bracket && items.Length == 1) return ToMItem(items[0], store, locals, active);
 			if (e.Type == TermType.Operator && e.Text == ":" && items.Length == 2)
 			{
 				Definition d = Define(e, store);
-				var lhs = new List<Term>();
-				Flatten(items[0], lhs);
-				return MItem.Node(":", TermType.Operator, FromTerms(lhs), ToMItem(d.BodyEntry, store, null, active));
+				return MItem.Node(":", TermType.Operator, ToMItem(items[0], new Store(null), null, new HashSet<string>()), ToMItem(d.BodyEntry, store, null, active));
 			}
 			if (IsOperand(e))
 			{
@@ -210,12 +198,10 @@ namespace TalviMex.Manager
 			return MItem.Node(e.Text, e.Type, args);
 		}
 
-		private static MItem FromTerms(List<Term> postfix) { return ToMItem(Entry.Create(postfix.ToArray()), new Store(null), null, new HashSet<string>()); }
-
 		// Replaces every largest constant subtree by its value.
 		private static MItem Fold(MItem m, Store store, bool foldUnits)
 		{
-			if (m.Items.Length == 0 && m.Type != TermType.Function)
+			if (m.IsLeaf)
 			{
 				if (m.Text == Pi && !m.IsNumber) return MItem.Number(System.Math.PI);
 				return m;
@@ -232,14 +218,14 @@ namespace TalviMex.Manager
 
 		private static bool IsConstant(MItem m, bool foldUnits)
 		{
-			if (m.Items.Length == 0 && m.Type != TermType.Function)
+			if (m.IsLeaf)
 			{
 				if (m.IsNumber || m.Text == Pi) return true;
 				double f;
 				double[] d;
 				return foldUnits && UnitTable.TryGet(m.Text, out f, out d);
 			}
-			if (m.Type == TermType.Function && dataFast.Has(m.Text, m.Items.Length) == false) return false;
+			if (m.Type == TermType.Function && !dataFast.Has(m.Text, m.Items.Length)) return false;
 			foreach (MItem i in m.Items) if (!IsConstant(i, foldUnits)) return false;
 			return true;
 		}
@@ -261,7 +247,7 @@ namespace TalviMex.Manager
 			TDouble d = (TDouble)value;
 			if (d.isText) return MItem.Name("\"" + d.Text + "\"");
 			MItem n = MItem.Number(d.Shown);
-			return d.Units != Constants.One ? MItem.Node("*", TermType.Operator, n, MItem.Create(d.Units)) : n;
+			return d.HasUnits ? MItem.Node("*", TermType.Operator, n, MItem.Create(d.Units)) : n;
 		}
 		#endregion
 
@@ -276,7 +262,7 @@ namespace TalviMex.Manager
 
 			public BaseEntry Eval(Entry e, Dictionary<string, BaseEntry> locals)
 			{
-				Term t = TermOf(e);
+				Term t = e.Term;
 				this.path.Add(t);
 				try
 				{
@@ -302,7 +288,7 @@ namespace TalviMex.Manager
 
 			private BaseEntry EvalCore(Entry e, Term t, Dictionary<string, BaseEntry> locals)
 			{
-				Entry[] items = ItemsOf(e);
+				Entry[] items = e.Items;
 				switch (e.Type)
 				{
 					case TermType.Bracket:
@@ -392,7 +378,7 @@ namespace TalviMex.Manager
 				if (name == Functions.Sqrt)
 				{
 					if (x.Value < 0) throw new MathException("The square root of a negative number");
-					return Arith.Checked(System.Math.Sqrt(x.Value), x.Units != Constants.One ? UnitTable.FromDims(UnitTable.Scale(dims, 0.5)) : null);
+					return Arith.Checked(System.Math.Sqrt(x.Value), x.HasUnits ? UnitTable.FromDims(UnitTable.Scale(dims, 0.5)) : null);
 				}
 				if (name == "abs") return new TDouble(System.Math.Abs(x.Value), MItem.Create(x.Units));
 				if (!UnitTable.IsZero(dims)) throw new MathException("The argument of " + name + " must not have units");
@@ -449,7 +435,7 @@ namespace TalviMex.Manager
 			private static int WholeNumber(BaseEntry a)
 			{
 				TDouble x = Arith.Scalar(a);
-				if (x.Units != Constants.One || x.Value != System.Math.Floor(x.Value) || System.Math.Abs(x.Value) > int.MaxValue)
+				if (x.HasUnits || x.Value != System.Math.Floor(x.Value) || System.Math.Abs(x.Value) > int.MaxValue)
 					throw new MathException("A whole number was expected");
 				return (int)x.Value;
 			}
@@ -459,12 +445,15 @@ namespace TalviMex.Manager
 	/// <summary>A function registry: names with their argument count (-1 = any number of arguments).</summary>
 	public class FunctionRegistry
 	{
+		/// <summary>The built-in functions of one argument (also the session's list of built-in functions).</summary>
+		internal static readonly string[] OneArgument = { "sin", "cos", "tan", "ln", "log", "exp", "abs", Functions.Sqrt };
+
 		private readonly List<KeyValuePair<int, TermInfo>> items = new List<KeyValuePair<int, TermInfo>>();
 
 		internal static FunctionRegistry CreateBuiltIns()
 		{
 			var r = new FunctionRegistry();
-			foreach (string f in new[] { "sin", "cos", "tan", "ln", "log", "exp", "abs", Functions.Sqrt }) r.Add(f, 1);
+			foreach (string f in OneArgument) r.Add(f, 1);
 			r.Add(Functions.El, 2);
 			r.Add(Functions.El, 3);
 			r.Add(Functions.Mat, -1);

@@ -27,11 +27,10 @@ namespace TalviMex.Manager
 			: base(message, element, evaluationStack) { }
 	}
 
-	/// <summary>What a Store is created from: the session whose settings apply.</summary>
+	/// <summary>What a Store is created from: the session whose settings apply (the stand-in's evaluation reads none of them).</summary>
 	public class EvaluationContext
 	{
-		public SessionProfile Profile { get; private set; }
-		public EvaluationContext(SessionProfile profile) { this.Profile = profile; }
+		public EvaluationContext(SessionProfile profile) { }
 	}
 
 	public enum OptimizationType { Numeric, Symbolic, None }

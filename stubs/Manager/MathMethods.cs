@@ -16,7 +16,8 @@ namespace TalviMex.Manager
 			return IsNumber(text, profile == null ? GlobalProfile.DecimalSymbolStandard : profile.DecimalSymbol);
 		}
 
-		private static bool IsNumber(string text, char decimalSymbol)
+		/// <summary>True for a numeric literal written with the given decimal symbol; "i" and a trailing "i" count.</summary>
+		internal static bool IsNumber(string text, char decimalSymbol)
 		{
 			if (string.IsNullOrEmpty(text)) return false;
 			if (text == "i") return true;

@@ -6,12 +6,6 @@ namespace TalviMex.Manager
 {
 	public partial class RegionEvaluable
 	{
-		private sealed class ParenNode
-		{
-			public Term Term;
-			public ParenNode[] Items;
-		}
-
 		/// <summary>
 		/// Inserts ("(", Bracket, 1) after every operand subtree that infix text needs to put in parentheses
 		/// (see NeedsParenthesis). The existing Term instances are kept. Returns true iff something was inserted.
@@ -20,24 +14,16 @@ namespace TalviMex.Manager
 		public static bool CheckForMissingParenthesis(ref Term[] terms)
 		{
 			if (terms == null || terms.Length == 0) return false;
-			var stack = new List<ParenNode>();
-			foreach (Term t in terms)
-			{
-				if (t == null) return false;
-				int n = t.ArgsCount;
-				if (n < 0 || n > stack.Count) return false;
-				var items = stack.GetRange(stack.Count - n, n).ToArray();
-				stack.RemoveRange(stack.Count - n, n);
-				stack.Add(new ParenNode { Term = t, Items = items });
-			}
+			List<Entry> roots = Entry.Roots(terms, false);
+			if (roots == null) return false;
 			var output = new List<Term>(terms.Length);
 			bool changed = false;
-			foreach (ParenNode root in stack) changed |= Emit(root, output);
+			foreach (Entry root in roots) changed |= Emit(root, output);
 			if (changed) terms = output.ToArray();
 			return changed;
 		}
 
-		private static bool Emit(ParenNode node, List<Term> output)
+		private static bool Emit(Entry node, List<Term> output)
 		{
 			bool changed = false;
 			for (int i = 0; i < node.Items.Length; i++)

@@ -180,10 +180,7 @@ namespace TalviMex.Manager
 				list.Add(new Term(child.GetAttribute("text"), (TermType)int.Parse(child.GetAttribute("type")), int.Parse(child.GetAttribute("args"))));
 			if (list.Count > 0) Terms = list.ToArray();
 		}
-	}
 
-	public partial class RegionEvaluable
-	{
 		private static IEnumerable<XmlElement> ChildTerms(XmlElement element) {
 			foreach (XmlNode node in element.ChildNodes)
 				if (node is XmlElement && node.Name == "term") yield return (XmlElement)node;

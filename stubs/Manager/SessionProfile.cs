@@ -24,7 +24,7 @@ namespace TalviMex.Manager
 		public IEnumerable<TermInfo> BuiltInFunctions {
 			get {
 				var list = new List<TermInfo>();
-				foreach (string name in new[] { "sin", "cos", "tan", "ln", "log", "exp", "abs", "sqrt" })
+				foreach (string name in FunctionRegistry.OneArgument)
 					list.Add(new TermInfo(name, new Term[] { new Term("#", TermType.String, 0) }));
 				return list;
 			}

@@ -14,13 +14,11 @@ namespace TalviMex.Manager
 
 		public Store(EvaluationContext context)
 		{
-			this.Context = context;
 			this.Action = string.Empty;
 			this.Optimization = OptimizationType.Numeric;
 			this.Scope = new StoreScope();
 		}
 
-		internal EvaluationContext Context { get; private set; }
 		/// <summary>Why the evaluation runs (e.g. "display").</summary>
 		public string Action { get; set; }
 		/// <summary>Per-evaluation fraction display override.</summary>
@@ -89,14 +87,7 @@ namespace TalviMex.Manager
 		private Definition FindUser(Term term)
 		{
 			if (term == null) return null;
-			if (term.Type == TermType.Function)
-			{
-				if (term.ArgsCount >= 0) return this.GetFunction(term.Text, term.ArgsCount);
-				foreach (string k in this.order)
-					if (this.definitions[k].Parameters != null && this.definitions[k].Name == term.Text) return this.definitions[k];
-				return null;
-			}
-			return this.GetVariable(term.Text);
+			return term.Type == TermType.Function ? this.GetFunction(term.Text, term.ArgsCount) : this.GetVariable(term.Text);
 		}
 	}
 

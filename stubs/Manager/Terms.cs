@@ -165,21 +165,29 @@ namespace TalviMex.Manager
 		{
 			if (postfix == null) throw new ArgumentNullException(nameof(postfix));
 			if (postfix.Length == 0) throw new ArgumentException("The term list is empty.", nameof(postfix));
+			List<Entry> roots = Roots(postfix, copy);
+			if (roots == null) throw new ArgumentException("The term list is not a well-formed postfix expression.", nameof(postfix));
+			if (roots.Count != 1) throw new ArgumentException("The term list holds " + roots.Count + " separate expressions.", nameof(postfix));
+			return roots[0];
+		}
+
+		/// <summary>
+		/// The trees of a postfix list, in order (on copies of the terms when copy is set, else on the very instances);
+		/// null when a term is null, has a negative argument count or lacks operands.
+		/// </summary>
+		internal static List<Entry> Roots(Term[] postfix, bool copy)
+		{
 			var stack = new List<Entry>();
-			for (int i = 0; i < postfix.Length; i++)
+			foreach (Term t in postfix)
 			{
-				Term t = postfix[i];
-				if (t == null) throw new ArgumentException("Term " + i + " is null.", nameof(postfix));
+				if (t == null || t.ArgsCount < 0 || t.ArgsCount > stack.Count) return null;
 				int n = t.ArgsCount;
-				if (n < 0) throw new ArgumentException("Term " + i + " has a negative argument count.", nameof(postfix));
-				if (n > stack.Count) throw new ArgumentException("Term " + i + " (" + t.Text + ") lacks operands.", nameof(postfix));
 				var args = new Entry[n];
 				stack.CopyTo(stack.Count - n, args, 0, n);
 				stack.RemoveRange(stack.Count - n, n);
 				stack.Add(new Entry(copy ? new Term(t) : t, args));
 			}
-			if (stack.Count != 1) throw new ArgumentException("The term list holds " + stack.Count + " separate expressions.", nameof(postfix));
-			return stack[0];
+			return stack;
 		}
 	}
 

@@ -21,34 +21,29 @@ namespace TalviMex.Manager
 		public static string ToString(Term[] postfix)
 		{
 			if (postfix == null || postfix.Length == 0) return string.Empty;
-			var stack = new List<string>();
-			var roots = new List<Term>();
-			foreach (Term t in postfix)
+			return Infix(Entry.CreateMeta(postfix));
+		}
+
+		private static string Infix(Entry e)
+		{
+			Term t = e.Term;
+			int n = e.ArgsCount;
+			var args = new string[n];
+			for (int i = 0; i < n; i++)
 			{
-				int n = System.Math.Max(t.ArgsCount, 0);
-				if (n > stack.Count) throw new ArgumentException("The term list is not a well-formed postfix expression.", nameof(postfix));
-				var args = stack.GetRange(stack.Count - n, n);
-				stack.RemoveRange(stack.Count - n, n);
-				for (int i = 0; i < n; i++)
-					if (RegionEvaluable.IsDrawnGrouped(t, i) && RegionEvaluable.NeedsParenthesis(t, i, roots[roots.Count - n + i]))
-						args[i] = "(" + args[i] + ")";
-				roots.RemoveRange(roots.Count - n, n);
-				roots.Add(t);
-				string s;
-				if (t.Type == TermType.Bracket && n == 1)
-					s = "(" + args[0] + ")";
-				else if (t.Type == TermType.Operator && n == 2)
-					s = args[0] + t.Text + args[1];
-				else if (t.Type == TermType.Operator && n == 1)
-					s = t.Text == "!" ? args[0] + t.Text : t.Text + args[0];
-				else if (n == 0 && t.Type != TermType.Function)
-					s = t.Text;
-				else
-					s = t.Text + "(" + string.Join(StandardSeparator.ToString(), args) + ")";
-				stack.Add(s);
+				args[i] = Infix(e.Items[i]);
+				if (RegionEvaluable.IsDrawnGrouped(t, i) && RegionEvaluable.NeedsParenthesis(t, i, e.Items[i].Term))
+					args[i] = "(" + args[i] + ")";
 			}
-			if (stack.Count != 1) throw new ArgumentException("The term list holds " + stack.Count + " separate expressions.", nameof(postfix));
-			return stack[0];
+			if (t.Type == TermType.Bracket && n == 1)
+				return "(" + args[0] + ")";
+			if (t.Type == TermType.Operator && n == 2)
+				return args[0] + t.Text + args[1];
+			if (t.Type == TermType.Operator && n == 1)
+				return t.Text == "!" ? args[0] + t.Text : t.Text + args[0];
+			if (n == 0 && t.Type != TermType.Function)
+				return t.Text;
+			return t.Text + "(" + string.Join(StandardSeparator.ToString(), args) + ")";
 		}
 
 		#endregion
@@ -117,8 +112,13 @@ namespace TalviMex.Manager
 			{
 				if (tokens.Count == 0) throw new FormatException("The text is empty.");
 				ParseExpression(1);
-				if (pos != tokens.Count) throw new FormatException("Unexpected '" + tokens[pos].Text + "' at " + tokens[pos].Position + ".");
+				if (pos != tokens.Count) throw Unexpected();
 				return output.ToArray();
+			}
+
+			private FormatException Unexpected()
+			{
+				return new FormatException(pos < tokens.Count ? "Unexpected '" + tokens[pos].Text + "' at " + tokens[pos].Position + "." : "Unexpected end of text.");
 			}
 
 			private bool Peek(TokenKind kind, out Token token)
@@ -132,7 +132,7 @@ namespace TalviMex.Manager
 			{
 				Token t;
 				if (!Peek(kind, out t))
-					throw new FormatException(pos < tokens.Count ? "Unexpected '" + tokens[pos].Text + "' at " + tokens[pos].Position + "." : "Unexpected end of text.");
+					throw Unexpected();
 				pos++;
 				return t;
 			}
@@ -215,7 +215,7 @@ namespace TalviMex.Manager
 						output.Add(new Term(t.Text, TermType.Variable, 0));
 				}
 				else
-					throw new FormatException(pos < tokens.Count ? "Unexpected '" + tokens[pos].Text + "' at " + tokens[pos].Position + "." : "Unexpected end of text.");
+					throw Unexpected();
 			}
 		}
 
@@ -361,8 +361,7 @@ namespace TalviMex.Manager
 				{
 					get
 					{
-						return text.Length >= 2 && text[0] == '"' && text[text.Length - 1] == '"'
-							&& caretPos >= 0 && caretPos < units.Count - 1;
+						return Computation.IsQuoted(text) && caretPos >= 0 && caretPos < units.Count - 1;
 					}
 				}
 
@@ -431,19 +430,12 @@ namespace TalviMex.Manager
 				Term t = source[i];
 				if (t == null) continue;
 				var copy = new Term(t);
-				if (fromDecimal != toDecimal && t.Type == TermType.Variable && t.ArgsCount == 0 && !string.IsNullOrEmpty(t.Text)
-					&& t.Text.IndexOf(fromDecimal) >= 0 && IsNumberWith(t.Text, fromDecimal))
+				if (fromDecimal != toDecimal && t.Type == TermType.Variable && t.ArgsCount == 0
+					&& MathMethods.IsNumber(t.Text, fromDecimal) && t.Text.IndexOf(fromDecimal) >= 0)
 					copy.Text = t.Text.Replace(fromDecimal, toDecimal);
 				result[i] = copy;
 			}
 			return result;
-		}
-
-		private static bool IsNumberWith(string text, char decimalSymbol)
-		{
-			return decimalSymbol == GlobalProfile.DecimalSymbolStandard
-				? MathMethods.IsNumber(text)
-				: MathMethods.IsNumber(text.Replace(decimalSymbol, GlobalProfile.DecimalSymbolStandard));
 		}
 
 		#endregion

@@ -17,7 +17,7 @@ namespace TalviMex.Manager
 
 		/// <summary>A postfix tail that, appended after a value in base units, converts it into this unit
 		/// (fresh Term instances on each access).</summary>
-		public Term[] BackwardRelation { get { return this.backward == null ? null : this.backward(); } }
+		public Term[] BackwardRelation { get { return this.backward(); } }
 	}
 
 	public static class UnitsManager
@@ -83,7 +83,7 @@ namespace TalviMex.Manager
 			double[] d;
 			factor = 1;
 			if ((object)m == null) return new double[Dimensions];
-			if (m.Items.Length == 0 && m.Type != TermType.Function)
+			if (m.IsLeaf)
 			{
 				if (m.Value is double) { factor = (double)m.Value; d = new double[Dimensions]; }
 				else if (!TryGet(m.Text, out factor, out d))

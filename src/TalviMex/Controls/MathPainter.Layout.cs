@@ -34,8 +34,8 @@ namespace TalviMex.Controls
 		private struct Handle
 		{
 			public int Term;
+			/// <summary>None for the input matrix's corner; an answer matrix has Right, Bottom and RightBottom.</summary>
 			public MatrixSide Side;
-			public bool Input;
 			public RectangleF R;
 		}
 
@@ -57,16 +57,18 @@ namespace TalviMex.Controls
 		private readonly List<Handle> handles = new List<Handle>();
 		private readonly DrawMemory origin = new DrawMemory("#", TermType.Variable);
 
-		private Term[] laidStd;
 		private DrawMemory[] laidMem;
 		private MathAnswer lastAnswer;
 		private bool lastVisible = true;
-		private float lastMiddle, lastBase;
 		private PaintContext lctx;
 		private bool cf;
 		private float fs = 12f;
-		private int answerRoot = -1;
 		private int anchor = -1;
+
+		/// <summary>The root of the answer, or -1.</summary>
+		private int AnswerRoot { get { return this.AnswerLength > 0 ? this.UnitsStart - 1 : -1; } }
+		/// <summary>True when the layout belongs to the current merge.</summary>
+		private bool IsLaidOut { get { return object.ReferenceEquals(this.laidMem, this.mem); } }
 
 		#region Layout
 		public System.Drawing.Size PrepareForPaint(MathRegion region, PaintContext ctx, Term[] input, MathAnswer answer, Term[] units, bool inputDataVisibility, int watch,
@@ -75,22 +77,18 @@ namespace TalviMex.Controls
 			this.lastAnswer = answer;
 			this.lastVisible = inputDataVisibility;
 			if (font != null) this.fs = font.Size;
-			SizeF s = this.DoLayout(ctx);
-			middleLine = this.lastMiddle;
-			baseLine = this.lastBase;
+			SizeF s = this.DoLayout(ctx, out middleLine);
+			baseLine = middleLine + this.fs * 0.35f;
 			return new System.Drawing.Size((int)System.Math.Ceiling(s.Width), (int)System.Math.Ceiling(s.Height));
 		}
 
-		/// <summary>True when the cached layout belongs to the current merge; lays it out again with ctx if not.</summary>
-		private bool EnsureLayout(PaintContext ctx) {
-			if (this.mem == null || this.standard == null) return false;
-			if (object.ReferenceEquals(this.laidStd, this.standard) && object.ReferenceEquals(this.laidMem, this.mem) && this.box.Length == this.mem.Length) return true;
-			if (ctx == null || this.mem.Length != this.standard.Length) return false;
-			this.DoLayout(ctx);
-			return true;
+		/// <summary>Lays the current merge out with ctx unless that is done already.</summary>
+		private void EnsureLayout(PaintContext ctx) {
+			if (!this.IsLaidOut) this.DoLayout(ctx, out _);
 		}
 
-		private SizeF DoLayout(PaintContext ctx) {
+		/// <summary>Lays out the merged list; middleLine is the main axis of the first line.</summary>
+		private SizeF DoLayout(PaintContext ctx, out float middleLine) {
 			int n = this.mem.Length;
 			this.lctx = ctx;
 			this.cf = false;
@@ -100,21 +98,20 @@ namespace TalviMex.Controls
 			this.handles.Clear();
 			for (int i = 0; i < n; i++) { this.mem[i].IsHidden = false; this.mem[i].HiddenRows = this.mem[i].HiddenCols = 0; }
 			// Hidden input: the input and "=" are not drawn, only the result after them.
-			if (!this.lastVisible && this.AnswerLength > 0 && n > 0 && this.standard[n - 1].Text == "=") {
-				for (int i = 0; i < this.InputLength && i < n; i++) this.mem[i].IsHidden = true;
+			if (!this.lastVisible && this.AnswerLength > 0) {
+				for (int i = 0; i < this.InputLength; i++) this.mem[i].IsHidden = true;
 				this.mem[n - 1].IsHidden = true;
 			}
-			this.answerRoot = this.AnswerLength > 0 && this.AnswerStart + this.AnswerLength - 1 < n ? this.AnswerStart + this.AnswerLength - 1 : -1;
-			int r, c;
-			if (this.answerRoot >= 0 && this.lastAnswer != null && this.TryMatShape(this.answerRoot, out r, out c) && this.lastAnswer.MatrixSizeOriginal != System.Drawing.Size.Empty) {
-				this.mem[this.answerRoot].HiddenRows = System.Math.Max(0, this.lastAnswer.MatrixSizeOriginal.Height - r);
-				this.mem[this.answerRoot].HiddenCols = System.Math.Max(0, this.lastAnswer.MatrixSizeOriginal.Width - c);
+			int answerRoot = this.AnswerRoot, r, c;
+			if (answerRoot >= 0 && this.lastAnswer != null && this.TryMatShape(answerRoot, out r, out c) && this.lastAnswer.MatrixSizeOriginal != System.Drawing.Size.Empty) {
+				this.mem[answerRoot].HiddenRows = System.Math.Max(0, this.lastAnswer.MatrixSizeOriginal.Height - r);
+				this.mem[answerRoot].HiddenCols = System.Math.Max(0, this.lastAnswer.MatrixSizeOriginal.Width - c);
 			}
 			// Roots left to right (one, unless the list is malformed).
 			List<Item> row = new List<Item>();
 			List<int> roots = new List<int>();
 			for (int i = 0; i < n; i++) {
-				if (i < this.parent.Length && this.parent[i] != i) continue;
+				if (this.parent[i] != i) continue;
 				this.Lay(i);
 				roots.Add(i);
 				if (this.lw[i] <= 0) continue;
@@ -129,15 +126,11 @@ namespace TalviMex.Controls
 				right = System.Math.Max(right, this.box[i].Right);
 				bottom = System.Math.Max(bottom, this.box[i].Bottom);
 			}
-			if (ctx != null) ctx.ContainsFields = this.cf;
-			this.lastMiddle = Margin + ax;
-			this.lastBase = this.lastMiddle + this.fs * 0.35f;
-			this.laidStd = this.standard;
+			ctx.ContainsFields = this.cf;
+			middleLine = Margin + ax;
 			this.laidMem = this.mem;
 			return new SizeF(right + Margin + 1, System.Math.Max(bottom, this.fs) + Margin + 1);
 		}
-
-		private int[] Kids(int i) { return this.mem[i].pm ?? new int[0]; }
 
 		private void HideSubtree(int i) {
 			if (i < 0 || i >= this.mem.Length) return;
@@ -147,7 +140,7 @@ namespace TalviMex.Controls
 		/// <summary>A sized function whose rows and cols are whole numbers that match its cells.</summary>
 		private bool TryMatShape(int i, out int r, out int c) {
 			r = c = 0;
-			int[] pm = this.Kids(i);
+			int[] pm = this.mem[i].pm;
 			if (this.mem[i].Type != TermType.Function || !GlobalProfile.IsResizableFunction(this.mem[i].Text) || pm.Length < 3) return false;
 			if (!int.TryParse(this.user[pm[pm.Length - 2]].Text, out r) || !int.TryParse(this.user[pm[pm.Length - 1]].Text, out c)) return false;
 			return r > 0 && c > 0 && r * c == pm.Length - 2;
@@ -155,7 +148,7 @@ namespace TalviMex.Controls
 
 		private void Lay(int i) {
 			DrawMemory m = this.mem[i];
-			int[] pm = this.Kids(i);
+			int[] pm = m.pm;
 			m.Location = PointF.Empty; m.Size = SizeF.Empty; m.AltLoc = PointF.Empty;
 			m.Duplicate = false; m.BreakIndex = false; m.FunctionTextBounds = RectangleF.Empty;
 			this.tx[i] = -1;
@@ -227,6 +220,7 @@ namespace TalviMex.Controls
 		private static Item MarkItem(MarkKind kind, string text, float w, float h, float a) {
 			return new Item { Mark = new Mark { Kind = kind, Text = text }, W = w, H = h, A = a };
 		}
+		private Item ParenItem(string text, float h, float a) { return MarkItem(MarkKind.Paren, text, this.lctx.MeasureParenthesis(h, text).Width, h, a); }
 		private Item TextItem(string text) {
 			SizeF s = this.lctx.MeasureString(text, this.lctx.NormalFont);
 			return MarkItem(MarkKind.Text, text, s.Width, s.Height, s.Height / 2f);
@@ -335,8 +329,7 @@ namespace TalviMex.Controls
 
 		private void LayBracket(int i, int a) {
 			float h = this.lh[a] + 2f, ax;
-			List<Item> row = new List<Item> { MarkItem(MarkKind.Paren, "(", this.lctx.MeasureParenthesis(h, "(").Width, h, this.la[a] + 1f), Gap(1), this.Child(a), Gap(1),
-				MarkItem(MarkKind.Paren, ")", this.lctx.MeasureParenthesis(h, ")").Width, h, this.la[a] + 1f) };
+			List<Item> row = new List<Item> { this.ParenItem("(", h, this.la[a] + 1f), Gap(1), this.Child(a), Gap(1), this.ParenItem(")", h, this.la[a] + 1f) };
 			this.SetSize(i, this.Arrange(i, row, 0, 0, out ax), ax);
 			this.mem[i].Size = new SizeF(this.lw[i], this.lh[i]);
 		}
@@ -349,13 +342,13 @@ namespace TalviMex.Controls
 			float asc = ns.Height / 2f, desc = ns.Height / 2f;
 			foreach (int k in pm) { asc = System.Math.Max(asc, this.la[k]); desc = System.Math.Max(desc, this.lh[k] - this.la[k]); }
 			float h = asc + desc + 2f;
-			List<Item> row = new List<Item> { new Item { Own = 1, W = ns.Width, H = ns.Height, A = center }, MarkItem(MarkKind.Paren, "(", 5f, h, asc + 1f), Gap(1) };
+			List<Item> row = new List<Item> { new Item { Own = 1, W = ns.Width, H = ns.Height, A = center }, this.ParenItem("(", h, asc + 1f), Gap(1) };
 			for (int k = 0; k < pm.Length; k++) {
 				if (k > 0) row.Add(this.TextItem(this.sessionProfile.ArgumentsSeparator + " "));
 				row.Add(this.Child(pm[k]));
 			}
 			row.Add(Gap(1));
-			row.Add(MarkItem(MarkKind.Paren, ")", 5f, h, asc + 1f));
+			row.Add(this.ParenItem(")", h, asc + 1f));
 			this.SetSize(i, this.Arrange(i, row, 0, 0, out ax), ax);
 			m.FunctionTextBounds = new RectangleF(m.Location, m.Size);
 		}
@@ -392,7 +385,7 @@ namespace TalviMex.Controls
 
 		private void LayMatrix(int i, int rows, int cols) {
 			DrawMemory m = this.mem[i];
-			int[] pm = this.Kids(i);
+			int[] pm = m.pm;
 			float gx = this.fs * 0.8f, gy = 2f, pad = 7f;
 			float[] cw = new float[cols], asc = new float[rows], desc = new float[rows];
 			for (int r = 0; r < rows; r++) {
@@ -444,26 +437,26 @@ namespace TalviMex.Controls
 			if (m.Duplicate) m.AltLoc = new PointF(m.AltLoc.X + ox, m.AltLoc.Y + oy);
 			if (!m.FunctionTextBounds.IsEmpty) m.FunctionTextBounds.Offset(ox, oy);
 			if (this.marks[i] != null) foreach (Mark mk in this.marks[i]) mk.R.Offset(ox, oy);
-			foreach (int k in this.Kids(i)) this.Place(k, ox + this.rel[k].X, oy + this.rel[k].Y);
+			foreach (int k in m.pm) this.Place(k, ox + this.rel[k].X, oy + this.rel[k].Y);
 			int r, c;
 			if (m.IsHidden || !this.TryMatShape(i, out r, out c)) return;
 			RectangleF b = this.box[i];
-			if (i < this.InputLength) this.AddHandle(i, MatrixSide.None, true, b.Right, b.Bottom);
-			else if (i == this.answerRoot) {
-				this.AddHandle(i, MatrixSide.Right, false, b.Right, b.Y + b.Height / 2f);
-				this.AddHandle(i, MatrixSide.Bottom, false, b.X + b.Width / 2f, b.Bottom);
-				this.AddHandle(i, MatrixSide.RightBottom, false, b.Right, b.Bottom);
+			if (i < this.InputLength) this.AddHandle(i, MatrixSide.None, b.Right, b.Bottom);
+			else if (i == this.AnswerRoot) {
+				this.AddHandle(i, MatrixSide.Right, b.Right, b.Y + b.Height / 2f);
+				this.AddHandle(i, MatrixSide.Bottom, b.X + b.Width / 2f, b.Bottom);
+				this.AddHandle(i, MatrixSide.RightBottom, b.Right, b.Bottom);
 			}
 		}
 
-		private void AddHandle(int i, MatrixSide side, bool input, float x, float y) {
-			this.handles.Add(new Handle { Term = i, Side = side, Input = input, R = new RectangleF(x - 3f, y - 3f, 6f, 6f) });
+		private void AddHandle(int i, MatrixSide side, float x, float y) {
+			this.handles.Add(new Handle { Term = i, Side = side, R = new RectangleF(x - 3f, y - 3f, 6f, 6f) });
 		}
 		#endregion
 
 		#region Paint
 		public void Paint(MathRegion region, PaintContext ctx, int[] watch, int[] sel, ref int lc, int errorTerm, bool focused) {
-			if (ctx == null || !this.EnsureLayout(ctx)) return;
+			this.EnsureLayout(ctx);
 			int n = this.mem.Length;
 			// Selection, then the rename set, under the text.
 			if (sel != null && sel.Length > 1 && sel[0] > -1 && sel[1] >= sel[0] && sel[1] < n) {
@@ -481,7 +474,7 @@ namespace TalviMex.Controls
 				if (m.IsHidden) continue;
 				bool err = i == errorTerm;
 				int slot = err ? PaintContext.ErrorSlot : PaintContext.TextSlot;
-				if (this.Kids(i).Length == 0) {
+				if (m.ArgsCount == 0) {
 					if (m.Text == "#") {
 						float w = m.Size.Width, h = m.Size.Height;
 						ctx.CustomDrawRectangle(err ? slot : PaintContext.PlaceholderSlot, m.Location.X + w * 0.15f, m.Location.Y + h * 0.2f, w * 0.7f, h * 0.6f, this.origin);
@@ -504,7 +497,7 @@ namespace TalviMex.Controls
 					ctx.CustomLineDrawing(PaintContext.CaretSlot, cr.X, cr.Y, cr.X, cr.Bottom, this.origin);
 					if (this.IsSpecCharsMode) ctx.CustomLineDrawing(PaintContext.CaretSlot, cr.X + 1f, cr.Y, cr.X + 1f, cr.Bottom, this.origin);
 					// The subtree the next operator applies to is underlined.
-					if (this.Kids(watch[0]).Length > 0 && !this.InName(watch)) {
+					if (this.mem[watch[0]].ArgsCount > 0 && !this.InName(watch)) {
 						RectangleF b = this.box[watch[0]];
 						ctx.CustomLineDrawing(PaintContext.HighlightSlot, b.X, b.Bottom + 1f, b.Right, b.Bottom + 1f, this.origin);
 					}
@@ -544,12 +537,12 @@ namespace TalviMex.Controls
 
 		public bool TryGetCurrentCursorLocation(int[] indexes, out RectangleF caret) {
 			caret = RectangleF.Empty;
-			if (indexes == null || indexes.Length < 2 || !this.EnsureLayout(null) || indexes[0] < 0 || indexes[0] >= this.mem.Length) return false;
+			if (indexes == null || indexes.Length < 2 || !this.IsLaidOut || indexes[0] < 0 || indexes[0] >= this.mem.Length) return false;
 			int i = indexes[0];
 			DrawMemory m = this.mem[i];
 			if (m.IsHidden) return false;
-			if ((this.Kids(i).Length == 0 || this.InName(indexes)) && this.charX[i] != null) {
-				RectangleF g = this.Kids(i).Length == 0 ? new RectangleF(m.Location, m.Size) : m.FunctionTextBounds;
+			if ((m.ArgsCount == 0 || this.InName(indexes)) && this.charX[i] != null) {
+				RectangleF g = m.ArgsCount == 0 ? new RectangleF(m.Location, m.Size) : m.FunctionTextBounds;
 				float[] xs = this.charX[i];
 				int k = System.Math.Max(0, System.Math.Min(xs.Length - 1, indexes[1] + 1));
 				caret = new RectangleF(g.X + xs[k], g.Y, 1f, g.Height);
@@ -568,7 +561,7 @@ namespace TalviMex.Controls
 			for (int i = 0; i < this.mem.Length; i++) {
 				DrawMemory m = this.mem[i];
 				if (m.IsHidden || this.charX[i] == null) continue;
-				RectangleF g = this.Kids(i).Length == 0 ? new RectangleF(m.Location, m.Size) : m.FunctionTextBounds;
+				RectangleF g = m.ArgsCount == 0 ? new RectangleF(m.Location, m.Size) : m.FunctionTextBounds;
 				if (g.IsEmpty) continue;
 				float dx = System.Math.Max(0, System.Math.Max(g.Left - p.X, p.X - g.Right));
 				float dy = System.Math.Max(0, System.Math.Max(g.Top - p.Y, p.Y - g.Bottom));
@@ -587,21 +580,18 @@ namespace TalviMex.Controls
 			changeDimention = -1;
 			matrix = false;
 			outputOrigin = MatrixSide.None;
-			if (!this.EnsureLayout(ctx)) {
-				curTerm = new int[] { 0, -1 };
-				this.anchor = 0;
-				return;
-			}
+			this.EnsureLayout(ctx);
 			PointF p = new PointF(e.X, e.Y);
 			foreach (Handle hd in this.handles) {
 				RectangleF r = hd.R;
 				r.Inflate(2f, 2f);
 				if (!r.Contains(p)) continue;
 				changeDimention = hd.Term;
-				matrix = hd.Input;
+				matrix = hd.Side == MatrixSide.None;
 				outputOrigin = hd.Side;
 				lastCheck = p;
-				curTerm = new int[] { hd.Term, this.charX[hd.Term] != null ? this.charX[hd.Term].Length - 1 : TermsConverter.GetManager(this.sessionProfile, true).GetFor(this.user[hd.Term], -1).Count };
+				// A matrix has no caret offsets of its own: the caret goes to its right edge.
+				curTerm = new int[] { hd.Term, TermsConverter.GetManager(this.sessionProfile, true).GetFor(this.user[hd.Term], -1).Count };
 				this.anchor = hd.Term;
 				return;
 			}
@@ -610,7 +600,8 @@ namespace TalviMex.Controls
 		}
 
 		public bool MouseMoveHandler(MouseEventOptions e, int[] sel, int[] watch, PaintContext ctx) {
-			if (!this.EnsureLayout(ctx) || sel == null || sel.Length < 2) return false;
+			this.EnsureLayout(ctx);
+			if (sel == null || sel.Length < 2) return false;
 			int[] h = this.Hit(new PointF(e.X, e.Y));
 			int a = this.anchor >= 0 && this.anchor < this.mem.Length ? this.anchor : (watch != null && watch[0] >= 0 && watch[0] < this.mem.Length ? watch[0] : h[0]);
 			int[] ns = new int[] { System.Math.Min(a, h[0]), System.Math.Max(a, h[0]) };
@@ -622,7 +613,8 @@ namespace TalviMex.Controls
 		}
 
 		public void UpdateSelection(MouseEventOptions e1, MouseEventOptions e2, int[] sel, int[] watch, PaintContext ctx) {
-			if (!this.EnsureLayout(ctx) || sel == null || sel.Length < 2) return;
+			this.EnsureLayout(ctx);
+			if (sel == null || sel.Length < 2) return;
 			int[] h1 = this.Hit(new PointF(e1.X, e1.Y)), h2 = this.Hit(new PointF(e2.X, e2.Y));
 			int[] ns = new int[] { System.Math.Min(h1[0], h2[0]), System.Math.Max(h1[0], h2[0]) };
 			this.Selector(ns);

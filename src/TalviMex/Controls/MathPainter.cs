@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using TalviMex.Manager;
 
@@ -16,15 +15,15 @@ namespace TalviMex.Controls
 		/// <summary>Merged list in user form, index-aligned with standard.</summary>
 		private Term[] user = new Term[0];
 		/// <summary>One entry per merged term; mem[i].pm holds the root indexes of its arguments, left to right.</summary>
-		internal DrawMemory[] mem = new DrawMemory[0];
+		private DrawMemory[] mem = new DrawMemory[0];
 		/// <summary>Parent index of each merged term; a root holds its own index.</summary>
 		private int[] parent = new int[0];
-		/// <summary>The input is [0, InputLength); an answer, when there is one, is [AnswerStart, AnswerStart + AnswerLength),
-		/// the units [UnitsStart, UnitsStart + UnitsLength), then "@" and "=" close the list.</summary>
-		internal int InputLength, AnswerStart, AnswerLength, UnitsStart, UnitsLength;
-		/// <summary>Caret term index handed to the last merge, or -1.</summary>
-		internal int WatchHint = -1;
+		/// <summary>The input is [0, InputLength); an answer, when there is one, is the next AnswerLength terms,
+		/// the units the UnitsLength terms from UnitsStart, then "@" and "=" close the list.</summary>
+		private int InputLength, AnswerLength, UnitsLength;
 		private SessionProfile sessionProfile;
+
+		private int UnitsStart { get { return this.InputLength + this.AnswerLength; } }
 
 		public bool IsReady { get; private set; }
 		public bool IsEdited { get; set; }
@@ -36,7 +35,8 @@ namespace TalviMex.Controls
 		/// <summary>
 		/// Merges input, answer and units into one postfix list ("input answer units @ =" when
 		/// there is an answer, else the input alone) and rebuilds the tree. The list is built in
-		/// locals first, so a reader never sees half of a merge.
+		/// locals first, so a reader never sees half of a merge. The painter has no use for the
+		/// caret term (watch) the region hands over.
 		/// </summary>
 		public void MergeEquation(SessionProfile sp, Term[] input, MathAnswer answer, Term[] units, int watch) {
 			Term[] answerTerms = !answer.IsEmpty ? answer.Terms : null;
@@ -53,31 +53,16 @@ namespace TalviMex.Controls
 			Term[] std = list.ToArray();
 			Term[] usr = TermsConverter.ToUser(sp, std);
 
+			int[] par;
+			int[][] args = Tree(usr, out par);
 			var m = new DrawMemory[usr.Length];
-			var par = new int[usr.Length];
-			var stack = new Stack<int>();
-			for (int i = 0; i < usr.Length; i++) {
-				// A term short of arguments takes what the stack holds, so a malformed list
-				// still gives contiguous subtrees.
-				int n = System.Math.Min(System.Math.Max(usr[i].ArgsCount, 0), stack.Count);
-				int[] pm = new int[n];
-				for (int k = n - 1; k >= 0; k--) {
-					pm[k] = stack.Pop();
-					par[pm[k]] = i;
-				}
-				par[i] = i;
-				stack.Push(i);
-				m[i] = new DrawMemory(usr[i].Text, usr[i].Type) { pm = pm };
-				m[i].IsCommonFunction = IsCommonFunctionTerm(usr[i]);
-			}
+			for (int i = 0; i < usr.Length; i++)
+				m[i] = new DrawMemory(usr[i].Text, usr[i].Type) { pm = args[i], IsCommonFunction = IsCommonFunctionTerm(usr[i]) };
 
 			sessionProfile = sp;
 			InputLength = input.Length;
-			AnswerStart = input.Length;
 			AnswerLength = answerLength;
-			UnitsStart = input.Length + answerLength;
 			UnitsLength = unitsLength;
-			WatchHint = watch;
 			standard = std;
 			user = usr;
 			parent = par;
@@ -179,6 +164,27 @@ namespace TalviMex.Controls
 			sel[1] = r;
 		}
 
+		/// <summary>
+		/// Walks a postfix list: the argument roots of every term, left to right, and the parent
+		/// of every term (a root holds its own index). A term short of arguments takes what the
+		/// stack holds, so a malformed list still gives contiguous subtrees.
+		/// </summary>
+		internal static int[][] Tree(Term[] terms, out int[] parent) {
+			var args = new int[terms.Length][];
+			parent = new int[terms.Length];
+			var stack = new Stack<int>();
+			for (int i = 0; i < terms.Length; i++) {
+				int n = System.Math.Min(System.Math.Max(terms[i].ArgsCount, 0), stack.Count);
+				args[i] = new int[n];
+				for (int k = n - 1; k >= 0; k--) {
+					args[i][k] = stack.Pop();
+					parent[args[i][k]] = i;
+				}
+				parent[i] = i;
+				stack.Push(i);
+			}
+			return args;
+		}
 		private static bool IsCommonFunctionTerm(Term term) {
 			if (term.Type != TermType.Function) return false;
 			string name = term.Text;

@@ -112,14 +112,8 @@ namespace TalviMex.Controls
 		/// line before that operator's right operand. The terms themselves stay as they are.
 		/// </summary>
 		public static Term[] BreakEquation(List<int> breakIndex, Term[] terms, int[] watch) {
-			// Parent of every term, from the postfix stack.
-			int[] parent = new int[terms.Length];
-			Stack<int> stack = new Stack<int>();
-			for (int i = 0; i < terms.Length; i++) {
-				parent[i] = i;
-				for (int k = 0; k < terms[i].ArgsCount && stack.Count > 0; k++) parent[stack.Pop()] = i;
-				stack.Push(i);
-			}
+			int[] parent;
+			MathPainter.Tree(terms, out parent);
 			int child = watch[0];
 			for (int p = parent[child]; p != child; child = p, p = parent[p]) {
 				if (terms[p].Type == TermType.Operator && terms[p].ArgsCount == 2 && terms[p].Text != "/" && terms[p].Text != "^" && child != p - 1) {

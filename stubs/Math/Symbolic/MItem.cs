@@ -159,13 +159,13 @@ namespace TalviMex.Math.Symbolic
 		{
 			string s;
 			if (this.IsNumber) s = NumberFormat.Roundtrip(((double)this.Value));
-			else if (this.items.Length == 0 && this.Type != TermType.Function) s = this.Text;
+			else if (this.IsLeaf) s = this.Text;
 			else if (this.Type == TermType.Bracket) s = "(" + this.items[0] + ")";
 			else if (this.Type == TermType.Operator && this.items.Length == 1)
 				s = this.Text == "!" ? Wrap(this.items[0], 11) + "!" : this.Text + Wrap(this.items[0], 11);
 			else if (this.Type == TermType.Operator && this.items.Length == 2)
 			{
-				int p = Priority(this.Text);
+				int p = MathMethods.Priority(this.Text, ';');
 				s = Wrap(this.items[0], p) + this.Text + Wrap(this.items[1], this.Text == "^" ? p : p + 1);
 			}
 			else
@@ -183,22 +183,8 @@ namespace TalviMex.Math.Symbolic
 		{
 			string s = m.ToString();
 			bool negativeNumber = m.IsNumber && (double)m.Value < 0;
-			if ((m.Type == TermType.Operator && m.items.Length > 0 && Priority(m.Text) < parentPriority) || negativeNumber) return "(" + s + ")";
+			if ((m.Type == TermType.Operator && m.items.Length > 0 && MathMethods.Priority(m.Text, ';') < parentPriority) || negativeNumber) return "(" + s + ")";
 			return s;
-		}
-
-		private static int Priority(string op)
-		{
-			switch (op)
-			{
-				case ":": return 1;
-				case "=": case "≡": return 2;
-				case "<": case ">": case "≤": case "≥": case "≠": return 3;
-				case "+": case "-": return 8;
-				case "*": case "/": return 9;
-				case "^": return 10;
-				default: return 11;
-			}
 		}
 	}
 }

@@ -185,14 +185,26 @@ namespace TalviMex.Tests
 
 		[Fact]
 		public void Job18_PreviousCharacter() {
-			List<MathRegion> r = Host.Sheet("ab:5", "αb:7", "ab=");
-			IRegionWithEditableText text = r[2];
-			r[2].CurrentTermIndexes = new[] { 0, 0 };
+			MathRegion typed = Host.NewRegion(Host.NewWorksheet()).Type("ab");
+			IRegionWithEditableText text = typed;
 			char letter;
+			Assert.True(text.TryGetPreviousChar(out letter));
+			Assert.Equal('b', letter);
+			Assert.True(text.SetPreviousChar('β'));
+			Assert.Equal("aβ", typed.ToString());
+			Assert.Equal("aβc", typed.Type("c").ToString());
+
+			Worksheet w = Host.NewWorksheet();
+			MathRegion defined = Host.NewRegion(w).Type("αb:7{ENTER}");
+			w.Evaluate();
+			MathRegion next = Host.NewRegion(w).Type("ab{LEFT}");
+			text = next;
 			Assert.True(text.TryGetPreviousChar(out letter));
 			Assert.Equal('a', letter);
 			Assert.True(text.SetPreviousChar('α'));
-			Assert.Equal("αb=7@#", r[2].ToString());
+			next.Type("=");
+			w.Evaluate();
+			Assert.Equal(new[] { "αb:7", "αb=7@#" }, new[] { defined.ToString(), next.ToString() });
 		}
 
 		[Fact]

@@ -73,10 +73,11 @@ namespace TalviMex.Controls
 			return standard;
 		}
 		/// <summary>
-		/// A fresh copy on every call: the editor changes the terms it gets.
+		/// A fresh user-form copy of the terms as they are now (a term changed in place since the
+		/// last merge included): the editor changes the terms it gets.
 		/// </summary>
 		public Term[] GetTermsUser() {
-			return Copy(user);
+			return TermsConverter.ToUser(sessionProfile, standard);
 		}
 		/// <summary>
 		/// The smallest index of the subtree rooted at index; an index outside the list is
@@ -190,11 +191,6 @@ namespace TalviMex.Controls
 			string name = term.Text;
 			return name != Functions.Sqrt && name != Functions.El && name != Functions.Line
 				&& !GlobalProfile.IsResizableFunction(name);
-		}
-		private static Term[] Copy(Term[] terms) {
-			var copy = new Term[terms.Length];
-			for (int i = 0; i < terms.Length; i++) copy[i] = new Term(terms[i]);
-			return copy;
 		}
 	}
 }

@@ -128,6 +128,8 @@ namespace TalviMex.Tests
 			Assert.Equal("x 2 +", placed.Postfix()); // activated: the answer is cleared
 			placed.Terms = T("x 5 'm @ =");
 			Assert.Equal("x=5@'m", placed.ToString());
+			placed.Terms = T("# # @");
+			Assert.Equal("#", placed.Postfix()); // units without "=": the input is the left side
 			placed.Terms = T("y");
 			Assert.Equal("y", placed.Postfix());
 		}

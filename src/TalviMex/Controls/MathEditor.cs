@@ -246,7 +246,7 @@ namespace TalviMex.Controls
 					// Without shift, a left move with a selection just collapses it to its left
 					// edge.
 					if (sel[0] != -1) {
-						if (watch[0] < sel[0]) watch[0] = sel[0];
+						if (watch[0] > sel[0]) watch[0] = sel[0];
 						watch[1] = -1;
 						sel[0] = sel[1] = -1;
 						return true;
@@ -1045,7 +1045,7 @@ namespace TalviMex.Controls
 							newTerms[i++] = new Term(defArgs[j]);
 						}
 						newTerms[i++] = ins;
-						for (;i<newTerms.Length;i++) newTerms[i] = terms[i-ins.ArgsCount];
+						for (;i<newTerms.Length;i++) newTerms[i] = terms[i-defArgs.Length];
 						if (terms[watch[0]].Text != "#" && defArgs.Length > 1) {
 							watch[0] += 1;
 							watch[1] = 0;

@@ -39,6 +39,9 @@ namespace TalviMex.Controls
 		private bool userWillDefine;
 		private float middleLine;
 		private float baseLine;
+		// The bitmap under measureGraphics, held as long as it.
+		private Bitmap measureBitmap;
+		private IGraphics measureGraphics;
 
 		// Slots as numbered in PaintContext: text, selection, error, caret, highlight, handle, placeholder.
 		private ColorBrush[] brush {

@@ -471,6 +471,7 @@ namespace TalviMex.Controls
 					}
 					else
 					{
+						mem.Origin = TermOrigin.None;
 						SessionProfile.BuiltInVarInfo[] builtInSpecialVariables = SessionProfile.BuiltInSpecialVariables;
 						foreach (SessionProfile.BuiltInVarInfo builtInVarInfo in builtInSpecialVariables)
 						{
@@ -482,8 +483,7 @@ namespace TalviMex.Controls
 								break;
 							}
 						}
-						// The origin is set to UserDefined only when it is still None. An origin
-						// left over from an earlier measurement therefore stays as it is.
+						// The origin is set to UserDefined when no special variable matched.
 						if (mem.Origin == TermOrigin.None)
 						{
 							mem.Origin = TermOrigin.UserDefined;

@@ -237,7 +237,7 @@ namespace TalviMex.Controls
 				if (this.changeDimention > -1) {
 					if (this.outputOrigin != MatrixSide.None) {
 						int afirst = this.Painter.FirstElement(this.changeDimention);
-						SizeF asz; using (var bmp = Graphics.Specifics.CreateBitmap(1, 1)) using (var gr = Graphics.Specifics.GraphicsFromBitmap(bmp)) asz = gr.MeasureString(this.Terms[afirst].Text, base.Font);
+						SizeF asz = this.MeasureGraphics.MeasureString(this.Terms[afirst].Text, base.Font);
 						// Drags smaller than one cell plus one pixel in either direction are
 						// ignored, so the clip only changes once the pointer has moved a whole
 						// element.
@@ -280,7 +280,7 @@ namespace TalviMex.Controls
 						this.Invalidate();
 					}
 					else {
-						SizeF dsz; using (var bmp = Graphics.Specifics.CreateBitmap(1, 1)) using (var gr = Graphics.Specifics.GraphicsFromBitmap(bmp)) dsz = gr.MeasureString("#", base.Font);
+						SizeF dsz = this.MeasureGraphics.MeasureString("#", base.Font);
 						if (e.X <= this.lastCheck.X + (int)dsz.Width + 1 && e.X >= this.lastCheck.X - (int)dsz.Width - 1 && e.Y <= this.lastCheck.Y + (int)dsz.Height + 1 && e.Y >= this.lastCheck.Y - (int)dsz.Height - 1)
 							return;
 						// Row and column steps are integer divisions of the drag distance by the
@@ -354,9 +354,12 @@ namespace TalviMex.Controls
 		}
 		#endregion
 		#region Painter
+		// The region measures on its own 1x1 bitmap, made once.
+		private IGraphics MeasureGraphics {
+			get { return this.measureGraphics ?? (this.measureGraphics = Graphics.Specifics.GraphicsFromBitmap(this.measureBitmap = Graphics.Specifics.CreateBitmap(1, 1))); }
+		}
 		private PaintContext GetPaintContext(RectangleF r, IGraphics g = null) {
-			// Without a given graphics the region measures on its own 1x1 bitmap, made once.
-			if (g == null) g = this.measureGraphics ?? (this.measureGraphics = Graphics.Specifics.GraphicsFromBitmap(this.measureBitmap = Graphics.Specifics.CreateBitmap(1, 1)));
+			if (g == null) g = this.MeasureGraphics;
 			return new PaintContext(this.SessionProfile, this.brush, this.pen, this.LastStore, this.CurrentMetaContext, r)
 				{
 					Graphics = g,

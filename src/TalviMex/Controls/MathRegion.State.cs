@@ -80,16 +80,6 @@ namespace TalviMex.Controls
 		}
 	}
 
-	public partial class PaintContext
-	{
-		public const int TextSlot = 0, SelectionSlot = 1, ErrorSlot = 2, CaretSlot = 3, HighlightSlot = 4, HandleSlot = 5, PlaceholderSlot = 6;
-
-		private readonly ColorBrush[] brush;
-		private readonly ColorPen[] pen;
-
-		public IGraphics Graphics { get; set; }
-	}
-
 	/// <summary>The handle of an answer matrix that is dragged.</summary>
 	public enum MatrixSide
 	{

@@ -9,8 +9,20 @@ using System.Linq;
 
 namespace TalviMex.Controls
 {
-	public partial class PaintContext
+	public class PaintContext
 	{
+		public const int TextSlot = 0, SelectionSlot = 1, ErrorSlot = 2, CaretSlot = 3, HighlightSlot = 4, HandleSlot = 5, PlaceholderSlot = 6;
+
+		private readonly ColorBrush[] brush;
+
+		private readonly ColorPen[] pen;
+
+		public IGraphics Graphics
+		{
+			get;
+			set;
+		}
+
 		private TalviMex.Drawing.FontInfo DefaultFont;
 
 		private TalviMex.Drawing.FontInfo DefaultIndexFont;
@@ -848,9 +860,9 @@ namespace TalviMex.Controls
 			Graphics.FillRectangle(brush[brushNo], ClipRectangle.X + mem.Location.X + x1, ClipRectangle.Y + mem.Location.Y + y1, x2, y2);
 			if (mem.Duplicate)
 			{
-				// The duplicate copy always uses brush slot 0 rather than brushNo. The same holds
+				// The duplicate copy always uses the text slot rather than brushNo. The same holds
 				// for the other shape helpers below.
-				Graphics.FillRectangle(brush[0], ClipRectangle.X + mem.AltLoc.X + x1, ClipRectangle.Y + mem.AltLoc.Y + y1, x2, y2);
+				Graphics.FillRectangle(brush[TextSlot], ClipRectangle.X + mem.AltLoc.X + x1, ClipRectangle.Y + mem.AltLoc.Y + y1, x2, y2);
 			}
 		}
 
@@ -859,7 +871,7 @@ namespace TalviMex.Controls
 			Graphics.FillEllipse(brush[brushNo], ClipRectangle.X + mem.Location.X + x1, ClipRectangle.Y + mem.Location.Y + y1, x2, y2);
 			if (mem.Duplicate)
 			{
-				Graphics.FillEllipse(brush[0], ClipRectangle.X + mem.AltLoc.X + x1, ClipRectangle.Y + mem.AltLoc.Y + y1, x2, y2);
+				Graphics.FillEllipse(brush[TextSlot], ClipRectangle.X + mem.AltLoc.X + x1, ClipRectangle.Y + mem.AltLoc.Y + y1, x2, y2);
 			}
 		}
 
@@ -868,7 +880,7 @@ namespace TalviMex.Controls
 			Graphics.DrawRectangle(pen[penNo], ClipRectangle.X + mem.Location.X + x1, ClipRectangle.Y + mem.Location.Y + y1, x2, y2);
 			if (mem.Duplicate)
 			{
-				Graphics.DrawRectangle(pen[0], ClipRectangle.X + mem.AltLoc.X + x1, ClipRectangle.Y + mem.AltLoc.Y + y1, x2, y2);
+				Graphics.DrawRectangle(pen[TextSlot], ClipRectangle.X + mem.AltLoc.X + x1, ClipRectangle.Y + mem.AltLoc.Y + y1, x2, y2);
 			}
 		}
 
@@ -877,7 +889,7 @@ namespace TalviMex.Controls
 			CustomLineDrawing(pen[penNo], mem.Location.X + x1, mem.Location.Y + y1, mem.Location.X + x2, mem.Location.Y + y2);
 			if (mem.Duplicate)
 			{
-				CustomLineDrawing(pen[0], mem.AltLoc.X + x1, mem.AltLoc.Y + y1, mem.AltLoc.X + x2, mem.AltLoc.Y + y2);
+				CustomLineDrawing(pen[TextSlot], mem.AltLoc.X + x1, mem.AltLoc.Y + y1, mem.AltLoc.X + x2, mem.AltLoc.Y + y2);
 			}
 		}
 
@@ -886,7 +898,7 @@ namespace TalviMex.Controls
 			CustomPolyLineDrawing(pen[penNo], pnts, mem.Location.X, mem.Location.Y);
 			if (mem.Duplicate)
 			{
-				CustomPolyLineDrawing(pen[0], pnts, mem.AltLoc.X, mem.AltLoc.Y);
+				CustomPolyLineDrawing(pen[TextSlot], pnts, mem.AltLoc.X, mem.AltLoc.Y);
 			}
 		}
 

@@ -26,8 +26,8 @@ namespace TalviMex.Drawing
 	public interface IGraphics : IDisposable
 	{
 		SizeF MeasureString(string text, FontInfo font);
-		SizeF MeasureString(string text, FontInfo font, float maxWidth, StringOptions format);
-		void DrawString(string text, FontInfo font, ColorBrush brush, float x, float y, StringOptions format);
+		SizeF MeasureString(string text, FontInfo font, float maxWidth, StringFormat format);
+		void DrawString(string text, FontInfo font, ColorBrush brush, float x, float y, StringFormat format);
 		void DrawPolyline(ColorPen pen, PointF[] points);
 		void Translate(float dx, float dy);
 		void FillRectangle(ColorBrush brush, float x, float y, float width, float height);
@@ -48,13 +48,13 @@ namespace TalviMex.Drawing
 		public SizeF MeasureString(string text, FontInfo font) {
 			return g.MeasureString(font.Glyphs(text), font.ToFont());
 		}
-		public SizeF MeasureString(string text, FontInfo font, float maxWidth, StringOptions format) {
+		public SizeF MeasureString(string text, FontInfo font, float maxWidth, StringFormat format) {
 			// A zero width means no wrapping limit.
 			SizeF area = maxWidth >= 1e6f ? SizeF.Empty : new SizeF(maxWidth, 0f);
-			return g.MeasureString(font.Glyphs(text), font.ToFont(), area, format.ToStringFormat());
+			return g.MeasureString(font.Glyphs(text), font.ToFont(), area, format);
 		}
-		public void DrawString(string text, FontInfo font, ColorBrush brush, float x, float y, StringOptions format) {
-			g.DrawString(font.Glyphs(text), font.ToFont(), brush.ToBrush(), x, y, format.ToStringFormat());
+		public void DrawString(string text, FontInfo font, ColorBrush brush, float x, float y, StringFormat format) {
+			g.DrawString(font.Glyphs(text), font.ToFont(), brush.ToBrush(), x, y, format);
 		}
 		public void DrawPolyline(ColorPen pen, PointF[] points) {
 			if (points.Length >= 2) g.DrawLines(pen.ToPen(), points);

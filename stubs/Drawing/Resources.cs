@@ -72,28 +72,6 @@ namespace TalviMex.Drawing
 		internal Pen ToPen() { return pen ?? (pen = new Pen(color, width)); }
 	}
 
-	[Flags]
-	public enum StringOptionsFlags { None = 0, MeasureTrailingSpaces = 0x800 }
-
-	/// <summary>Text layout options; GenericTypographic gives a new instance each time.</summary>
-	public class StringOptions
-	{
-		private StringOptions() { }
-		public static StringOptions GenericTypographic { get { return new StringOptions(); } }
-		public StringOptionsFlags FormatFlags { get; set; }
-
-		private StringFormat format;
-
-		internal StringFormat ToStringFormat() {
-			StringFormatFlags flags = StringFormat.GenericTypographic.FormatFlags | (StringFormatFlags)(int)FormatFlags;
-			if (format == null || format.FormatFlags != flags) {
-				format = (StringFormat)StringFormat.GenericTypographic.Clone();
-				format.FormatFlags = flags;
-			}
-			return format;
-		}
-	}
-
 	public static class TalviMexColors
 	{
 		public static Color RegularText { get { return Color.Black; } }

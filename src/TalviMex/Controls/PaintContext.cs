@@ -57,7 +57,7 @@ namespace TalviMex.Controls
 
 		private readonly Store store;
 
-		private static readonly StringOptions stringFormat = StringOptions.GenericTypographic;
+		private static readonly StringFormat stringFormat = StringFormat.GenericTypographic;
 
 		private static TalviMex.Drawing.FontInfo EllipsisFontStandard;
 
@@ -191,7 +191,7 @@ namespace TalviMex.Controls
 			ClipRectangle = clip;
 			// The string format is a static shared by every instance, so this flag is set
 			// globally; setting it again on each construction has no further effect.
-			PaintContext.stringFormat.FormatFlags |= StringOptionsFlags.MeasureTrailingSpaces;
+			PaintContext.stringFormat.FormatFlags |= StringFormatFlags.MeasureTrailingSpaces;
 			// The standard ellipsis font is built once per process, from the profile of the first
 			// context created, and then reused by every later context at the default size.
 			if (PaintContext.EllipsisFontStandard == null)

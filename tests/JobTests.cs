@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Windows.Forms;
 using TalviMex.Controls;
 using TalviMex.Manager;
 using Xunit;
@@ -18,10 +19,10 @@ namespace TalviMex.Tests
 			((IPlugin)plugin).Initialize();
 			Assert.Equal("math", plugin.TagName);
 			Assert.Equal(typeof(MathRegion), plugin.RegionType);
-			Assert.Equal(new[] { ContentFormats.UnicodeText }, plugin.SupportedClipboardFormats);
+			Assert.Equal(new[] { DataFormats.UnicodeText }, plugin.SupportedClipboardFormats);
 			MenuButton button = Assert.Single(plugin.GetMenuItems(profile));
 			Assert.Equal(profile.CurrentLanguage.StringsGUI[714], button.Text);
-			Assert.Equal(InputKeys.Alt | InputKeys.Oemplus, button.ShortcutKey);
+			Assert.Equal(Keys.Alt | Keys.Oemplus, button.ShortcutKey);
 			Assert.Equal(MenuButtonBehavior.MenuOnly, button.Behavior);
 			Assert.Equal(0, button.Index);
 			var args = new MenuButtonArgs();

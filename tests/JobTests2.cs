@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Windows.Forms;
 using System.Xml;
 using TalviMex.Controls;
 using TalviMex.Manager;
@@ -97,20 +98,20 @@ namespace TalviMex.Tests
 			Worksheet w = Host.NewWorksheet();
 			MathRegion r = Host.NewRegion(w).Type("x+2{SELECTALL}");
 			Assert.True(r.Copy(w.Clipboard));
-			Assert.Equal("x+2", w.Clipboard.GetData(ContentFormats.UnicodeText));
+			Assert.Equal("x+2", w.Clipboard.GetData(DataFormats.UnicodeText));
 			MathRegion u = Host.NewRegion(w).Type("2*'m=");
 			u.SelectedTermsIndexes = new[] { 3, u.Terms.Length - 2 };
 			Assert.True(u.Copy(w.Clipboard));
-			Assert.Equal("2*'m*#", w.Clipboard.GetData(ContentFormats.UnicodeText));
+			Assert.Equal("2*'m*#", w.Clipboard.GetData(DataFormats.UnicodeText));
 			u.SelectedTermsIndexes = new[] { 0, u.Terms.Length - 1 };
 			Assert.True(u.Copy(w.Clipboard));
-			Assert.Equal("2*'m=2*'m@#", w.Clipboard.GetData(ContentFormats.UnicodeText));
+			Assert.Equal("2*'m=2*'m@#", w.Clipboard.GetData(DataFormats.UnicodeText));
 			MathRegion p = Host.NewRegion(w);
-			w.Clipboard.SetData("a+b", ContentFormats.UnicodeText);
+			w.Clipboard.SetData("a+b", DataFormats.UnicodeText);
 			Assert.True(p.Paste(w.Clipboard));
 			Assert.Equal("a b +", p.Postfix());
 			MathRegion t = Host.NewRegion(w).Type("\"ab{LEFT}");
-			w.Clipboard.SetData("c d", ContentFormats.UnicodeText);
+			w.Clipboard.SetData("c d", DataFormats.UnicodeText);
 			Assert.True(t.Paste(w.Clipboard));
 			Assert.Equal("\"ac db\"", TermsConverter.DecodeText(Assert.Single(t.Terms).Text, null));
 		}

@@ -3,11 +3,6 @@ using System.Collections.Generic;
 
 namespace TalviMex.Manager
 {
-	public static class ContentFormats
-	{
-		public const string UnicodeText = "UnicodeText";
-	}
-
 	public interface IClipboardManager
 	{
 		void SetData(object data, string format);

@@ -1,5 +1,6 @@
 // Stand-in for the host program's API: plug-in interfaces and menu buttons.
 using System;
+using System.Windows.Forms;
 
 namespace TalviMex.Manager
 {
@@ -29,15 +30,12 @@ namespace TalviMex.Manager
 
 	public enum MenuButtonBehavior { MenuOnly }
 
-	[Flags]
-	public enum InputKeys { None = 0, Alt = 1, Oemplus = 2 }
-
 	public class MenuButton
 	{
 		public MenuButton(string text, ButtonAction action) { Text = text; Action = action; }
 		public string Text { get; private set; }
 		public ButtonAction Action { get; private set; }
-		public InputKeys ShortcutKey { get; set; }
+		public Keys ShortcutKey { get; set; }
 		public MenuButtonBehavior Behavior { get; set; }
 		public int Index { get; set; }
 	}

@@ -2,6 +2,7 @@
 // evaluation pass.
 using System;
 using System.Collections.Generic;
+using System.Windows.Forms;
 
 namespace TalviMex.Manager
 {
@@ -75,7 +76,7 @@ namespace TalviMex.Manager
 			public string TagName { get { return "text"; } }
 			public Type RegionType { get { return typeof(TextRegion); } }
 			public MenuButton[] GetMenuItems(SessionProfile sessionProfile) { return new MenuButton[0]; }
-			public string[] SupportedClipboardFormats { get { return new[] { ContentFormats.UnicodeText }; } }
+			public string[] SupportedClipboardFormats { get { return new[] { DataFormats.UnicodeText }; } }
 			public RegionBase CreateNew(SessionProfile sessionProfile) { return new TextRegion(sessionProfile); }
 		}
 	}

@@ -1,6 +1,7 @@
 using TalviMex.Controls;
 using TalviMex.Manager;
 using System;
+using System.Windows.Forms;
 
 namespace TalviMex.Controls
 {
@@ -36,7 +37,7 @@ namespace TalviMex.Controls
                 args.CurrentRegion = new MathRegion(sessionProfile);
             }));
             // Alt with the plus key inserts a new math region.
-            button.ShortcutKey = InputKeys.Alt | InputKeys.Oemplus;
+            button.ShortcutKey = Keys.Alt | Keys.Oemplus;
             button.Behavior = MenuButtonBehavior.MenuOnly;
             button.Index = 0;
             return new MenuButton[] {
@@ -63,7 +64,7 @@ namespace TalviMex.Controls
         {
             this.supportedClipboardFormats = new string[]
             {
-                ContentFormats.UnicodeText
+                DataFormats.UnicodeText
             };
         }
 

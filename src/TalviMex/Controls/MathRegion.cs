@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Windows.Forms;
 using TalviMex.Manager;
 using TalviMex.Math;
 using TalviMex.Math.Numeric;
@@ -467,7 +468,7 @@ namespace TalviMex.Controls
 				}
 				var textToCopy = TermsConverter.ToString(selectedElements);
 				if (!string.IsNullOrEmpty(textToCopy)) {
-					clipboard.SetData(textToCopy, ContentFormats.UnicodeText);
+					clipboard.SetData(textToCopy, DataFormats.UnicodeText);
 					return true;
 				}
 			}
@@ -476,7 +477,7 @@ namespace TalviMex.Controls
 
 		public override bool Paste(IClipboardManager clipboard) {
 			if (this.CurrentTermIndexes[0] >= 0 && this.CurrentTermIndexes[0] <= this.Terms.Length) {
-				string value = (string)clipboard.GetData(ContentFormats.UnicodeText);
+				string value = (string)clipboard.GetData(DataFormats.UnicodeText);
 				if (!string.IsNullOrEmpty(value)) {
 					if (TermsConverter.GetManager(this.SessionProfile, true).GetFor(this.Terms[this.CurrentTermIndexes[0]], this.CurrentTermIndexes[1]).IsText) {
 						// One pair of surrounding quotes is removed; line breaks become spaces

@@ -101,24 +101,23 @@ namespace TalviMex.Controls
                 }
                 else if (symAnswer != null)
                 {
-                    MItem w = symAnswer;
+                    MItem result = symAnswer;
                     // The matrix function carries its elements in row-major order, followed by row
                     // count and column count as its last two arguments.
                     if (symAnswer.Type == TermType.Function && symAnswer.Text == Functions.Mat && symAnswer.ArgsCount > 2)
                     {
                         //stack syntax
-                        MItem se = symAnswer;
                         try
                         {
                             // If the size arguments are not numeric or an index falls outside the
-                            // items, the catch leaves the full unclipped expression in w.
-                            int r = (int)se.Items[se.Items.Length - 2].ToDouble();
-                            int c = (int)se.Items[se.Items.Length - 1].ToDouble();
+                            // items, the catch leaves the full unclipped expression in result.
+                            int r = (int)symAnswer.Items[symAnswer.Items.Length - 2].ToDouble();
+                            int c = (int)symAnswer.Items[symAnswer.Items.Length - 1].ToDouble();
                             if (r > maxRows || c > maxCols)
                             {
                                 int rows = System.Math.Min(r, maxRows);
                                 int cols = System.Math.Min(c, maxCols);
-                                MItem[] options = new MItem[rows * cols + 2];
+                                MItem[] items = new MItem[rows * cols + 2];
                                 for (int row = 0; row < rows; row++)
                                 {
                                     for (int col = 0; col < cols; col++)
@@ -127,27 +126,25 @@ namespace TalviMex.Controls
                                         // index uses the clipped count cols; element (1,2) of a
                                         // 4-column source is item 6, and in a 3-column copy it
                                         // goes to slot 5.
-                                        options[row * cols + col] = MItem.Create(se.Items[row * c + col]);
+                                        items[row * cols + col] = MItem.Create(symAnswer.Items[row * c + col]);
                                     }
                                 }
-                                options[options.Length - 2] = rows;
-                                options[options.Length - 1] = cols;
-                                w = new MItem(options, symAnswer.Text, symAnswer.Value, symAnswer.Type, symAnswer.Negative, symAnswer.Inverse);
+                                items[items.Length - 2] = rows;
+                                items[items.Length - 1] = cols;
+                                result = new MItem(items, symAnswer.Text, symAnswer.Value, symAnswer.Type, symAnswer.Negative, symAnswer.Inverse);
                                 this.MatrixSizeAuto = new System.Drawing.Size(cols, rows);
                             }
                             this.MatrixSizeOriginal = new System.Drawing.Size(c, r);
                         }
                         catch { }
                     }
-                    termsAnswer = w.ToTerms();
+                    termsAnswer = result.ToTerms();
                 }
                 else if (noneAnswer != null && noneAnswer.Length != 0)
                 {
                     // Raw terms are parsed and every nested matrix is clipped, not only a
                     // top-level one.
-                    Entry e = Entry.Create(noneAnswer);
-                    Entry f = FindMatrix(e, maxRows, maxCols);
-                    termsAnswer = f.ToTermsList().ToArray();
+                    termsAnswer = ClipMatrices(Entry.Create(noneAnswer), maxRows, maxCols).ToTermsList().ToArray();
                 }
                 // Applied to every freshly built result, so all three sources are displayed with
                 // the same parenthesis handling.
@@ -169,7 +166,7 @@ namespace TalviMex.Controls
         /// Recursively walks the expression and clips each matrix call whose size arguments parse
         /// as integers; other nodes are rebuilt with processed arguments.
         /// </summary>
-        private Entry FindMatrix(Entry value, int maxRows, int maxCols)
+        private Entry ClipMatrices(Entry value, int maxRows, int maxCols)
         {
             int r, c;
             if (value.Type == TermType.Function && value.Text == Functions.Mat && value.ArgsCount > 2
@@ -184,20 +181,20 @@ namespace TalviMex.Controls
                 {
                     int rows = System.Math.Min(r, maxRows);
                     int cols = System.Math.Min(c, maxCols);
-                    Entry[] options = new Entry[rows * cols + 2];
+                    Entry[] items = new Entry[rows * cols + 2];
                     for (int row = 0; row < rows; row++)
                     {
                         for (int col = 0; col < cols; col++)
                         {
-                            options[row * cols + col] = new Entry(value.Items[row * c + col]);
+                            items[row * cols + col] = new Entry(value.Items[row * c + col]);
                         }
                     }
                     // Size arguments are written back as text to keep the same layout that the
                     // TryParse checks above expect.
-                    options[options.Length - 2] = new Entry(rows.ToString());
-                    options[options.Length - 1] = new Entry(cols.ToString());
+                    items[items.Length - 2] = new Entry(rows.ToString());
+                    items[items.Length - 1] = new Entry(cols.ToString());
                     MatrixSizeAuto = new System.Drawing.Size(cols, rows);
-                    return new Entry(value.Text, value.Type, options);
+                    return new Entry(value.Text, value.Type, items);
                 }
                 return value;
             }
@@ -206,7 +203,7 @@ namespace TalviMex.Controls
                 Entry[] args = new Entry[value.ArgsCount];
                 for (int i = 0; i < value.ArgsCount; i++)
                 {
-                    args[i] = FindMatrix(value.Items[i], maxRows, maxCols);
+                    args[i] = ClipMatrices(value.Items[i], maxRows, maxCols);
                 }
                 return new Entry(value.Text, value.Type, args);
             }

@@ -15,8 +15,8 @@ namespace TalviMex.Controls
 		private Term[] terms;
 		private TermsConverter.TextEntryManager state;
 	
-		public MathEditor(MathPainter cache) {
-			painter = cache;
+		public MathEditor(MathPainter painter) {
+			this.painter = painter;
 		}
 		
 		private int GetMemChild(int parent, int child)
@@ -57,7 +57,7 @@ namespace TalviMex.Controls
 		/// Collapses a selection to its right end and puts the caret at the end of that term. An
 		/// index past the end wraps to 0.
 		/// </summary>
-		private void IMEndPoint(int[] watch, int[] sel)
+		private void CollapseSelectionToEnd(int[] watch, int[] sel)
 		{
 			if (sel[0] != -1 && sel[1] != -1) {
 				watch[0] = sel[1];
@@ -77,8 +77,8 @@ namespace TalviMex.Controls
 		{	
 			int eqPosition = terms.Length - 1;
 			if (cursorPosition != -1 && terms[eqPosition].Type == TermType.Operator && terms[eqPosition].Text == "=" && terms[eqPosition].ArgsCount == 2) {
-				Term[][] tmp2 = Expression.Split(terms, eqPosition);
-				if (cursorPosition < tmp2[0].Length) return tmp2[0]; else return tmp2[1];
+				Term[][] sides = Expression.Split(terms, eqPosition);
+				if (cursorPosition < sides[0].Length) return sides[0]; else return sides[1];
 			} else {
 			  return terms;
 			}
@@ -114,7 +114,7 @@ namespace TalviMex.Controls
 			terms = painter.GetTermsUser();
 			if (cursorPosition == -1 || cursorPosition >= terms.Length) return;
 			painter.CurrentTerms = new List<int>();
-			for (int i=0, funStart = GetSideElementsLight(cursorPosition).Length; i<funStart; i++) {
+			for (int i=0, sideLength = GetSideElementsLight(cursorPosition).Length; i<sideLength; i++) {
 				if (terms[i].Text == "@") break;
 				if (terms[cursorPosition] == terms[i]) painter.CurrentTerms.Add(i);
 			}
@@ -186,14 +186,14 @@ namespace TalviMex.Controls
 				#pragma warning restore 618
 				if (watch[0] < 0 || watch[0]>=terms.Length || value == "" || (!state.GetFor(terms[watch[0]], watch[1]).IsText && (value == ")" || value == "{" || value == "}"))) return;
 				if (value == "\"" && terms[watch[0]].Text != "#") return;
-				Term eiPlacer = new Term("#", TermType.Variable, 0);
-				if (InsManPart1(sessionProfile, ref value, eiPlacer, watch, sel, ref stateChanged, ref showSuggestions)) {
+				Term placeholder = new Term("#", TermType.Variable, 0);
+				if (HandleKey(sessionProfile, ref value, placeholder, watch, sel, ref stateChanged, ref showSuggestions)) {
 				    // A navigation key that produced no change still reports a semantic change
 				    // while the region is being edited.
 				    if (stateChanged == ChangeType.NoChanges) { if (painter.IsEdited) stateChanged = ChangeType.SemanticChange; }
                     return;
                 }
-				Term ins = InsManPart2(sessionProfile, value, eiPlacer, watch, sel);
+				Term ins = CreateInsertedTerm(sessionProfile, value, placeholder, watch, sel);
 				stateChanged = ChangeType.SemanticChange;
 				// An empty insertion, or a caret that left the list, ends the edit before the
 				// break indexes are cleared.
@@ -204,7 +204,7 @@ namespace TalviMex.Controls
 				{
 				  watch[1] = -1;
 				}
-				InsManPart3(sessionProfile, eiPlacer, ins, watch, sel, ref stateChanged, ref showSuggestions);
+				InsertTerm(sessionProfile, placeholder, ins, watch, sel, ref stateChanged, ref showSuggestions);
 			} finally {
 				// The finally block runs on every return path. It clamps the caret to the last
 				// term and undoes the unit/absolute shift, even after an early return.
@@ -220,7 +220,7 @@ namespace TalviMex.Controls
 			}
 		}
 		
-		private bool InsManPart1(SessionProfile sessionProfile, ref string value, Term eiPlacer, int[] watch, int[] sel, ref ChangeType stateChanged, ref int showSuggestions)
+		private bool HandleKey(SessionProfile sessionProfile, ref string value, Term placeholder, int[] watch, int[] sel, ref ChangeType stateChanged, ref int showSuggestions)
 		{
 			// Outside text, "\", "[" and "]" are rewritten to a call of the square root, element
 			// and line functions.
@@ -490,7 +490,7 @@ namespace TalviMex.Controls
 						}
 						watch[0] = k;
 						watch[1] = 0;
-						newTerms[k++] = new Term(eiPlacer);
+						newTerms[k++] = new Term(placeholder);
 						int l = sel[1]+1;
 						while (k<newTerms.Length) {
 							newTerms[k] = terms[l];
@@ -518,7 +518,7 @@ namespace TalviMex.Controls
 						} else
 							SetTermText(terms, watch[0], state.GetFor(terms[watch[0]], -1).Remove(watch[1]+1, 1));
 					} else if(watch[1] == i-1) {
-						ComplexLogic(eiPlacer, watch, sel, true);
+						DeleteBeyondTerm(placeholder, watch, sel, true);
 					}
 				  stateChanged = ChangeType.SemanticChange;
 				  showSuggestions = watch[0];
@@ -549,7 +549,7 @@ namespace TalviMex.Controls
 						}
 						watch[0] = k;
 						watch[1] = 0;
-						newTerms[k++] = new Term(eiPlacer);
+						newTerms[k++] = new Term(placeholder);
 						int l = sel[1]+1;
 						while (k<newTerms.Length) {
 							newTerms[k] = terms[l];
@@ -561,7 +561,7 @@ namespace TalviMex.Controls
 				  sel[0] = sel[1] = -1;
 				  stateChanged = ChangeType.SemanticChange;
 				} else if (watch[1] == -1) {
-					ComplexLogic(eiPlacer, watch, sel, false);
+					DeleteBeyondTerm(placeholder, watch, sel, false);
 					stateChanged = ChangeType.SemanticChange;
 				}else if (terms[watch[0]].Type == TermType.Variable) {
 					if (watch[1] > -1) {
@@ -601,7 +601,7 @@ namespace TalviMex.Controls
 			return false;
 		}
 
-		private void ComplexLogic(Term eiPlacer, int[] watch, int[] sel, bool l2r)
+		private void DeleteBeyondTerm(Term placeholder, int[] watch, int[] sel, bool l2r)
 		{
 			// l2r is true for DELETE (forward) and false for backspace. l2rTest picks which
 			// operand of a binary operator must contain the caret, and l2rInc shifts the resulting
@@ -625,7 +625,7 @@ namespace TalviMex.Controls
 				        terms = newTerms;
 				        if (!l2r) { watch[0]--; watch[1] = -1; }
 			          } else {
-				        // "$" is a marker that InsManPart3 later replaces with the next operator
+				        // "$" is a marker that InsertTerm later replaces with the next operator
 				        // the user types.
 				        terms[i].Text = "$";
 			          }
@@ -640,7 +640,7 @@ namespace TalviMex.Controls
 				        for (j = 0;j<GetMemChild(i, 0);j++) newTerms[j] = terms[j];
 				        watch[0] = j;
 				        string newValue = (terms[watch[0]].Text != "#" ? terms[watch[0]].Text : "") + (terms[watch[0]+1].Text != "#" ? terms[watch[0]+1].Text : "");
-				        newTerms[j++] = newValue != "" ? new Term(newValue, TermType.Variable, 0) : new Term(eiPlacer);
+				        newTerms[j++] = newValue != "" ? new Term(newValue, TermType.Variable, 0) : new Term(placeholder);
 						watch[1] = state.GetFor(newTerms[j-1], -1).Count-1;
 				        for (;j<newTerms.Length;j++) newTerms[j] = terms[j+2];
                         terms = newTerms;
@@ -781,7 +781,7 @@ namespace TalviMex.Controls
 	        }
 		}
 		
-		private void InsManPart3(SessionProfile sessionProfile, Term eiPlacer, Term ins, int[] watch, int[] sel, ref ChangeType stateChanged, ref int showSuggestions)
+		private void InsertTerm(SessionProfile sessionProfile, Term placeholder, Term ins, int[] watch, int[] sel, ref ChangeType stateChanged, ref int showSuggestions)
 		{
 			if (state.GetFor(terms[watch[0]], watch[1]).IsText || ins.Type == TermType.Variable)
 			{
@@ -816,9 +816,9 @@ namespace TalviMex.Controls
 				    // first. The two recursive calls then place the "*" and then the typed term,
 				    // so "2" then "x" gives 2*x.
 				    if (watch[1] != -1 && (char.IsDigit(terms[watch[0]].Text[0]) || terms[watch[0]].Text[0] == sessionProfile.DecimalSymbol) && (!Manager.MathMethods.IsNumber(sessionProfile, ins.Text[0].ToString()) || ins.Text[0] == 'i') && ins.Text != sessionProfile.DecimalSymbol.ToString()) {
-					    Term tmp = new Term("*", TermType.Operator, 2);
-					    InsManPart3(sessionProfile, eiPlacer, tmp, watch, sel, ref stateChanged, ref showSuggestions);
-					    InsManPart3(sessionProfile, eiPlacer, ins, watch, sel, ref stateChanged, ref showSuggestions);
+					    Term times = new Term("*", TermType.Operator, 2);
+					    InsertTerm(sessionProfile, placeholder, times, watch, sel, ref stateChanged, ref showSuggestions);
+					    InsertTerm(sessionProfile, placeholder, ins, watch, sel, ref stateChanged, ref showSuggestions);
 					} else if (!state.GetFor(terms[watch[0]], watch[1]).IsText && (ins.Text == sessionProfile.DecimalSymbol.ToString() && Manager.MathMethods.IsNumber(sessionProfile, terms[watch[0]].Text) && terms[watch[0]].Text.IndexOf(sessionProfile.DecimalSymbol.ToString()) != -1)) {
 					} else {
 				      #pragma warning disable 618
@@ -851,11 +851,11 @@ namespace TalviMex.Controls
 				} else if (terms[watch[0]].Type == TermType.Function) {
 				  #pragma warning disable 618
 				  // A digit typed at the start of a function name is multiplied in front of the
-				  // whole function subtree through Do1. Text starting with "i" is left to normal
-				  // insertion.
+				  // whole function subtree through InsertFactorBefore. Text starting with "i" is left
+				  // to normal insertion.
 				  if (watch[1] == (MathRegion.IsUnitOrAbsolute(terms[watch[0]].Text) ? 0 : -1) && Manager.MathMethods.IsNumber(sessionProfile, ins.Text[0].ToString()) && !Manager.MathMethods.IsNumber(sessionProfile, terms[watch[0]].Text[0].ToString())) {
 					if (!ins.Text.StartsWith("i")) {
-						Do1(painter, ins, watch);
+						InsertFactorBefore(painter, ins, watch);
 						showSuggestions = watch[0];
 						return;
 					}
@@ -890,7 +890,7 @@ namespace TalviMex.Controls
 				} else if (terms[watch[0]].Type == TermType.Bracket) {
 				  if (watch[1] == -1) {
 				    if (Manager.MathMethods.IsNumber(sessionProfile, ins.Text[0].ToString()) && !ins.Text.StartsWith("i")) {
-				      Do1(painter, ins, watch);
+				      InsertFactorBefore(painter, ins, watch);
 				      return;
 				    }
 				    SetTermText(terms, watch[0], ins.Text, TermType.Function);
@@ -902,20 +902,20 @@ namespace TalviMex.Controls
 				  // After "/" or "^" a typed name or number goes into a new "*" first, so it is
 				  // not joined to the operator's operand.
 				  if (terms[watch[0]].Text == "/" || terms[watch[0]].Text == "^") {
-				    Term tmp = new Term("*", TermType.Operator, 2);
-				    InsManPart3(sessionProfile, eiPlacer, tmp, watch, sel, ref stateChanged, ref showSuggestions);
-				    InsManPart3(sessionProfile, eiPlacer, ins, watch, sel, ref stateChanged, ref showSuggestions);
+				    Term times = new Term("*", TermType.Operator, 2);
+				    InsertTerm(sessionProfile, placeholder, times, watch, sel, ref stateChanged, ref showSuggestions);
+				    InsertTerm(sessionProfile, placeholder, ins, watch, sel, ref stateChanged, ref showSuggestions);
 				    return;
 				  }
 				  if (terms[watch[0]].ArgsCount == 1 && watch[1] == -1) {
-				    int aA = 0;
+				    int bracketCount = 0;
 				    // A bracket is added when the next term binds tighter than priority 9 and is
-				    // not itself a bracket. aA is 1 in that case, and the array grows by one more
-				    // term.
+				    // not itself a bracket. bracketCount is 1 in that case, and the array grows by one
+				    // more term.
 				    if (watch[0] + 1 < terms.Length && terms[watch[0]].Type == TermType.Operator && Manager.MathMethods.Priority(terms[watch[0]+1].Text, sessionProfile.ArgumentsSeparator) < 9 && terms[watch[0]+1].Type != TermType.Bracket) {
-				      aA = 1;
+				      bracketCount = 1;
 				    }
-				    Term[] newTerms = new Term[terms.Length + 1 + aA];
+				    Term[] newTerms = new Term[terms.Length + 1 + bracketCount];
 				    int i = 0;
 				    int k = painter.FirstElement(GetMemChild(watch[0], 0));
 				    int l = k;
@@ -925,7 +925,7 @@ namespace TalviMex.Controls
 				    // The unary operator becomes binary, with the typed term as its new left
 				    // operand.
 				    newTerms[watch[0]+1] = new Term(terms[watch[0]].Text, TermType.Operator, 2);
-				    if (aA == 1) {
+				    if (bracketCount == 1) {
 				      newTerms[i++] = new Term("(", TermType.Bracket, 1);
 				    }
 				    for (;i<newTerms.Length;) newTerms[i++] = terms[k++];
@@ -938,7 +938,7 @@ namespace TalviMex.Controls
 			} else {
 				if (ins.Type == TermType.Bracket) {
 					bool selWasSet = sel[0] != -1 && sel[1] != -1;
-					IMEndPoint(watch, sel);
+					CollapseSelectionToEnd(watch, sel);
 					// "(" typed right after a name turns the name into a function call with its
 					// default arguments, or one placeholder. After a number it inserts "* (#)"
 					// instead.
@@ -948,22 +948,22 @@ namespace TalviMex.Controls
 							int i = 0;
 							for (;i<=watch[0];i++) newTerms[i] = terms[i];
 							watch[0] = i;
-							newTerms[i++] = new Term(eiPlacer);
+							newTerms[i++] = new Term(placeholder);
 							newTerms[i++] = new Term("(", TermType.Bracket, 1);
 							newTerms[i++] = new Term("*", TermType.Operator, 2);
 							for (;i<newTerms.Length;i++) newTerms[i] = terms[i-3];
 							watch[1] = 0;
 							terms = newTerms;
 						} else {
-							string op = terms[watch[0]].Text;
+							string name = terms[watch[0]].Text;
 							Term[] funcArgs = GetDefaultArgs(sessionProfile, new Term(terms[watch[0]].Text, TermType.Function, -1), false);
-							if (funcArgs == null || funcArgs.Length == 0) funcArgs = new Term[]{new Term(eiPlacer)};
+							if (funcArgs == null || funcArgs.Length == 0) funcArgs = new Term[]{new Term(placeholder)};
 							Term[] newTerms = new Term[terms.Length + funcArgs.Length];
 							int i = 0;
 							for (;i<watch[0];i++) newTerms[i] = terms[i];
 							int j = 0;
 							for (;j<funcArgs.Length;j++) newTerms[i++] = new Term(funcArgs[j]);
-							newTerms[i++] = new Term(op, TermType.Function, funcArgs.Length);
+							newTerms[i++] = new Term(name, TermType.Function, funcArgs.Length);
 							// Terms after the caret shift right by the number of inserted default
 							// arguments.
 							for (;i<newTerms.Length;i++) newTerms[i] = terms[i-funcArgs.Length];
@@ -981,7 +981,7 @@ namespace TalviMex.Controls
 					return;
 				}
 				if (ins.Type == TermType.Function) {
-					IMEndPoint(watch, sel);
+					CollapseSelectionToEnd(watch, sel);
 					// A function typed before a unary operator becomes its left operand, and the
 					// operator becomes binary. The same bracket rule as the matrix and operator
 					// cases applies.
@@ -990,14 +990,14 @@ namespace TalviMex.Controls
 						if (defArgs == null || defArgs.Length == 0) {
 							defArgs = new Term[ins.ArgsCount];
 							for (int n=0;n<ins.ArgsCount;n++) {
-								defArgs[n] = new Term(eiPlacer);
+								defArgs[n] = new Term(placeholder);
 							}
 						}
-						int aA = 0;
+						int bracketCount = 0;
 						if (watch[0] + 1 < terms.Length && terms[watch[0]].Type == TermType.Operator && Manager.MathMethods.Priority(terms[watch[0]+1].Text, sessionProfile.ArgumentsSeparator) < 9 && terms[watch[0]+1].Type != TermType.Bracket) {
-							aA = 1;
+							bracketCount = 1;
                         }
-						Term[] newTerms = new Term[terms.Length + ins.ArgsCount + 1 + aA];
+						Term[] newTerms = new Term[terms.Length + ins.ArgsCount + 1 + bracketCount];
 						int i = 0;
 						int j = 0;
 						int k = painter.FirstElement(GetMemChild(watch[0], 0));
@@ -1007,7 +1007,7 @@ namespace TalviMex.Controls
 						newTerms[i++] = ins;
 						for (;i<=watch[0]+1+ins.ArgsCount;) newTerms[i++] = terms[k++];
 						newTerms[watch[0]+1+ins.ArgsCount] = new Term(terms[watch[0]].Text, TermType.Operator, 2);
-		                if (aA == 1) {
+		                if (bracketCount == 1) {
                           newTerms[i++] = new Term("(", TermType.Bracket, 1);
 					    }
 		                for (;i<newTerms.Length;) newTerms[i++] = terms[k++];
@@ -1019,19 +1019,19 @@ namespace TalviMex.Controls
 						if (defArgs == null || defArgs.Length == 0) {
 							defArgs = new Term[ins.ArgsCount];
 							for (int n=0;n<ins.ArgsCount;n++) {
-								defArgs[n] = new Term(eiPlacer);
+								defArgs[n] = new Term(placeholder);
 							}
 						} else {
 							// Counts the top-level subtrees in the postfix default list, scanning
 							// from the end. Each term adds one, and each non-variable consumes its
 							// own arguments. For [x, 2, 3, +]: "+" gives -1, 3 gives 0, 2 gives 1,
 							// x gives 2, so the function gets 2 arguments.
-							int tmpArgCount = 0;
+							int argCount = 0;
 							for (int n=defArgs.Length-1;n>=0;n--) {
-								if (defArgs[n].Type != TermType.Variable) tmpArgCount-=defArgs[n].ArgsCount;
-								tmpArgCount++;
+								if (defArgs[n].Type != TermType.Variable) argCount-=defArgs[n].ArgsCount;
+								argCount++;
 							}
-							ins = new Term(ins.Text, ins.Type, tmpArgCount);
+							ins = new Term(ins.Text, ins.Type, argCount);
 						}
 						Term[] newTerms = new Term[terms.Length + defArgs.Length];
 						int i = 0;
@@ -1055,10 +1055,10 @@ namespace TalviMex.Controls
 					return;
 				}
 				if (ins.Type == TermType.Operator) {
-					IMEndPoint(watch, sel);
+					CollapseSelectionToEnd(watch, sel);
 					int parId;
 					if (watch[1] != -1 && !(ins.Type == TermType.Operator && ins.ArgsCount == 1)) {
-						parId = painter.FindParent2(sessionProfile, watch[0], ins, watch);
+						parId = painter.FindParentForOperator(sessionProfile, watch[0], ins, watch);
 					} else {
 						parId = painter.FindParent(watch[0]);
 					}
@@ -1208,7 +1208,7 @@ namespace TalviMex.Controls
 									int i = 0;
 									for (;i<watch[0];i++) newTerms[i] = terms[i];
 									newTerms[i++] = terms[watch[0]];
-									newTerms[i++] = new Term(eiPlacer);
+									newTerms[i++] = new Term(placeholder);
 									newTerms[i++] = ins;
 									for (;i<newTerms.Length;i++) newTerms[i] = terms[i-2];
 									if (terms[watch[0]].Text != "#") {
@@ -1220,7 +1220,7 @@ namespace TalviMex.Controls
 									Term[] newTerms = new Term[terms.Length + 2];
 									int i = 0;
 									for (;i<watch[0];i++) newTerms[i] = terms[i];
-									newTerms[i++] = new Term(eiPlacer);
+									newTerms[i++] = new Term(placeholder);
 									newTerms[i++] = terms[watch[0]];
 									newTerms[i++] = ins;
 									for (;i<newTerms.Length;i++) newTerms[i] = terms[i-2];
@@ -1275,7 +1275,7 @@ namespace TalviMex.Controls
 							      	    }
 								        newTerms[i++] = new Term("(", TermType.Bracket, 1);
 								        watch[0] = i;
-								        newTerms[i++] = new Term(eiPlacer);
+								        newTerms[i++] = new Term(placeholder);
 								        newTerms[i++] = ins;
 								        for (;i<newTerms.Length;i++) {
 									        newTerms[i] = terms[i-3];
@@ -1290,7 +1290,7 @@ namespace TalviMex.Controls
 									newTerms2[i2] = terms[i2];
 								}
 								watch[0] = i2;
-								newTerms2[i2++] = new Term(eiPlacer);
+								newTerms2[i2++] = new Term(placeholder);
 								newTerms2[i2++] = ins;
 								for (;i2<newTerms2.Length;i2++) {
 									newTerms2[i2] = terms[i2-2];
@@ -1309,7 +1309,7 @@ namespace TalviMex.Controls
 											int i = 0;
 											int leftPos = painter.FirstElement(watch[0]);
 											for (;i<leftPos;i++) newTerms[i] = terms[i];
-											newTerms[i++] = new Term(eiPlacer);
+											newTerms[i++] = new Term(placeholder);
 											for (int j=leftPos;j<=watch[0];) {
 												newTerms[i++] = terms[j++];
 											}
@@ -1328,7 +1328,7 @@ namespace TalviMex.Controls
 									int i2 = 0;
 									int leftPos2 = painter.FirstElement(watch[0]);
 									for (;i2<leftPos2;i2++) newTerms2[i2] = terms[i2];
-									newTerms2[i2++] = new Term(eiPlacer);
+									newTerms2[i2++] = new Term(placeholder);
 									for (int j=leftPos2;j<=watch[0];) {
 										newTerms2[i2++] = terms[j++];
 									}
@@ -1351,7 +1351,7 @@ namespace TalviMex.Controls
 		/// Wraps the subtree ending at the caret as the right factor of ins: ins, subtree, "*". The
 		/// caret goes to the first term of the result. The array always grows by two.
 		/// </summary>
-		private void Do1(MathPainter painter, Term ins, int[] watch) {
+		private void InsertFactorBefore(MathPainter painter, Term ins, int[] watch) {
 			Term[] newTerms = new Term[terms.Length + 2];
 			int i = 0;
 			int leftPos = painter.FirstElement(watch[0]);
@@ -1372,7 +1372,7 @@ namespace TalviMex.Controls
 			watch[1] = 0;
 			terms = newTerms;
 		}
-		private Term InsManPart2(SessionProfile sessionProfile, string value, Term eiPlacer, int[] watch, int[] sel)
+		private Term CreateInsertedTerm(SessionProfile sessionProfile, string value, Term placeholder, int[] watch, int[] sel)
 		{
 			Term ins = Term.Empty;
 			if (value == "(") {
@@ -1393,13 +1393,13 @@ namespace TalviMex.Controls
 				ins = new Term(value, TermType.Operator, argsCount);
 			} else if (value.StartsWith("^") && value != "^") {
 				StopRename();
-				IMEndPoint(watch, sel);
+				CollapseSelectionToEnd(watch, sel);
 				// "^n" or "^-n" inserts the power n, or a negated n, as the right operand of a new
 				// "^". After an operator, the inserted terms start with a bracket. The caret lands
 				// on the "^".
-				string op = value.TrimStart(new char[]{'^'});
-				if (op.StartsWith("-")) {
-					op = op.TrimStart(new char[]{'-'});
+				string exponent = value.TrimStart(new char[]{'^'});
+				if (exponent.StartsWith("-")) {
+					exponent = exponent.TrimStart(new char[]{'-'});
 					if (terms[watch[0]].Type == TermType.Operator) {
 						Term[] newTerms = new Term[terms.Length + 4];
 						int i = 0;
@@ -1408,7 +1408,7 @@ namespace TalviMex.Controls
 							i++;
 						}
 						newTerms[i++] = new Term("(", TermType.Bracket, 1);
-						newTerms[i++] = new Term(op, TermType.Variable, 0);
+						newTerms[i++] = new Term(exponent, TermType.Variable, 0);
 						newTerms[i++] = new Term("-", TermType.Operator, 1);
 						newTerms[i++] = new Term("^", TermType.Operator, 2);
 						for (;i<newTerms.Length;i++) newTerms[i] = terms[i-4];
@@ -1422,7 +1422,7 @@ namespace TalviMex.Controls
 							newTerms[i] = terms[i];
 							i++;
 						}
-						newTerms[i++] = new Term(op, TermType.Variable, 0);
+						newTerms[i++] = new Term(exponent, TermType.Variable, 0);
 						newTerms[i++] = new Term("-", TermType.Operator, 1);
 						newTerms[i++] = new Term("^", TermType.Operator, 2);
 						for (;i<newTerms.Length;i++) newTerms[i] = terms[i-3];
@@ -1439,7 +1439,7 @@ namespace TalviMex.Controls
 							i++;
 						}
 						newTerms[i++] = new Term("(", TermType.Bracket, 1);
-						newTerms[i++] = new Term(op, TermType.Variable, 0);
+						newTerms[i++] = new Term(exponent, TermType.Variable, 0);
 						newTerms[i++] = new Term("^", TermType.Operator, 2);
 						for (;i<newTerms.Length;i++) newTerms[i] = terms[i-3];
 						watch[0] += 3;
@@ -1452,7 +1452,7 @@ namespace TalviMex.Controls
 							newTerms[i] = terms[i];
 							i++;
 						}
-						newTerms[i++] = new Term(op, TermType.Variable, 0);
+						newTerms[i++] = new Term(exponent, TermType.Variable, 0);
 						newTerms[i++] = new Term("^", TermType.Operator, 2);
 						for (;i<newTerms.Length;i++) newTerms[i] = terms[i-2];
 						watch[0] += 2;
@@ -1491,7 +1491,7 @@ namespace TalviMex.Controls
 							}
 							watch[0] = j;
 							watch[1] = 0;
-							newTerms[j++] = new Term(eiPlacer);
+							newTerms[j++] = new Term(placeholder);
 							for (;j<newTerms.Length;j++) newTerms[j] = terms[j-1];
 							newTerms[parent+1] = new Term(terms[parent].Text, terms[parent].Type, terms[parent].ArgsCount+1);
 							terms = newTerms;
@@ -1515,26 +1515,26 @@ namespace TalviMex.Controls
 					int r = Convert.ToInt32(value.Split(new char[]{'(', ';', ','})[1]);
 					int c = Convert.ToInt32(value.Split(new char[]{';', ',', ')'})[1]);
 					if (watch[1] == -1 && terms[watch[0]].Type == TermType.Operator && terms[watch[0]].ArgsCount == 1) {
-						int aA = 0;
+						int bracketCount = 0;
 						if (watch[0] + 1 < terms.Length && terms[watch[0]].Type == TermType.Operator && Manager.MathMethods.Priority(terms[watch[0]+1].Text, sessionProfile.ArgumentsSeparator) < 9 && terms[watch[0]+1].Type != TermType.Bracket) {
-							aA = 1;
+							bracketCount = 1;
 						}
 						// A matrix takes r*c cells plus the two size terms. For a 2x3 matrix that
 						// is 8 arguments, plus the function term itself, plus one more when a
 						// bracket is needed.
-						Term[] newTerms = new Term[terms.Length + r*c + 2 + 1 + aA];
+						Term[] newTerms = new Term[terms.Length + r*c + 2 + 1 + bracketCount];
 						int i = 0;
 						int j = 0;
 						int k = painter.FirstElement(GetMemChild(watch[0], 0));
 						int l = k;
 						for (j = 0;j<k;j++) newTerms[i++] = terms[j];
-						for (j = 0;j<r*c+2;j++) newTerms[i++] = new Term(eiPlacer);
+						for (j = 0;j<r*c+2;j++) newTerms[i++] = new Term(placeholder);
 						newTerms[i-2].Text = r.ToString();
 						newTerms[i-1].Text = c.ToString();
 						newTerms[i++] = new Term(TalviMex.Manager.Functions.Mat, TermType.Function, r*c+2);
 						for (;i<=watch[0]+1+r*c+2;) newTerms[i++] = terms[k++];
 						newTerms[watch[0]+1+r*c+2] = new Term(terms[watch[0]].Text, TermType.Operator, 2);
-	                    if (aA == 1) {
+	                    if (bracketCount == 1) {
                           newTerms[i++] = new Term("(", TermType.Bracket, 1);
 				        }
 	                    for (;i<newTerms.Length;) newTerms[i++] = terms[k++];
@@ -1553,7 +1553,7 @@ namespace TalviMex.Controls
 						// The loop starts at 1 because the term at the caret, or the selection,
 						// already fills the first cell.
 						for (int j=1;j<r*c;j++) {
-							newTerms[i++] = new Term(eiPlacer);
+							newTerms[i++] = new Term(placeholder);
 						}
 						newTerms[i++] = new Term(r.ToString(), TermType.Variable, 0);
 						newTerms[i++] = new Term(c.ToString(), TermType.Variable, 0);

@@ -112,7 +112,7 @@ namespace TalviMex.Controls
 		/// tighter than the operators passed, and returns the operator whose left side was left
 		/// (where a "$" gap lives). Otherwise it returns index.
 		/// </summary>
-		public int FindParent2(SessionProfile sp, int index, Term ins, int[] watch) {
+		public int FindParentForOperator(SessionProfile sp, int index, Term ins, int[] watch) {
 			Term[] u = user;
 			if (index < 0 || index >= u.Length) return index;
 			Term t = u[index];

@@ -187,13 +187,13 @@ namespace TalviMex.Controls
 
 					// Modify units on double click
 					if (this.Terms.Length > watch[0] + 1 && this.Terms[watch[0] + 1].Text == "@") {
-						Term[] uu;
+						Term[] units;
 						if (this.Terms[watch[0]].Text == "#" && this.Answer.CurrentOptimization == OptimizationType.Numeric) // Initialize with current numeric units.
-							uu = this.Answer.ToNumeric(new Store(new EvaluationContext(this.SessionProfile))).obj.Units.ToTermsList().ToArray();
+							units = this.Answer.ToNumeric(new Store(new EvaluationContext(this.SessionProfile))).obj.Units.ToTermsList().ToArray();
 						else
-							uu = this.Units;
+							units = this.Units;
 
-						if (this.RequestEntryInfo(uu)) {
+						if (this.RequestEntryInfo(units)) {
 							base.OnMouseDown(e);
 							this.OnMouseUp(e);
 							// The mouse-up path runs here because the early return skips the
@@ -519,13 +519,13 @@ namespace TalviMex.Controls
 									int[] _sel = new int[] { this.SelectedTermsIndexes[0], this.SelectedTermsIndexes[1] };
 									// A trial paste on a clone is prepared and drawn first; if it
 									// throws, this region is left unchanged.
-									MathRegion tmpReg = (MathRegion)this.Clone();
-									tmpReg.Parent = this.Parent;
-									tmpReg.CurrentTermIndexes = _watch;
-									tmpReg.SelectedTermsIndexes = _sel;
-									tmpReg.OnCommandSend(t);
-									tmpReg.PrePainter();
-									tmpReg.DrawToBitmap();
+									MathRegion trial = (MathRegion)this.Clone();
+									trial.Parent = this.Parent;
+									trial.CurrentTermIndexes = _watch;
+									trial.SelectedTermsIndexes = _sel;
+									trial.OnCommandSend(t);
+									trial.PrePainter();
+									trial.DrawToBitmap();
 
 									this.userMode = true;
 									try {
@@ -612,7 +612,7 @@ namespace TalviMex.Controls
 			}
 
 			// caching style properties
-			float fs = this.FontHeight;
+			float fontHeight = this.FontHeight;
 			Color textColor = this.TextColor;
 			Color backColor = this.BackColor;
 			bool border = this.Border;
@@ -630,7 +630,7 @@ namespace TalviMex.Controls
 			newRegion = null;
 			Worksheet.TryGetRegionByTagName(this.SessionProfile, "text", ref newRegion);
 			if (newRegion != null) {
-				newRegion.FontHeight = fs;
+				newRegion.FontHeight = fontHeight;
 				newRegion.TextColor = textColor;
 				newRegion.BackColor = backColor;
 				newRegion.Border = border;
@@ -718,10 +718,10 @@ namespace TalviMex.Controls
 				this.ErrorText = string.Empty;
 				this.Answer.Clear();
 
-				var ii = new List<Term>(this.Input);
-				ii.AddRange(right);
-				ii.Add(new Term(":", TermType.Operator, 2));
-				this.Input = ii.ToArray();
+				var input = new List<Term>(this.Input);
+				input.AddRange(right);
+				input.Add(new Term(":", TermType.Operator, 2));
+				this.Input = input.ToArray();
 
 				this.watch[0] = this.Input.Length - 2;
 				this.watch[1] = manager.GetFor(this.Input[this.Input.Length - 2]).Count - 1;
@@ -778,19 +778,19 @@ namespace TalviMex.Controls
 
 			this.sel[0] = this.sel[1] = -1;
 			this.watch[0] = first + value.Length - 1;
-			Term[] temp = TermsConverter.ToUser(this.SessionProfile, final);
+			Term[] user = TermsConverter.ToUser(this.SessionProfile, final);
 			// The caret is placed after the last inserted term, measured in user form: strings
 			// count positions minus one, functions count all positions, other terms 0. Unit and
 			// absolute prefixes take one more off.
-			if (temp[this.watch[0]].Type == TermType.String) {
+			if (user[this.watch[0]].Type == TermType.String) {
 				this.watch[1] = (TermsConverter.GetManager(this.SessionProfile, true)
-					.GetFor(temp[this.watch[0]]).Count - 1);
-			} else if (temp[this.watch[0]].Type == TermType.Function) {
+					.GetFor(user[this.watch[0]]).Count - 1);
+			} else if (user[this.watch[0]].Type == TermType.Function) {
 				this.watch[1] =
-					(TermsConverter.GetManager(this.SessionProfile, true).GetFor(temp[this.watch[0]])).Count;
+					(TermsConverter.GetManager(this.SessionProfile, true).GetFor(user[this.watch[0]])).Count;
 			} else
 				this.watch[1] = 0;
-			if (IsUnitName(temp[this.watch[0]].Text) || IsAbsoluteName(temp[this.watch[0]].Text))
+			if (IsUnitName(user[this.watch[0]].Text) || IsAbsoluteName(user[this.watch[0]].Text))
 				this.watch[1]--;
 
 			RegionEvaluable.CheckForMissingParenthesis(ref final);
@@ -1001,7 +1001,7 @@ namespace TalviMex.Controls
 
 			Term[] val = null;
 			UnitInfo info;
-			bool su = false;
+			bool divideByUnits = false;
 			// A single nonlinear built-in unit with a backward relation uses that relation.
 			// Otherwise the units are preprocessed and divided into the input, giving "input units
 			// /" in postfix.
@@ -1009,13 +1009,13 @@ namespace TalviMex.Controls
 				val = info.BackwardRelation;
 			}
 			// 'If' provided for performance reasons.
-			if (su = val == null)
+			if (divideByUnits = val == null)
 				val = Computation.Preprocessing(Entry.Create(this.Units), store).ToTermsList().ToArray();
 
-			Term[] finalEquation = new Term[input.Length + (su ? 1 : 0) + val.Length];
+			Term[] finalEquation = new Term[input.Length + (divideByUnits ? 1 : 0) + val.Length];
 			Array.Copy(input, finalEquation, input.Length);
 			Array.Copy(val, 0, finalEquation, input.Length, val.Length);
-			if (su)
+			if (divideByUnits)
 				finalEquation[finalEquation.Length - 1] = new Term("/", TermType.Operator, 2);
 			return Entry.CreateMeta(finalEquation);
 		}
@@ -1087,8 +1087,7 @@ namespace TalviMex.Controls
 				return true;
 			}
 			else if (Optimization == OptimizationType.None) {
-				Term[] f1 = Computation.Preprocessing(this.MergeWithCustomUnits(this.Input, unitsMode, store), store).ToTermsList().ToArray();
-				UpdateResult(f1);
+				UpdateResult(Computation.Preprocessing(this.MergeWithCustomUnits(this.Input, unitsMode, store), store).ToTermsList().ToArray());
 				return true;
 			}
 

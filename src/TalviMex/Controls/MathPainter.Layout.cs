@@ -140,42 +140,42 @@ namespace TalviMex.Controls
 		/// <summary>A sized function whose rows and cols are whole numbers that match its cells.</summary>
 		private bool TryMatShape(int i, out int r, out int c) {
 			r = c = 0;
-			int[] pm = this.mem[i].pm;
-			if (this.mem[i].Type != TermType.Function || !GlobalProfile.IsResizableFunction(this.mem[i].Text) || pm.Length < 3) return false;
-			if (!int.TryParse(this.user[pm[pm.Length - 2]].Text, out r) || !int.TryParse(this.user[pm[pm.Length - 1]].Text, out c)) return false;
-			return r > 0 && c > 0 && r * c == pm.Length - 2;
+			int[] args = this.mem[i].Args;
+			if (this.mem[i].Type != TermType.Function || !GlobalProfile.IsResizableFunction(this.mem[i].Text) || args.Length < 3) return false;
+			if (!int.TryParse(this.user[args[args.Length - 2]].Text, out r) || !int.TryParse(this.user[args[args.Length - 1]].Text, out c)) return false;
+			return r > 0 && c > 0 && r * c == args.Length - 2;
 		}
 
 		private void Lay(int i) {
 			DrawMemory m = this.mem[i];
-			int[] pm = m.pm;
+			int[] args = m.Args;
 			m.Location = PointF.Empty; m.Size = SizeF.Empty; m.AltLoc = PointF.Empty;
 			m.Duplicate = false; m.BreakIndex = false; m.FunctionTextBounds = RectangleF.Empty;
 			this.tx[i] = -1;
 			int r, c;
 			bool mat = this.TryMatShape(i, out r, out c);
-			if (mat) { this.HideSubtree(pm[pm.Length - 2]); this.HideSubtree(pm[pm.Length - 1]); }
-			foreach (int k in pm) this.Lay(k);
+			if (mat) { this.HideSubtree(args[args.Length - 2]); this.HideSubtree(args[args.Length - 1]); }
+			foreach (int k in args) this.Lay(k);
 			if (m.IsHidden) {
 				// A hidden "=" still carries the visible result.
-				if (pm.Length == 2 && !this.mem[pm[1]].IsHidden) {
-					this.lw[i] = this.lw[pm[1]]; this.lh[i] = this.lh[pm[1]]; this.la[i] = this.la[pm[1]];
-					this.rel[pm[1]] = PointF.Empty;
+				if (args.Length == 2 && !this.mem[args[1]].IsHidden) {
+					this.lw[i] = this.lw[args[1]]; this.lh[i] = this.lh[args[1]]; this.la[i] = this.la[args[1]];
+					this.rel[args[1]] = PointF.Empty;
 				}
 				else this.lw[i] = this.lh[i] = this.la[i] = 0;
 				return;
 			}
-			if (pm.Length == 0) this.LayLeaf(i);
-			else if (m.Type == TermType.Operator && pm.Length == 2 && m.Text == "/") this.LayFraction(i, pm[0], pm[1]);
-			else if (m.Type == TermType.Operator && pm.Length == 2 && m.Text == "^") this.LayPower(i, pm[0], pm[1]);
-			else if (m.Type == TermType.Operator && pm.Length == 2) this.LayBinary(i, pm[0], pm[1]);
-			else if (m.Type == TermType.Operator && pm.Length == 1) this.LayUnary(i, pm[0]);
-			else if (m.Type == TermType.Bracket && pm.Length == 1) this.LayBracket(i, pm[0]);
+			if (args.Length == 0) this.LayLeaf(i);
+			else if (m.Type == TermType.Operator && args.Length == 2 && m.Text == "/") this.LayFraction(i, args[0], args[1]);
+			else if (m.Type == TermType.Operator && args.Length == 2 && m.Text == "^") this.LayPower(i, args[0], args[1]);
+			else if (m.Type == TermType.Operator && args.Length == 2) this.LayBinary(i, args[0], args[1]);
+			else if (m.Type == TermType.Operator && args.Length == 1) this.LayUnary(i, args[0]);
+			else if (m.Type == TermType.Bracket && args.Length == 1) this.LayBracket(i, args[0]);
 			else if (mat && m.Text == Functions.Mat) this.LayMatrix(i, r, c);
-			else if (!this.IsCommonFunction(i) && m.Text == Functions.Sqrt && pm.Length == 1) this.LaySqrt(i, pm[0]);
-			else if (!this.IsCommonFunction(i) && m.Text == Functions.El && pm.Length == 2) this.LayIndex(i, pm[0], pm[1]);
-			else if (!this.IsCommonFunction(i) && m.Text == Functions.Line) this.LayLines(i, pm);
-			else this.LayCall(i, pm);
+			else if (!this.IsCommonFunction(i) && m.Text == Functions.Sqrt && args.Length == 1) this.LaySqrt(i, args[0]);
+			else if (!this.IsCommonFunction(i) && m.Text == Functions.El && args.Length == 2) this.LayIndex(i, args[0], args[1]);
+			else if (!this.IsCommonFunction(i) && m.Text == Functions.Line) this.LayLines(i, args);
+			else this.LayCall(i, args);
 		}
 
 		private void SetSize(int i, SizeF s, float a) { this.lw[i] = s.Width; this.lh[i] = s.Height; this.la[i] = a; }
@@ -334,18 +334,18 @@ namespace TalviMex.Controls
 			this.mem[i].Size = new SizeF(this.lw[i], this.lh[i]);
 		}
 
-		private void LayCall(int i, int[] pm) {
+		private void LayCall(int i, int[] args) {
 			DrawMemory m = this.mem[i];
 			float last, center, ax;
 			SizeF ns = this.lctx.MeasureTerm(m, m.Text, true, out last, out center, m.IndexStart, ref this.cf);
 			this.charX[i] = this.CharOffsets(m, m.Text);
 			float asc = ns.Height / 2f, desc = ns.Height / 2f;
-			foreach (int k in pm) { asc = System.Math.Max(asc, this.la[k]); desc = System.Math.Max(desc, this.lh[k] - this.la[k]); }
+			foreach (int k in args) { asc = System.Math.Max(asc, this.la[k]); desc = System.Math.Max(desc, this.lh[k] - this.la[k]); }
 			float h = asc + desc + 2f;
 			List<Item> row = new List<Item> { new Item { Own = 1, W = ns.Width, H = ns.Height, A = center }, this.ParenItem("(", h, asc + 1f), Gap(1) };
-			for (int k = 0; k < pm.Length; k++) {
+			for (int k = 0; k < args.Length; k++) {
 				if (k > 0) row.Add(this.TextItem(this.sessionProfile.ArgumentsSeparator + " "));
-				row.Add(this.Child(pm[k]));
+				row.Add(this.Child(args[k]));
 			}
 			row.Add(Gap(1));
 			row.Add(this.ParenItem(")", h, asc + 1f));
@@ -370,9 +370,9 @@ namespace TalviMex.Controls
 			this.mem[i].Size = new SizeF(1f, this.lh[a]);
 		}
 
-		private void LayLines(int i, int[] pm) {
+		private void LayLines(int i, int[] args) {
 			float y = 0, w = 0;
-			foreach (int k in pm) {
+			foreach (int k in args) {
 				this.rel[k] = new PointF(6f, y);
 				y += this.lh[k] + 3f;
 				w = System.Math.Max(w, this.lw[k]);
@@ -385,13 +385,13 @@ namespace TalviMex.Controls
 
 		private void LayMatrix(int i, int rows, int cols) {
 			DrawMemory m = this.mem[i];
-			int[] pm = m.pm;
+			int[] args = m.Args;
 			float gx = this.fs * 0.8f, gy = 2f, pad = 7f;
 			float[] cw = new float[cols], asc = new float[rows], desc = new float[rows];
 			for (int r = 0; r < rows; r++) {
 				asc[r] = desc[r] = this.fs / 2f;
 				for (int c = 0; c < cols; c++) {
-					int k = pm[r * cols + c];
+					int k = args[r * cols + c];
 					cw[c] = System.Math.Max(cw[c], this.lw[k]);
 					asc[r] = System.Math.Max(asc[r], this.la[k]);
 					desc[r] = System.Math.Max(desc[r], this.lh[k] - this.la[k]);
@@ -404,7 +404,7 @@ namespace TalviMex.Controls
 			for (int r = 0; r < rows; r++) ry[r + 1] = ry[r] + asc[r] + desc[r] + gy;
 			for (int r = 0; r < rows; r++)
 				for (int c = 0; c < cols; c++) {
-					int k = pm[r * cols + c];
+					int k = args[r * cols + c];
 					this.rel[k] = new PointF(cx[c] + (cw[c] - this.lw[k]) / 2f, ry[r] + asc[r] - this.la[k]);
 				}
 			float w = cx[cols] - gx, h = ry[rows] - gy;
@@ -437,7 +437,7 @@ namespace TalviMex.Controls
 			if (m.Duplicate) m.AltLoc = new PointF(m.AltLoc.X + ox, m.AltLoc.Y + oy);
 			if (!m.FunctionTextBounds.IsEmpty) m.FunctionTextBounds.Offset(ox, oy);
 			if (this.marks[i] != null) foreach (Mark mk in this.marks[i]) mk.R.Offset(ox, oy);
-			foreach (int k in m.pm) this.Place(k, ox + this.rel[k].X, oy + this.rel[k].Y);
+			foreach (int k in m.Args) this.Place(k, ox + this.rel[k].X, oy + this.rel[k].Y);
 			int r, c;
 			if (m.IsHidden || !this.TryMatShape(i, out r, out c)) return;
 			RectangleF b = this.box[i];

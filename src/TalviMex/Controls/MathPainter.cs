@@ -14,7 +14,7 @@ namespace TalviMex.Controls
 		private Term[] standard = new Term[0];
 		/// <summary>Merged list in user form, index-aligned with standard.</summary>
 		private Term[] user = new Term[0];
-		/// <summary>One entry per merged term; mem[i].pm holds the root indexes of its arguments, left to right.</summary>
+		/// <summary>One entry per merged term; mem[i].Args holds the root indexes of its arguments, left to right.</summary>
 		private DrawMemory[] mem = new DrawMemory[0];
 		/// <summary>Parent index of each merged term; a root holds its own index.</summary>
 		private int[] parent = new int[0];
@@ -57,7 +57,7 @@ namespace TalviMex.Controls
 			int[][] args = Tree(usr, out par);
 			var m = new DrawMemory[usr.Length];
 			for (int i = 0; i < usr.Length; i++)
-				m[i] = new DrawMemory(usr[i].Text, usr[i].Type) { pm = args[i], IsCommonFunction = IsCommonFunctionTerm(usr[i]) };
+				m[i] = new DrawMemory(usr[i].Text, usr[i].Type) { Args = args[i], IsCommonFunction = IsCommonFunctionTerm(usr[i]) };
 
 			sessionProfile = sp;
 			InputLength = input.Length;
@@ -86,7 +86,7 @@ namespace TalviMex.Controls
 		public int FirstElement(int index) {
 			DrawMemory[] m = mem;
 			if (index < 0 || index >= m.Length) return index;
-			while (m[index].ArgsCount > 0) index = m[index].pm[0];
+			while (m[index].ArgsCount > 0) index = m[index].Args[0];
 			return index;
 		}
 		/// <summary>
@@ -104,7 +104,7 @@ namespace TalviMex.Controls
 		public int GetMemChild(int parent, int child) {
 			DrawMemory[] m = mem;
 			if (parent < 0 || parent >= m.Length || child < 0 || child >= m[parent].ArgsCount) return -1;
-			return m[parent].pm[child];
+			return m[parent].Args[child];
 		}
 		/// <summary>
 		/// The node a binary operator typed at the caret would replace or join. With the caret

@@ -141,36 +141,35 @@ namespace TalviMex.Controls
 			}
 			set
 			{
-				TalviMex.Drawing.FontInfo fontInfo = value;
 				// A font at the profile's default size reuses the shared standard ellipsis font.
 				// Any other size gets a new bold font at 1.5 times its size, for example 12 gives
 				// 18.
-				if (fontInfo.Size == SessionProfile.Drawing.FontSize)
+				if (value.Size == SessionProfile.Drawing.FontSize)
 				{
 					EllipsisFont = EllipsisFontStandard;
 				}
 				else
 				{
-					EllipsisFont = new TalviMex.Drawing.FontInfo(fontInfo.FontFamily, fontInfo.Size * 3f / 2f, TalviMex.Drawing.FontfaceStyle.Bold);
+					EllipsisFont = new TalviMex.Drawing.FontInfo(value.FontFamily, value.Size * 3f / 2f, TalviMex.Drawing.FontfaceStyle.Bold);
 				}
 				// Every font is rebuilt from the new size. GetIndexFont matches these fields by
 				// reference, so any font passed in later must be one of these very instances.
-				DefaultFont = SessionProfile.Drawing.DefaultTerm.PrepareFont(SessionProfile, fontInfo.Size);
-				DefaultIndexFont = SessionProfile.Drawing.DefaultTermIndex.PrepareFont(SessionProfile, fontInfo.Size);
-				NumberFont = SessionProfile.Drawing.Number.PrepareFont(SessionProfile, fontInfo.Size);
-				StringFont = SessionProfile.Drawing.String.PrepareFont(SessionProfile, fontInfo.Size);
-				AbsoluteFont = SessionProfile.Drawing.Absolute.PrepareFont(SessionProfile, fontInfo.Size);
-				UnitFont = SessionProfile.Drawing.Unit.PrepareFont(SessionProfile, fontInfo.Size);
-				UnitIndexFont = SessionProfile.Drawing.UnitIndex.PrepareFont(SessionProfile, fontInfo.Size);
-				BuiltInFunctionFont = SessionProfile.Drawing.BuiltInFunction.PrepareFont(SessionProfile, fontInfo.Size);
-				BuiltInFunctionIndexFont = SessionProfile.Drawing.BuiltInFunctionIndex.PrepareFont(SessionProfile, fontInfo.Size);
-				UserDefinedFunctionFont = SessionProfile.Drawing.UserDefinedFunction.PrepareFont(SessionProfile, fontInfo.Size);
-				UserDefinedFunctionIndexFont = SessionProfile.Drawing.UserDefinedFunctionIndex.PrepareFont(SessionProfile, fontInfo.Size);
-				BuiltInVariableFont = SessionProfile.Drawing.BuiltInVariable.PrepareFont(SessionProfile, fontInfo.Size);
-				BuiltInVariableIndexFont = SessionProfile.Drawing.BuiltInVariableIndex.PrepareFont(SessionProfile, fontInfo.Size);
-				UserDefinedVariableFont = SessionProfile.Drawing.UserDefinedVariable.PrepareFont(SessionProfile, fontInfo.Size);
-				UserDefinedVariableIndexFont = SessionProfile.Drawing.UserDefinedVariableIndex.PrepareFont(SessionProfile, fontInfo.Size);
-				OperatorFont = SessionProfile.Drawing.Operator.PrepareFont(SessionProfile, fontInfo.Size);
+				DefaultFont = SessionProfile.Drawing.DefaultTerm.PrepareFont(SessionProfile, value.Size);
+				DefaultIndexFont = SessionProfile.Drawing.DefaultTermIndex.PrepareFont(SessionProfile, value.Size);
+				NumberFont = SessionProfile.Drawing.Number.PrepareFont(SessionProfile, value.Size);
+				StringFont = SessionProfile.Drawing.String.PrepareFont(SessionProfile, value.Size);
+				AbsoluteFont = SessionProfile.Drawing.Absolute.PrepareFont(SessionProfile, value.Size);
+				UnitFont = SessionProfile.Drawing.Unit.PrepareFont(SessionProfile, value.Size);
+				UnitIndexFont = SessionProfile.Drawing.UnitIndex.PrepareFont(SessionProfile, value.Size);
+				BuiltInFunctionFont = SessionProfile.Drawing.BuiltInFunction.PrepareFont(SessionProfile, value.Size);
+				BuiltInFunctionIndexFont = SessionProfile.Drawing.BuiltInFunctionIndex.PrepareFont(SessionProfile, value.Size);
+				UserDefinedFunctionFont = SessionProfile.Drawing.UserDefinedFunction.PrepareFont(SessionProfile, value.Size);
+				UserDefinedFunctionIndexFont = SessionProfile.Drawing.UserDefinedFunctionIndex.PrepareFont(SessionProfile, value.Size);
+				BuiltInVariableFont = SessionProfile.Drawing.BuiltInVariable.PrepareFont(SessionProfile, value.Size);
+				BuiltInVariableIndexFont = SessionProfile.Drawing.BuiltInVariableIndex.PrepareFont(SessionProfile, value.Size);
+				UserDefinedVariableFont = SessionProfile.Drawing.UserDefinedVariable.PrepareFont(SessionProfile, value.Size);
+				UserDefinedVariableIndexFont = SessionProfile.Drawing.UserDefinedVariableIndex.PrepareFont(SessionProfile, value.Size);
+				OperatorFont = SessionProfile.Drawing.Operator.PrepareFont(SessionProfile, value.Size);
 			}
 		}
 
@@ -180,12 +179,12 @@ namespace TalviMex.Controls
 			internal set;
 		}
 
-		public PaintContext(SessionProfile sessionProfile, ColorBrush[] brush, ColorPen[] pen, Store store, ContextVariables location, RectangleF clip)
+		public PaintContext(SessionProfile sessionProfile, ColorBrush[] brush, ColorPen[] pen, Store store, ContextVariables variables, RectangleF clip)
 		{
 			this.brush = brush;
 			this.pen = pen;
 			SessionProfile = sessionProfile;
-			Variables = location;
+			Variables = variables;
 			ContainsFields = false;
 			this.store = store;
 			ClipRectangle = clip;
@@ -447,9 +446,9 @@ namespace TalviMex.Controls
 
 		public SizeF MeasureTerm(DrawMemory mem, string text, bool reviewStore, int txtsDelimiter, ref bool containsFields)
 		{
-			float num;
-			float num2;
-			return MeasureTerm(mem, text, reviewStore, out num2, out num, txtsDelimiter, ref containsFields);
+			float lastChar;
+			float center;
+			return MeasureTerm(mem, text, reviewStore, out lastChar, out center, txtsDelimiter, ref containsFields);
 		}
 
 		public SizeF MeasureTerm(DrawMemory mem, string text, bool reviewStore, out float lastChar, out float center, int txtsDelimiter, ref bool containsFields)
@@ -476,20 +475,19 @@ namespace TalviMex.Controls
 				}
 				else if (!MathMethods.IsNumber(SessionProfile, text))
 				{
-					Term primitive2 = mem.ToTerm();
-					if (store.IsDefined(primitive2, false, true, false) && !store.Contains(new IPrimitive[] { primitive2 }))
+					Term primitive = mem.ToTerm();
+					if (store.IsDefined(primitive, false, true, false) && !store.Contains(new IPrimitive[] { primitive }))
 					{
 						mem.Origin = TermOrigin.BuiltIn;
 					}
 					else
 					{
 						mem.Origin = TermOrigin.None;
-						SessionProfile.BuiltInVarInfo[] builtInSpecialVariables = SessionProfile.BuiltInSpecialVariables;
-						foreach (SessionProfile.BuiltInVarInfo builtInVarInfo in builtInSpecialVariables)
+						foreach (SessionProfile.BuiltInVarInfo builtInVarInfo in SessionProfile.BuiltInSpecialVariables)
 						{
 							// If the name matches a built-in special variable, the term is marked
 							// as built-in even though the store does not report it.
-							if (!(builtInVarInfo.Name != primitive2.Text))
+							if (builtInVarInfo.Name == primitive.Text)
 							{
 								mem.Origin = TermOrigin.BuiltIn;
 								break;
@@ -509,13 +507,13 @@ namespace TalviMex.Controls
 
 		private SizeF MeasureTerm(TalviMex.Drawing.FontInfo font, string text, int txtsDelimiter, out float lastChar, out float center, ref bool containsFields)
 		{
-			string[] array;
+			string[] parts;
 			// The delimiter is the position of a separator character that splits the base text
 			// from the index. The character itself is dropped, and a delimiter at or past the end
 			// of the text means there is no index.
 			if (txtsDelimiter != -1 && txtsDelimiter < text.Length)
 			{
-				array = new string[2]
+				parts = new string[2]
 				{
 					TermsConverter.DecodeText(text.Substring(0, txtsDelimiter), Variables, ref containsFields),
 					TermsConverter.DecodeText(text.Substring(txtsDelimiter + 1), Variables, ref containsFields)
@@ -523,38 +521,36 @@ namespace TalviMex.Controls
 			}
 			else
 			{
-				array = new string[1]
+				parts = new string[1]
 				{
 					TermsConverter.DecodeText(text, Variables, ref containsFields)
 				};
 			}
-			string text2 = array[0];
+			string baseText = parts[0];
 			// The padding grows with the font size: at size 10 the width gains 2 and the height
 			// gains 1, and italic text gets a further fixed 2 units.
-			float num = font.Size / 5f;
-			float num2 = font.Size / 10f;
-			SizeF result = MeasureString(text2, font);
-			result.Width += num;
-			result.Height += num2;
+			SizeF result = MeasureString(baseText, font);
+			result.Width += font.Size / 5f;
+			result.Height += font.Size / 10f;
 			if ((font.Style & TalviMex.Drawing.FontfaceStyle.Italic) == TalviMex.Drawing.FontfaceStyle.Italic)
 			{
 				result.Width += 2f;
 			}
-			float num3 = result.Height;
-			center = num3 / 2f;
-			if (array.Length == 2)
+			float height = result.Height;
+			center = height / 2f;
+			if (parts.Length == 2)
 			{
 				TalviMex.Drawing.FontInfo indexFont = GetIndexFont(font);
-				string text3 = array[1];
-				SizeF sizeF = MeasureString(text3, indexFont);
+				string indexText = parts[1];
+				SizeF indexSize = MeasureString(indexText, indexFont);
 				// The height must leave room for the index, which is drawn one font size below the
 				// top. An empty index still reserves the height of one index line.
-				num3 = System.Math.Max(num3, (string.IsNullOrEmpty(text3) ? indexFont.Height : sizeF.Height) + indexFont.Size + 2f);
-				if (text2.Length > 0)
+				height = System.Math.Max(height, (string.IsNullOrEmpty(indexText) ? indexFont.Height : indexSize.Height) + indexFont.Size + 2f);
+				if (baseText.Length > 0)
 				{
 					// The last character is measured in the index font; with no index it is
 					// measured in the base font. Empty base text gives 0.
-					lastChar = MeasureString(text2[text2.Length - 1].ToString(), indexFont).Width;
+					lastChar = MeasureString(baseText[baseText.Length - 1].ToString(), indexFont).Width;
 				}
 				else
 				{
@@ -562,49 +558,49 @@ namespace TalviMex.Controls
 				}
 				// The width leaves out the base padding added above, only the base width plus the
 				// index width.
-				return new SizeF(result.Width + sizeF.Width, num3);
+				return new SizeF(result.Width + indexSize.Width, height);
 			}
-			if (text2.Length > 0)
+			if (baseText.Length > 0)
 			{
-				lastChar = MeasureString(text2[text2.Length - 1].ToString(), font).Width;
+				lastChar = MeasureString(baseText[baseText.Length - 1].ToString(), font).Width;
 			}
 			else
 			{
 				lastChar = 0f;
 			}
-			return new SizeF(result.Width, num3);
+			return new SizeF(result.Width, height);
 		}
 
 		public void DrawTerm(DrawMemory mem, string text, float x1, float y1, int brushNo, bool useCustomBrush)
 		{
 			TalviMex.Drawing.FontInfo font = GetFont(mem);
-			ColorBrush colorBrush;
+			ColorBrush kindBrush;
 			ColorBrush brush = this.brush[brushNo];
 			if (MathRegion.IsTextName(mem.Text, 0))
 			{
-				colorBrush = SessionProfile.Drawing.String.Brush;
+				kindBrush = SessionProfile.Drawing.String.Brush;
 			}
 			else if (mem.IsAbsolute)
 			{
-				colorBrush = SessionProfile.Drawing.Absolute.Brush;
+				kindBrush = SessionProfile.Drawing.Absolute.Brush;
 			}
 			else if (mem.IsUnit)
 			{
-				colorBrush = SessionProfile.Drawing.Unit.Brush;
+				kindBrush = SessionProfile.Drawing.Unit.Brush;
 			}
 			else if (mem.Type == TermType.Functional)
 			{
 				// All functional terms are painted with the user-defined function brush whatever
 				// their origin; only the font tells built-in from user-defined ones.
-				colorBrush = SessionProfile.Drawing.UserDefinedFunction.Brush;
+				kindBrush = SessionProfile.Drawing.UserDefinedFunction.Brush;
 			}
 			else if (MathMethods.IsNumber(SessionProfile, text))
 			{
-				colorBrush = SessionProfile.Drawing.Number.Brush;
+				kindBrush = SessionProfile.Drawing.Number.Brush;
 			}
 			else
 			{
-				colorBrush = SessionProfile.Drawing.UserDefinedVariable.Brush;
+				kindBrush = SessionProfile.Drawing.UserDefinedVariable.Brush;
 			}
 			// Any text colour other than the regular one forces the caller's brush. The term-kind
 			// brush is used only when the slot is null or no custom brush is wanted.
@@ -614,7 +610,7 @@ namespace TalviMex.Controls
 			}
 			if (brush == null || !useCustomBrush)
 			{
-				brush = colorBrush;
+				brush = kindBrush;
 			}
 			DrawTerm(text, mem.IndexStart, font, brush, mem.Location, x1, y1);
 			if (mem.Duplicate)
@@ -625,10 +621,10 @@ namespace TalviMex.Controls
 
 		private void DrawTerm(string text, int txtsDelimiter, TalviMex.Drawing.FontInfo font, ColorBrush brush, PointF location, float x1, float y1)
 		{
-			string[] array;
+			string[] parts;
 			if (txtsDelimiter != -1 && txtsDelimiter < text.Length)
 			{
-				array = new string[2]
+				parts = new string[2]
 				{
 					TermsConverter.DecodeText(text.Substring(0, txtsDelimiter), Variables),
 					TermsConverter.DecodeText(text.Substring(txtsDelimiter + 1), Variables)
@@ -636,46 +632,42 @@ namespace TalviMex.Controls
 			}
 			else
 			{
-				array = new string[1]
+				parts = new string[1]
 				{
 					TermsConverter.DecodeText(text, Variables)
 				};
 			}
-			string text2 = array[0];
+			string baseText = parts[0];
 			float x2 = ClipRectangle.X + location.X + x1;
 			float y2 = ClipRectangle.Y + location.Y + y1;
-			float size = font.Size;
-			TalviMex.Drawing.FontfaceStyle style = font.Style;
 			// The base text is drawn as a Number, so it gets the non-operator platform offsets.
-			DrawString(text2, font, size, style, brush, x2, y2, TermType.Number);
-			if (array.Length == 2)
+			DrawString(baseText, font, font.Size, font.Style, brush, x2, y2, TermType.Number);
+			if (parts.Length == 2)
 			{
 				TalviMex.Drawing.FontInfo indexFont = GetIndexFont(font);
-				string text3 = array[1];
-				SizeF sizeF = MeasureString(text2, font);
-				float x3 = x2 + sizeF.Width;
+				string indexText = parts[1];
+				SizeF baseSize = MeasureString(baseText, font);
+				float indexX = x2 + baseSize.Width;
 				// The index is placed to the right of the unpadded base width and dropped by one
 				// index font size.
-				float y3 = y2 + indexFont.Size;
-				float size2 = indexFont.Size;
-				style = indexFont.Style;
-				DrawString(text3, indexFont, size2, style, brush, x3, y3, TermType.Number);
+				float indexY = y2 + indexFont.Size;
+				DrawString(indexText, indexFont, indexFont.Size, indexFont.Style, brush, indexX, indexY, TermType.Number);
 			}
 		}
 
 		public void DrawOperator(string text, float x1, float y1, PointF memLocation, int brushNo, bool useCustomBrush)
 		{
-			ColorBrush brush = SessionProfile.Drawing.Operator.Brush;
-			ColorBrush brush2 = this.brush[brushNo];
+			ColorBrush operatorBrush = SessionProfile.Drawing.Operator.Brush;
+			ColorBrush brush = this.brush[brushNo];
 			if (!useCustomBrush && TextColor.ToArgb() != TalviMexColors.RegularText.ToArgb())
 			{
 				useCustomBrush = true;
 			}
-			if (brush2 == null || !useCustomBrush)
+			if (brush == null || !useCustomBrush)
 			{
-				brush2 = brush;
+				brush = operatorBrush;
 			}
-			DrawString(text, OperatorFont, OperatorFont.Size, TalviMex.Drawing.FontfaceStyle.Regular, brush2, ClipRectangle.X + memLocation.X + x1, ClipRectangle.Y + memLocation.Y + y1, TermType.Operator);
+			DrawString(text, OperatorFont, OperatorFont.Size, TalviMex.Drawing.FontfaceStyle.Regular, brush, ClipRectangle.X + memLocation.X + x1, ClipRectangle.Y + memLocation.Y + y1, TermType.Operator);
 		}
 
 		private void DrawString(string text, TalviMex.Drawing.FontInfo font, float size, TalviMex.Drawing.FontfaceStyle style, ColorBrush br, float x, float y, TermType type)
@@ -757,13 +749,13 @@ namespace TalviMex.Controls
 			// stays inside the measured box.
 			PointF pnt = new PointF(ClipRectangle.X + mem.Location.X + x1, ClipRectangle.Y + mem.Location.Y + y1 + 1f);
 			height -= 2f;
-			PointF[] pntCollection;
+			PointF[] points;
 			switch (type)
 			{
 			// Any type not listed is drawn as an opening parenthesis. Closing shapes are drawn to
 			// the left of x, opening shapes to the right.
 			default:
-				pntCollection = new PointF[6]
+				points = new PointF[6]
 				{
 					new PointF(pnt.X + 4f, pnt.Y + 1f),
 					new PointF(pnt.X + 3f, pnt.Y + 2f),
@@ -774,7 +766,7 @@ namespace TalviMex.Controls
 				};
 				break;
 			case ")":
-				pntCollection = new PointF[6]
+				points = new PointF[6]
 				{
 					new PointF(pnt.X - 5f, pnt.Y + 1f),
 					new PointF(pnt.X - 4f, pnt.Y + 2f),
@@ -785,7 +777,7 @@ namespace TalviMex.Controls
 				};
 				break;
 			case "[":
-				pntCollection = new PointF[4]
+				points = new PointF[4]
 				{
 					new PointF(pnt.X + 4f, pnt.Y + 1f),
 					new PointF(pnt.X + 2f, pnt.Y + 1f),
@@ -794,7 +786,7 @@ namespace TalviMex.Controls
 				};
 				break;
 			case "]":
-				pntCollection = new PointF[4]
+				points = new PointF[4]
 				{
 					new PointF(pnt.X - 5f, pnt.Y + height - 2f),
 					new PointF(pnt.X - 3f, pnt.Y + height - 2f),
@@ -803,7 +795,7 @@ namespace TalviMex.Controls
 				};
 				break;
 			}
-			Graphics.DrawPolyline(pen[brushNo], pntCollection);
+			Graphics.DrawPolyline(pen[brushNo], points);
 			if (mem.Duplicate)
 			{
 				float dx = mem.AltLoc.X - mem.Location.X;
@@ -811,8 +803,8 @@ namespace TalviMex.Controls
 				// The copy is drawn at AltLoc by translating the graphics and then translating
 				// back, so later drawing is not offset.
 				Graphics.Translate(dx, dy);
-				Graphics.DrawPolyline(pen[brushNo], pntCollection);
-				Graphics.Translate(0f - dx, 0f - dy);
+				Graphics.DrawPolyline(pen[brushNo], points);
+				Graphics.Translate(-dx, -dy);
 			}
 		}
 
@@ -910,7 +902,7 @@ namespace TalviMex.Controls
 			deltaY += ClipRectangle.Y;
 			Graphics.Translate(deltaX, deltaY);
 			Graphics.DrawPolyline(pen, pnts);
-			Graphics.Translate(0f - deltaX, 0f - deltaY);
+			Graphics.Translate(-deltaX, -deltaY);
 		}
 
 		private void CustomLineDrawing(TalviMex.Drawing.ColorPen pen, float x1, float y1, float x2, float y2)
@@ -934,7 +926,7 @@ namespace TalviMex.Controls
 
 		public float BaseLine;
 
-		public int[] pm;
+		public int[] Args;
 
 		public PointF AltLoc;
 
@@ -1001,11 +993,11 @@ namespace TalviMex.Controls
 		{
 			get
 			{
-				if (pm == null)
+				if (Args == null)
 				{
 					return 0;
 				}
-				return pm.Length;
+				return Args.Length;
 			}
 		}
 
@@ -1026,7 +1018,7 @@ namespace TalviMex.Controls
 			IndexStart = -1;
 		}
 
-		public DrawMemory(string text, TermType type, PointF location, SizeF size, int[] pm, float center)
+		public DrawMemory(string text, TermType type, PointF location, SizeF size, int[] args, float center)
 		{
 			IsUnit = MathRegion.IsUnitName(text);
 			IsAbsolute = MathRegion.IsAbsoluteName(text);
@@ -1038,7 +1030,7 @@ namespace TalviMex.Controls
 			Type = type;
 			Location = location;
 			Size = size;
-			this.pm = pm;
+			Args = args;
 			Center = center;
 			BaseLine = center;
 			Duplicate = false;
@@ -1052,7 +1044,7 @@ namespace TalviMex.Controls
 
 		public Term ToTerm()
 		{
-			return new Term(Text, Type, (pm == null) ? 0 : pm.Length);
+			return new Term(Text, Type, (Args == null) ? 0 : Args.Length);
 		}
 
 		public override string ToString()

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace TalviMex.Tests
 {
-	/// <summary>The rules the jobs rest on: the editor's insertion and deletion, answer clipping and change
+	/// <summary>The rules the region's uses rest on: the editor's insertion and deletion, answer clipping and change
 	/// detection, the tree queries behind mouse selection, the Terms setter, matrix resizing, legacy XML.</summary>
 	public class RuleTests
 	{
@@ -154,7 +154,7 @@ namespace TalviMex.Tests
 
 		[Fact]
 		public void FromXml_ReadsLegacyKeysAndVersions() {
-			// The old key alone and an unset version are read in Job14; here the new key wins over the old one,
+			// The old key alone and an unset version are read in SaveAndLoad; here the new key wins over the old one,
 			// and significant digits force trailing zeros up to 0.99.6622 only.
 			Assert.Equal("none", Reload("0.0", "fractionType", "none", "fraction-type", "fraction").GetAttribute("fractionType"));
 			Assert.Equal("true", Reload("0.99.6622").GetAttribute("trailingZeros"));

@@ -8,11 +8,12 @@ using Xunit;
 
 namespace TalviMex.Tests
 {
-	/// <summary>One short test a job (shared/JOBS.md), started where its user starts it.</summary>
-	public class JobTests
+	/// <summary>One short test per use, started where its user starts it: registration, typing, evaluation,
+	/// display options, definitions, errors, units, matrices and region queries.</summary>
+	public class EvaluationTests
 	{
 		[Fact]
-		public void Job01_RegisterTheMathRegion() {
+		public void RegisterTheMathRegion() {
 			var profile = new SessionProfile();
 			IPluginCustomRegion plugin = new MathImpl();
 			Assert.Null(plugin.SupportedClipboardFormats);
@@ -32,7 +33,7 @@ namespace TalviMex.Tests
 		}
 
 		[Fact]
-		public void Job02_TypeAndEditAFormula() {
+		public void TypeAndEditAFormula() {
 			Worksheet ws = Host.NewWorksheet();
 			Func<string, MathRegion> type = keys => Host.NewRegion(ws).Type(keys);
 			Assert.Equal("x 2 +", type("x+2").Postfix());
@@ -62,7 +63,7 @@ namespace TalviMex.Tests
 		}
 
 		[Fact]
-		public void Job03_NumericEvaluation() {
+		public void NumericEvaluation() {
 			List<MathRegion> r = Host.Sheet("2+3*4=", "x:3", "x^2 +1=", "1/3=");
 			Assert.Equal("2+3*4=14@#", r[0].ToString());
 			Assert.Equal("x^2+1=10@#", r[2].ToString());
@@ -70,7 +71,7 @@ namespace TalviMex.Tests
 		}
 
 		[Fact]
-		public void Job04_ResultDisplayOptions() {
+		public void ResultDisplayOptions() {
 			Worksheet ws = Host.NewWorksheet();
 			MathRegion r = Host.NewRegion(ws).Type("1/3=");
 			MathAnswer a = r.Answer;
@@ -93,14 +94,14 @@ namespace TalviMex.Tests
 		}
 
 		[Fact]
-		public void Job05_SymbolicEvaluation() {
+		public void SymbolicEvaluation() {
 			List<MathRegion> r = Host.Sheet("x:3", "x^2 +y{==}");
 			Assert.Equal("x^2+y=9+y@#", r[1].ToString());
 			Assert.Equal(OptimizationType.Symbolic, r[1].Optimization);
 		}
 
 		[Fact]
-		public void Job06_Definitions() {
+		public void Definitions() {
 			List<MathRegion> r = Host.Sheet("b+1=", "a:2", "f(t{RIGHT}{RIGHT}:t^2", "f(a{RIGHT}{RIGHT}+1=", "b:1");
 			Assert.Equal("t f t 2 ^ :", r[2].Postfix());
 			Assert.Equal(TermType.Function, r[2].Terms[1].Type);
@@ -109,7 +110,7 @@ namespace TalviMex.Tests
 		}
 
 		[Fact]
-		public void Job07_Errors() {
+		public void Errors() {
 			Worksheet ws = Host.NewWorksheet();
 			MathRegion r = Host.NewRegion(ws).Type("q+1=");
 			Assert.Equal("q+1=#@#", r.ToString());
@@ -127,7 +128,7 @@ namespace TalviMex.Tests
 		}
 
 		[Fact]
-		public void Job08_Units() {
+		public void Units() {
 			Worksheet ws = Host.NewWorksheet();
 			MathRegion r = Host.NewRegion(ws).Type("2*'m +30*'cm=");
 			Assert.Equal("2*'m+30*'cm=2.3*'m@#", r.ToString());
@@ -137,7 +138,7 @@ namespace TalviMex.Tests
 		}
 
 		[Fact]
-		public void Job09_Matrices() {
+		public void Matrices() {
 			Worksheet ws = Host.NewWorksheet();
 			MathRegion r = Host.NewRegion(ws).Type("{mat(2;2)}1{RIGHT}2{RIGHT}3{RIGHT}4 =");
 			Assert.Equal("mat(1;2;3;4;2;2)=mat(1;2;3;4;2;2)@#", r.ToString());
@@ -162,7 +163,7 @@ namespace TalviMex.Tests
 		}
 
 		[Fact]
-		public void Job21_RegionQueries() {
+		public void RegionQueries() {
 			Worksheet ws = Host.NewWorksheet();
 			MathRegion r = Host.NewRegion(ws);
 			Assert.True(r.IsEmpty());

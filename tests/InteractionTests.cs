@@ -11,8 +11,9 @@ using MouseButton = TalviMex.Manager.MouseEventOptions.ButtonsType;
 
 namespace TalviMex.Tests
 {
-	/// <summary>One short test a job (shared/JOBS.md), jobs 10 to 20.</summary>
-	public class JobTests2
+	/// <summary>One short test per use, started where its user starts it: mouse, painting, clipboard, storage,
+	/// undo, rename, special characters, previous character, conversion to text and search.</summary>
+	public class InteractionTests
 	{
 		private static XmlElement Save(MathRegion r) {
 			XmlElement e = new XmlDocument().CreateElement("math");
@@ -37,7 +38,7 @@ namespace TalviMex.Tests
 		}
 
 		[Fact]
-		public void Job10_ResizeMatricesWithTheMouse() {
+		public void ResizeMatricesWithTheMouse() {
 			MathRegion r = Host.NewRegion(Host.NewWorksheet()).Type("{mat(2;2)}1{RIGHT}2{RIGHT}3{RIGHT}4=");
 			int steps = r.HistorySteps.Count;
 			r.DragHandle(6, 40, 40);
@@ -57,7 +58,7 @@ namespace TalviMex.Tests
 		}
 
 		[Fact]
-		public void Job11_LayoutAndPainting() {
+		public void LayoutAndPainting() {
 			List<MathRegion> r = Host.Sheet("a/b", "a+b", "q+1=");
 			Bitmap fraction = Paint(r[0]), sum = Paint(r[1]), error = Paint(r[2]);
 			Assert.True(r[0].Size.Height > r[1].Size.Height);
@@ -70,7 +71,7 @@ namespace TalviMex.Tests
 		}
 
 		[Fact]
-		public void Job12_CaretAndSelectionWithTheMouse() {
+		public void CaretAndSelectionWithTheMouse() {
 			MathRegion r = Host.NewRegion(Host.NewWorksheet()).Type("a+bc*d");
 			Rectangle b = At(r, 1, 0), d = At(r, 2, 0);
 			r.CurrentTermIndexes = new[] { 0, 0 };
@@ -94,7 +95,7 @@ namespace TalviMex.Tests
 		}
 
 		[Fact]
-		public void Job13_Clipboard() {
+		public void Clipboard() {
 			Worksheet w = Host.NewWorksheet();
 			MathRegion r = Host.NewRegion(w).Type("x+2{SELECTALL}");
 			Assert.True(r.Copy(w.Clipboard));
@@ -117,7 +118,7 @@ namespace TalviMex.Tests
 		}
 
 		[Fact]
-		public void Job14_SaveAndLoad() {
+		public void SaveAndLoad() {
 			MathRegion r = Host.Sheet("1/3=")[0];
 			XmlElement e = Save(r);
 			e.SetAttribute("decimalPlaces", "5");
@@ -139,7 +140,7 @@ namespace TalviMex.Tests
 		}
 
 		[Fact]
-		public void Job15_Undo() {
+		public void Undo() {
 			MathRegion r = Host.NewRegion(Host.NewWorksheet()).Type("x+1");
 			HistoryStepBase before = r.GetHistoryStep();
 			int height = r.Size.Height;
@@ -160,7 +161,7 @@ namespace TalviMex.Tests
 		}
 
 		[Fact]
-		public void Job16_Rename() {
+		public void Rename() {
 			MathRegion r = Host.NewRegion(Host.NewWorksheet()).Type("x+x*2{HOME}{RIGHT}");
 			r.StartRename();
 			Assert.True(r.Rename);
@@ -174,7 +175,7 @@ namespace TalviMex.Tests
 		}
 
 		[Fact]
-		public void Job17_SpecialCharacterMode() {
+		public void SpecialCharacterMode() {
 			MathRegion r = Host.NewRegion(Host.NewWorksheet()).Type("a*b{LEFT}{LEFT}");
 			r.SetSpecCharsMode(true);
 			r.Type("+");
@@ -185,7 +186,7 @@ namespace TalviMex.Tests
 		}
 
 		[Fact]
-		public void Job18_PreviousCharacter() {
+		public void PreviousCharacter() {
 			MathRegion typed = Host.NewRegion(Host.NewWorksheet()).Type("ab");
 			IRegionWithEditableText text = typed;
 			char letter;
@@ -209,7 +210,7 @@ namespace TalviMex.Tests
 		}
 
 		[Fact]
-		public void Job19_ConvertToText() {
+		public void ConvertToText() {
 			Worksheet w = Host.NewWorksheet();
 			MathRegion r = Host.NewRegion(w).Type("x");
 			r.FontHeight = 17; r.TextColor = Color.Blue; r.Border = true;
@@ -224,7 +225,7 @@ namespace TalviMex.Tests
 		}
 
 		[Fact]
-		public void Job20_Search() {
+		public void Search() {
 			MathRegion r = Host.NewRegion(Host.NewWorksheet()).Type("ab+ab*c");
 			List<ExtendedSearchEntry> found;
 			Assert.True(r.TrySearch("ab", new MatchingOptions(), out found));
